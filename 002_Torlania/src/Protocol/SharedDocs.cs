@@ -1,0 +1,127 @@
+namespace Torlania.Protocol;
+
+using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
+using System.Linq;
+
+/// <summary>
+/// Shared app documents: the size caps, names, and the chunker and
+/// reassembler for packets 36/37.
+/// </summary>
+public static class SharedDocs
+{
+    public const int Lighting = 1;
+    public const int Transponder = 2;
+    public const int Units = 3;
+    public const int Instruments = 4;
+    public const int Aircraft = 5;
+    public const int Navigator = 6;
+    public const int Checklist = 7;
+    public const int FlightPlan = 8;
+    public const int Stickers = 9;
+
+    /// The document ids.
+    public static readonly int[] Known = [1, 2, 3, 4, 5, 6, 7, 8, 9];
+
+    /// <summary>
+    /// 255 chunks of 240 bytes allow 61200 bytes, which is above every MaxBytes cap.
+    /// </summary>
+    const int Per = 240;
+
+    /// The per-document size cap.
+    public static int MaxBytes(int doc) => doc switch
+    {
+        6 => 16384,
+        7 => 32768,
+        8 => 60000,
+        9 => 32768,
+        _ => 4096,
+    };
+
+    public static string Name(int doc) => doc switch
+    {
+        1 => "panel lighting",
+        2 => "transponder",
+        3 => "units",
+        4 => "instruments",
+        5 => "aircraft",
+        6 => "navigator",
+        7 => "checklist",
+        8 => "flight plan",
+        9 => "stickers",
+        _ => $"shared document {doc}",
+    };
+
+    /// Ask-to-change packet (37): [37][doc][seq2][part][parts] + a chunk.
+    public static IEnumerable<byte[]> Share(int doc, int seq, byte[] json)
+    {
+        foreach (var (i, n, part) in Split(json))
+        {
+            var p = new byte[6 + part.Length];
+            p[0] = 37;
+            p[1] = (byte)doc;
+            BinaryPrimitives.TryWriteUInt16LittleEndian(p.AsSpan(2), (ushort)seq);
+            p[4] = (byte)i;
+            p[5] = (byte)n;
+            part.CopyTo(p, 6);
+            yield return p;
+        }
+    }
+
+    /// State announce (36): [36][doc][rev4][ack2][part][parts] + a chunk.
+    public static IEnumerable<byte[]> Shared(int doc, int rev, int ack, byte[] json)
+    {
+        foreach (var (i, n, part) in Split(json))
+        {
+            var p = new byte[10 + part.Length];
+            p[0] = 36;
+            p[1] = (byte)doc;
+            BinaryPrimitives.TryWriteUInt32LittleEndian(p.AsSpan(2), (uint)rev);
+            BinaryPrimitives.TryWriteUInt16LittleEndian(p.AsSpan(6), (ushort)ack);
+            p[8] = (byte)i;
+            p[9] = (byte)n;
+            part.CopyTo(p, 10);
+            yield return p;
+        }
+    }
+
+    static IEnumerable<(int, int, byte[])> Split(byte[] json)
+    {
+        var parts = Math.Max(1, (json.Length + Per - 1) / Per);
+        // A document needing more than 255 chunks yields no packets. An empty document still
+        // yields one empty chunk.
+        if (parts > 255) yield break;
+        for (var i = 0; i < parts; i++)
+            yield return (i, parts, json[(i * Per)..Math.Min((i + 1) * Per, json.Length)]);
+    }
+}
+
+/// <summary>
+/// Reassembles ask-to-change packets (37) only.
+/// </summary>
+public sealed class ShareReader
+{
+    int doc = -1, seq = -1;
+    byte[][] parts = [];
+
+    public (int Doc, int Seq, byte[] Json)? Add(byte[] p)
+    {
+        // Rejects a zero part count and an index outside it.
+        if (p.Length < 6 || p[0] != 37 || p[5] == 0 || p[4] >= p[5]) return null;
+        var d = p[1];
+        var s = BinaryPrimitives.ReadUInt16LittleEndian(p.AsSpan(2));
+        var i = p[4];
+        var n = p[5];
+        // A new doc, seq or part count discards the parts collected so far.
+        if (d != doc || s != seq || parts.Length != n) { doc = d; seq = s; parts = new byte[n][]; }
+        // A repeated index overwrites the earlier chunk.
+        parts[i] = p[6..];
+        if (parts.Any(x => x == null)) return null;
+        var json = parts.SelectMany(x => x).ToArray();
+        // Cleared after completion, so the next message starts fresh.
+        parts = [];
+        doc = seq = -1;
+        return (d, s, json);
+    }
+}

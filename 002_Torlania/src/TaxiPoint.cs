@@ -1,0 +1,7 @@
+namespace Torlania;
+
+/// <summary>
+/// One point of an aerodrome's taxi network, read from the sim's own scenery
+/// database (doc/details/70-Taxiway-Routing.md).
+/// </summary>
+public sealed record TaxiPoint(int Type, float X, float Z);
