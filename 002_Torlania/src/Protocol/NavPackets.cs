@@ -79,7 +79,7 @@ public static class NavQuery
         {
             var n = Math.Min(240, data.Length - i * 240);
             var p = new byte[5 + Math.Max(0, n)];
-            p[0] = (byte)PacketType.NavAnswer;
+            p[0] = (byte)PacketType.Answer;
             p[1] = (byte)id;
             p[2] = (byte)(id >> 8);
             p[3] = (byte)i;

@@ -18,7 +18,7 @@ public static class Packets
     /// </summary>
     public const int MaxHelipads = 13; // per-airport helipad list cap (fixed-size packet)
     // ---- host -> box ------------------------------------------------------
-    public static byte[] HelloRequest() => [(byte)PacketType.HelloRequest];
+    public static byte[] HelloRequest() => [(byte)PacketType.HelloReq];
 
     /// <summary>
     /// Seconds are clamped to 1..255 to fit one byte. Text is cut to 23 characters, and non-ASCII
@@ -181,7 +181,7 @@ public static class Packets
     {
         var total = Math.Min(list.Count, 255);
         // The seq byte is repeated in every chunk, including the empty one.
-        if (total == 0) { yield return [(byte)PacketType.TrafficList2, seq, 0, 0]; yield break; }
+        if (total == 0) { yield return [(byte)PacketType.Traffic2, seq, 0, 0]; yield break; }
         const int perCore = 28;
         var first = 0;
         while (first < total)
@@ -189,7 +189,7 @@ public static class Packets
             // 8 records give 4 + 8*28 = 228 bytes.
             var take = Math.Min(8, total - first);
             var p = new byte[4 + take * perCore];
-            p[0] = (byte)PacketType.TrafficList2;
+            p[0] = (byte)PacketType.Traffic2;
             p[1] = seq;
             p[2] = (byte)total;
             p[3] = (byte)first;
@@ -199,7 +199,7 @@ public static class Packets
                 var o = 4 + k * perCore;
                 TrafficEntry(p, o, t);
                 // The target id follows the 24-byte core written by TrafficEntry.
-                BinaryPrimitives.TryWriteInt32LittleEndian(p.AsSpan(o + 24), t.Id);
+                BinaryPrimitives.TryWriteUInt32LittleEndian(p.AsSpan(o + 24), t.Id);
             }
             yield return p;
             first += take;

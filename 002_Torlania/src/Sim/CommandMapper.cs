@@ -2,13 +2,6 @@ using Torlania.Protocol;
 
 namespace Torlania.Sim;
 
-/// What a knob move (relative) or a push (absolute) means in the sim.
-public sealed record SimAction(string Event, uint Value, string Description)
-{
-    public string? SetVar { get; init; }    // when set, the value is written to this sim variable instead of sending Event
-    public string SetUnits { get; init; } = "";
-}
-
 /// Decoded command -> SimConnect event, with the current value taken from the
 /// pending settings (see PendingSettings) before the sim snapshot.
 public static class CommandMapper
@@ -52,9 +45,9 @@ public static class CommandMapper
 
     private static SimAction? Radio(Command cmd, int delta, Func<int, float> get, PendingSettings? pending)
     {
-        // Each radio owns three consecutive commands starting at ComStbyDec: part 0 steps MHz,
+        // Each radio owns three consecutive commands starting at Com1Whole: part 0 steps MHz,
         // part 1 steps kHz and part 2 swaps. The index picks the Radios row.
-        int index = ((byte)cmd - (byte)Command.ComStbyDec) / 3, part = ((byte)cmd - (byte)Command.ComStbyDec) % 3;
+        int index = ((byte)cmd - (byte)Command.Com1Whole) / 3, part = ((byte)cmd - (byte)Command.Com1Whole) % 3;
         var (freqId, com, setEvent, swapEvent) = Radios[index];
         string name = com ? $"COM{index + 1}" : $"NAV{index - 1}";
         if (part == 2)
@@ -178,12 +171,12 @@ public static class CommandMapper
                     uint v = Deg(dtk + 180);
                     return Req(1001, v, new("VOR1_SET", v, $"course centered {v:000}°"));
                 }
-            // Cases are tried in order, so this catches only commands below ComStbyDec that no
+            // Cases are tried in order, so this catches only commands below Com1Whole that no
             // case above matched.
-            case < Command.ComStbyDec:
+            case < Command.Com1Whole:
                 return new("TOGGLE_GPS_DRIVES_NAV1", 0, "CDI: next navigation source");
             // This range must span exactly four radios × three commands to stay inside Radios.
-            case >= Command.ComStbyDec and <= Command.Nav2StbySwap:
+            case >= Command.Com1Whole and <= Command.Nav2Swap:
                 return Radio(cmd, delta, Wfile, pending);
             case Command.Crs2:
                 {
@@ -199,20 +192,20 @@ public static class CommandMapper
                     uint v = Deg(dtk + 180);
                     return Req(1002, v, new("VOR2_SET", v, $"NAV2 course centered {v:000}°"));
                 }
-            case >= Command.Payload1 and <= Command.Payload10:
-            case >= Command.Payload11 and <= Command.Payload13:
+            case >= Command.PayloadSet0 and <= Command.PayloadSet9:
+            case >= Command.PayloadSet10 and <= Command.PayloadSet12:
                 {
-                    // Maps both enum ranges onto one 0-based station index: Payload1-10 give 0-9
-                    // and Payload11-13 give 10-12. The sim variable index is station + 1.
-                    int station = cmd <= Command.Payload10 ? cmd - Command.Payload1 : 10 + (cmd - Command.Payload11);
+                    // Maps both enum ranges onto one 0-based station index: PayloadSet0-9 give 0-9
+                    // and PayloadSet10-12 give 10-12. The sim variable index is station + 1.
+                    int station = cmd <= Command.PayloadSet9 ? cmd - Command.PayloadSet0 : 10 + (cmd - Command.PayloadSet10);
                     // delta carries the absolute weight, not a step, and is clamped to 0-5000 lb.
                     int lb = Math.Clamp(delta, 0, 5000);
                     pending?.Sent(Ids.WbStation(station), lb);
                     return new SimAction("", (uint)lb, $"payload station {station + 1}: {lb} lb") { SetVar = $"PAYLOAD STATION WEIGHT:{station + 1}", SetUnits = "pounds" };
                 }
-            case >= Command.FuelTank1 and <= Command.FuelTank7:
+            case >= Command.FuelSet0 and <= Command.FuelSet6:
                 {
-                    int tank = cmd - Command.FuelTank1;
+                    int tank = cmd - Command.FuelSet0;
                     // Absolute gallons, clamped to 0-2000. tank (0-6) indexes both TankVars and
                     // the pending id 228 + tank.
                     int gal = Math.Clamp(delta, 0, 2000);
@@ -419,7 +412,7 @@ public static class CommandMapper
                     pending?.Sent(175, khz);
                     return new SimAction("ADF_STBY_SET", MsfsMapping.BcdHz(khz * 1000L), $"ADF standby {khz} kHz");
                 }
-            case Command.Adf1Swap: return new("ADF1_RADIO_SWAP", 0, "ADF swap");
+            case Command.AdfSwap: return new("ADF1_RADIO_SWAP", 0, "ADF swap");
             default: return null;
         }
     }

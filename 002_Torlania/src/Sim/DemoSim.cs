@@ -60,7 +60,7 @@ public sealed class DemoSim : ISimSource {
         new("LIN", NavaidType.Vor, 45.4333, 9.2833, 116650),
         new("SRN", NavaidType.Vor, 45.6444, 9.0228, 113700),
         new("MIL", NavaidType.Vor, 45.6200, 8.7300, 115800),
-        new("VOG", NavaidType.Dme, 44.9500, 9.0200, 112000),
+        new("VOG", NavaidType.VorDme, 44.9500, 9.0200, 112000),
         new("BG", NavaidType.Ndb, 45.6650, 9.6900, 362),
     ];
     static readonly IReadOnlyDictionary<string, AirportInfo> infos =
@@ -470,29 +470,29 @@ public sealed class DemoSim : ISimSource {
             .Concat(demoFixes.Where(w => w.Ident == ident));
     public Task<byte[]?> QueryAsync(int kind, string[] args) {
         var ident = args.Length > 0 ? args[0].Trim().ToUpperInvariant() : "";
-        switch ((NavReply)kind) {
-            case NavReply.Airports:
+        switch (kind) {
+            case NavQuery.Find:
                 return Task.FromResult<byte[]?>(NavQuery.Waypoints(DemoFind(ident).ToList()));
-            case NavReply.Approaches: {
+            case NavQuery.Procedures: {
                 if (!demoProcs.TryGetValue(ident, out var procs))
                     return Task.FromResult<byte[]?>(Array.Empty<byte>());
                 // Lines are grouped by level in first-appearance order, and the index counts
                 // within each level. For LIME that gives D|0|ORIO1A, A|0|ORIO2B, P|0|ILS 28,
-                // P|1|RNAV 10. That index is what Transitions and DpArrivals take as args[2].
+                // P|1|RNAV 10. That index is what Legs and Transitions take as args[2].
                 var lines = procs.Select(p => p.Level).Distinct().SelectMany(k => procs.Where(p => p.Level == k)
                     .Select((p, i) => $"{k}|{i}|{p.Name}"));
                 return Task.FromResult<byte[]?>(System.Text.Encoding.ASCII.GetBytes(string.Join("\n", lines)));
             }
-            case NavReply.NearbyFixes:
+            case NavQuery.Fixes:
                 return Task.FromResult<byte[]?>(NavQuery.FixesNear(demoFixes, args));
-            case NavReply.FrequencyLookup: {
+            case NavQuery.SimPlan: {
                 return Task.FromResult<byte[]?>(NavQuery.Waypoints(
                     new[] { "LIML", "LIN", "LIME" }.SelectMany(i => DemoFind(i).Take(1)).ToList()));
             }
-            case NavReply.Transitions:
+            case NavQuery.Legs:
                 if (args.Length >= 3 && int.TryParse(args[2], out var n) && demoProcs.TryGetValue(ident, out var tr)) {
                     var list = tr.Where(p => p.Level == args[1]).ToList();
-                    // An out-of-range procedure index answers null here, while DpArrivals answers
+                    // An out-of-range procedure index answers null here, while Transitions answers
                     // an empty array.
                     if (n < 0 || n >= list.Count) return Task.FromResult<byte[]?>(null);
                     var trans = demoTrans.GetValueOrDefault((ident, list[n].Name)) ?? [];
@@ -514,7 +514,7 @@ public sealed class DemoSim : ISimSource {
                     return Task.FromResult<byte[]?>(NavQuery.Waypoints(fixes.SelectMany(f => DemoFind(f).Take(1)).ToList()));
                 }
                 break;
-            case NavReply.DpArrivals: {
+            case NavQuery.Transitions: {
                 // level + which procedure gives the transitions one selects from.
                 if (args.Length < 3 || !int.TryParse(args[2], out var k))
                     break;

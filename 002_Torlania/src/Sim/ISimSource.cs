@@ -46,10 +46,10 @@ public interface ISimSource : IDisposable
     /// Default: no-op.</summary>
     void LoadFlightPlan(IReadOnlyList<PlanPoint> points) { }
 
-    /// <summary>Did the plan load, and what aircraft/route does the
-    /// simulator report? Default: Unsupported, with the lower-cased name
-    /// (dashes removed) as the aircraft.</summary>
-    Task<(PlanLoadStatus status, string aircraft, string description)>
+    /// <summary>Did the plan load, in which simulator, and why not?
+    /// Default: Unsupported, with the lower-cased name (dashes removed)
+    /// as the simulator.</summary>
+    Task<(PlanLoadStatus status, string simulator, string detail)>
         PlanLoadedAsync() =>
         Task.FromResult((PlanLoadStatus.Unsupported,
                          Name.ToLowerInvariant().Replace("-", ""), ""));

@@ -141,7 +141,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             $"{Marshal.ReadInt32(p, 276)}.{Marshal.ReadInt32(p, 280)}");
     }
 
-    public async System.Threading.Tasks.Task<(PlanLoadStatus State, string Simulator, string Reason)>
+    public async System.Threading.Tasks.Task<(PlanLoadStatus status, string simulator, string detail)>
         PlanLoadedAsync()
     {
         // The tracker is given 5 s to report how the load went.
@@ -597,7 +597,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             if (infos.TryGetValue(pd.Ident, out var ipd))
             {
                 infos[pd.Ident] = ipd with { Helipads = pd.Pads };
-                lock (_gate) _latest.AirportInfos = new(infos);
+                lock (_gate) _latest.AirportInfos = new Dictionary<string, AirportInfo>(infos);
             }
             return;
         }
@@ -608,7 +608,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             partial.Runways.OrderByDescending(r => r.LengthFt).ToList(),
             partial.Freqs.DistinctBy(f => (f.Type, f.Khz)).ToList(),
             TitleCase(shown ?? ""), null);
-        lock (_gate) _latest.AirportInfos = new(infos);   // a new dictionary: all readers keep theirs
+        lock (_gate) _latest.AirportInfos = new Dictionary<string, AirportInfo>(infos);   // a new dictionary: all readers keep theirs
         // If the site's region was never recorded, the helipad request goes with an empty region.
         AskHelipads(partial.Ident, _regions.GetValueOrDefault(partial.Ident, ""));
         AskAirportInfos();   // a slot is free again: the rest of the list goes on

@@ -6,7 +6,11 @@ using System.Xml.Linq;
 namespace Torlania.Sim;
 
 /// <summary>A flight-plan leg. WorldPosition strings are "N43° 15' 33.33","W80° 3' 35.21","+000400.00".</summary>
-public sealed record PlanPoint(string Ident, byte Kind, double Lat, double Lon, float AltFt = float.NaN);
+public sealed record PlanPoint(string Ident, byte Kind, double Lat, double Lon, float AltFt = float.NaN)
+{
+    /// <summary>The kinds: indexes into FlightPlanFile.Types.</summary>
+    public const byte Airport = 0, Vor = 1, Ndb = 2, Waypoint = 3, User = 4;
+}
 
 /// <summary>Reads and writes the .pln XML format (ACE XML).</summary>
 public static class FlightPlanFile

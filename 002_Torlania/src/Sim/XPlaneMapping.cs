@@ -35,12 +35,12 @@ public static class XPlaneMapping
     public const string ThrottleRef = "sim/cockpit2/engine/actuators/throttle_ratio[0]";
 
     // Poll rates: the flight-critical set at 20, everything else at 5.
-    public static readonly (string Path, int Freq)[] Datarefs = Build();
+    public static readonly (string Path, int Hz)[] Datarefs = Build();
     /// <summary>
     /// Identify reads these by position: 0 title, 1 description, 2 ICAO, 3 tail number. Reordering
     /// them shifts every text.
     /// </summary>
-    public static readonly (string Path, int Freq)[] Names = new[]
+    public static readonly (string Path, int Max)[] Names = new[]
     {
         ("sim/aircraft/view/acf_ui_name", 40), ("sim/aircraft/view/acf_descrip", 48),
         ("sim/aircraft/view/acf_ICAO", 8), ("sim/aircraft/view/acf_tailnum", 12),
@@ -109,7 +109,7 @@ public static class XPlaneMapping
         }
     }
 
-    private static (string Path, int Freq)[] Build()
+    private static (string Path, int Hz)[] Build()
     {
         string[] core =
         {
