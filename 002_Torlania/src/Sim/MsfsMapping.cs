@@ -270,16 +270,16 @@ public static class MsfsMapping
     // Extra vars outside Vars, keyed by their value id.
     public static readonly (string Name, string Units, int Id)[] SystemVars =
     {
-        ("ELECTRICAL BATTERY LOAD:2", "amperes", Ids.BatLoad2),
+        ("ELECTRICAL BATTERY LOAD:2", "amperes", Ids.Amps2),
         ("ELECTRICAL GENALT BUS AMPS:1", "amperes", Ids.GenAmps1),
         ("ELECTRICAL GENALT BUS AMPS:2", "amperes", Ids.GenAmps2),
-        ("PRESSURIZATION PRESSURE DIFFERENTIAL", "psi", Ids.Pressurization),
-        ("PRESSURIZATION CABIN ALTITUDE RATE", "feet per minute", Ids.CabinVs),
+        ("PRESSURIZATION PRESSURE DIFFERENTIAL", "psi", Ids.CabinDiff),
+        ("PRESSURIZATION CABIN ALTITUDE RATE", "feet per minute", Ids.CabinRate),
         ("PRESSURIZATION CABIN ALTITUDE", "feet", Ids.CabinAlt),
         ("TURB ENG JET THRUST:1", "pounds", Ids.Thrust),
-        ("RECIP ENG BRAKE POWER:1", "ft lb per second", Ids.BrakePower),
-        ("RECIP ENG RADIATOR TEMPERATURE:1", "celsius", Ids.RadiatorTemp),
-        ("GENERAL ENG THROTTLE LEVER POSITION:1", "percent", Ids.ThrottlePct),
+        ("RECIP ENG BRAKE POWER:1", "ft lb per second", Ids.EnginePower),
+        ("RECIP ENG RADIATOR TEMPERATURE:1", "celsius", Ids.Coolant),
+        ("GENERAL ENG THROTTLE LEVER POSITION:1", "percent", Ids.Throttle),
     };
 
     // Rotorcraft vars, keyed by their value id.
@@ -287,14 +287,14 @@ public static class MsfsMapping
     {
         ("ENG TRANSMISSION PRESSURE:1", "psi", Ids.XmsnOilP),
         ("ENG TRANSMISSION TEMPERATURE:1", "fahrenheit", Ids.XmsnOilT),
-        ("RADIO HEIGHT", "feet", Ids.Agl),
-        ("VELOCITY BODY Z", "knots", Ids.Vbz),
-        ("VELOCITY BODY X", "knots", Ids.Vbx),
+        ("RADIO HEIGHT", "feet", Ids.RadioAlt),
+        ("VELOCITY BODY Z", "knots", Ids.BodyFwd),
+        ("VELOCITY BODY X", "knots", Ids.BodyRight),
         ("COLLECTIVE POSITION", "percent over 100", Ids.Collective),
-        ("ROTOR GOV SWITCH POS:1", "bool", Ids.Gov),
+        ("ROTOR GOV SWITCH POS:1", "bool", Ids.Governor),
         ("ROTOR CLUTCH ACTIVE", "bool", Ids.Clutch),
         ("ROTOR BRAKE HANDLE POS", "percent over 100", Ids.RotorBrake),
-        ("ROTOR CHIP DETECTED", "bool", Ids.ChipLight),
+        ("ROTOR CHIP DETECTED", "bool", Ids.Chip),
         ("RECIP CARBURETOR TEMPERATURE:1", "celsius", Ids.CarbTemp),
     };
 
@@ -327,9 +327,9 @@ public static class MsfsMapping
         void Bit(ApBit t, bool on) { if (on) ap |= 1 << (int)t; }
 
         // Pitch, bank and the flight director bars are negated to the display convention.
-        v[Ids.Pitch] = -F(V.Pitch); v[Ids.Bank] = -F(V.Bank);
+        v[Ids.Pitch] = -F(V.Pitch); v[Ids.Roll] = -F(V.Bank);
         // Scaled so that ±127 gives ±1.
-        v[Ids.Ball] = F(V.Ball) / 127f;
+        v[Ids.Slip] = F(V.Ball) / 127f;
         v[Ids.Ias] = F(V.Ias); v[Ids.Tas] = F(V.Tas); v[Ids.Gs] = F(V.Gs);
         v[Ids.Alt] = F(V.Alt); v[Ids.Vs] = F(V.Vs); v[Ids.Baro] = F(V.Baro);
         v[Ids.Hdg] = F(V.Hdg); v[149] = F(V.Hdg);
@@ -338,35 +338,35 @@ public static class MsfsMapping
         v[Ids.Trk] = Track(F(V.Trk), F(V.Gs));
         v[Ids.SelHdg] = F(V.SelHdg); v[Ids.SelAlt] = F(V.SelAlt); v[Ids.SelSpd] = F(V.SelSpd);
         bool gps = B(V.GpsDrivesNav1);
-        v[Ids.GpsActive] = gps ? 0 : 1;
+        v[Ids.NavSrc] = gps ? 0 : 1;
         // 1 only when NAV1 is not GPS-driven and the localizer flag is set.
-        v[Ids.LocCaptured] = gps || !B(V.NavHasLoc) ? 0 : 1;
-        v[Ids.CdiFlag] = B(V.CdiValid) ? 1 : 0;
+        v[Ids.NavIsLoc] = gps || !B(V.NavHasLoc) ? 0 : 1;
+        v[Ids.NavValid] = B(V.CdiValid) ? 1 : 0;
         // The OBS follows the GPS desired track whenever GPS drives NAV1, with no flight-plan
         // gate, unlike the GpsDtk slot below.
-        v[Ids.Obs] = gps ? F(V.GpsDtk) : F(V.NavObs);
+        v[Ids.Crs] = gps ? F(V.GpsDtk) : F(V.NavObs);
         // A needle reading of 127 gives 2.5. The same divisor is used for both NAV CDIs and the
         // GPS CDI.
         v[Ids.Cdi] = F(V.Cdi) / 50.8f;
         v[Ids.ToFrom] = F(V.ToFrom);
-        v[Ids.GsiFlag] = B(V.GsiValid) ? 1 : 0;
+        v[Ids.GsValid] = B(V.GsiValid) ? 1 : 0;
         // A glideslope reading of 119 gives 2.5.
-        v[Ids.Gsi] = F(V.Gsi) / 47.6f;
-        v[Ids.HsiDist] = F(V.HsiDist);
+        v[Ids.GsDev] = F(V.Gsi) / 47.6f;
+        v[Ids.Dist] = F(V.HsiDist);
         // Gated on GPS driving NAV1, while the Ete slot below is gated on an active flight plan.
         // Both are in minutes.
         v[23] = gps ? F(V.Ete) / 60f : float.NaN;
-        v[Ids.FdMode] = B(V.FdOn) ? 1 : 0;
-        v[Ids.FdPitch] = -F(V.FdPitch); v[Ids.FdBank] = -F(V.FdBank);
+        v[Ids.FdOn] = B(V.FdOn) ? 1 : 0;
+        v[Ids.FdPitch] = -F(V.FdPitch); v[Ids.FdRoll] = -F(V.FdBank);
         // 1 only when the engine is not burning and the aircraft is off the ground.
-        v[Ids.Combustion] = B(V.Combustion) || B(V.OnGround) ? 0 : 1;
+        v[Ids.Glide] = B(V.Combustion) || B(V.OnGround) ? 0 : 1;
         v[Ids.Man] = F(V.Man); v[Ids.Rpm] = F(V.Rpm);
-        v[Ids.Cht] = F(V.Cht); v[Ids.Egt] = F(V.Egt);
+        v[Ids.ChtAll] = F(V.Cht); v[Ids.EgtAll] = F(V.Egt);
         v[Ids.OilP] = F(V.OilP); v[Ids.OilT] = F(V.OilT);
         v[Ids.FuelP] = F(V.FuelP); v[Ids.FuelF] = F(V.FuelF);
-        v[Ids.Suction] = F(V.Suction);
+        v[Ids.Vac] = F(V.Suction);
         v[Ids.FuelL] = F(V.FuelL); v[Ids.FuelR] = F(V.FuelR);
-        // Battery load is negated, and SystemValue negates BatLoad2 to match.
+        // Battery load is negated, and SystemValue negates Amps2 to match.
         v[Ids.Amps] = -F(V.Amps); v[Ids.Volts] = F(V.Volts);
         v[Ids.Tit] = F(V.Tit);
         v[Ids.TurnRate] = F(V.TurnRate); v[NavRadialId] = F(V.NavRadial); v[NavObsId] = F(V.NavObs);
@@ -374,17 +374,17 @@ public static class MsfsMapping
         v[Ids.Com2] = KHz(V.Com2); v[Ids.Com2Sby] = KHz(V.Com2Sby);
         v[Ids.Nav1] = KHz(V.Nav1); v[Ids.Nav1Sby] = KHz(V.Nav1Sby);
         v[Ids.Nav2] = KHz(V.Nav2); v[Ids.Nav2Sby] = KHz(V.Nav2Sby);
-        v[Ids.FmsOrigLat] = F(V.Lat); v[Ids.FmsOrigLon] = F(V.Lon);
-        // Passes the unconverted doubles from r rather than the float values written to FmsOrigLat
-        // and FmsOrigLon.
+        v[Ids.Lat] = F(V.Lat); v[Ids.Lon] = F(V.Lon);
+        // Passes the unconverted doubles from r rather than the float values written to Lat
+        // and Lon.
         v[123] = Ids.Fine(r[(int)V.Lat]); v[124] = Ids.Fine(r[(int)V.Lon]);
         v[Ids.WpNextLat] = P(V.WpNextLat); v[Ids.WpNextLon] = P(V.WpNextLon);
         v[Ids.WpPrevLat] = P(V.WpPrevLat); v[Ids.WpPrevLon] = P(V.WpPrevLon);
         v[Ids.PlanActive] = plan ? 1 : 0;
-        v[Ids.GpsDtk] = P(V.GpsDtk); v[Ids.WpDist] = P(V.WpDist);
-        v[Ids.Ete] = plan ? F(V.Ete) / 60f : float.NaN;          // minutes
+        v[Ids.Dtk] = P(V.GpsDtk); v[Ids.WpDist] = P(V.WpDist);
+        v[Ids.WpEte] = plan ? F(V.Ete) / 60f : float.NaN;        // minutes
         v[Ids.ZuluTime] = F(V.ZuluTime); v[Ids.ZuluDay] = F(V.ZuluDay);
-        v[Ids.Gear] = B(V.GearHandle) ? 1 : 0;
+        v[Ids.GearHandle] = B(V.GearHandle) ? 1 : 0;
         v[Ids.GearNose] = F(V.GearNose); v[Ids.GearLeft] = F(V.GearLeft); v[Ids.GearRight] = F(V.GearRight);
         v[Ids.GearRetractable] = B(V.GearRetractable) ? 1 : 0;
         v[Ids.FlapsIndex] = F(V.FlapsIndex); v[Ids.FlapsPositions] = F(V.FlapsPositions);
@@ -392,30 +392,30 @@ public static class MsfsMapping
         v[Ids.ElevTrim] = F(V.ElevTrim); v[Ids.RudderTrim] = F(V.RudderTrim); v[Ids.AileronTrim] = F(V.AileronTrim);
         v[Ids.Nav1Cdi] = F(V.Nav1Cdi) / 50.8f;
         v[Ids.Nav1ToFrom] = F(V.Nav1ToFrom);
-        v[Ids.Nav1HasNav] = B(V.Nav1HasNav) ? 1 : 0;
+        v[Ids.Nav1Valid] = B(V.Nav1HasNav) ? 1 : 0;
         v[144] = F(V.NavObs);
         v[Ids.Nav2Cdi] = F(V.Nav2Cdi) / 50.8f;
-        v[Ids.Nav2ToFrom] = F(V.Nav2ToFrom); v[Ids.Nav2HasNav] = B(V.Nav2HasNav) ? 1 : 0;
+        v[Ids.Nav2ToFrom] = F(V.Nav2ToFrom); v[Ids.Nav2Valid] = B(V.Nav2HasNav) ? 1 : 0;
         v[Ids.Nav2Obs] = F(V.Nav2Obs);
         v[Nav2ObsId] = F(V.Nav2Obs);
 
         // DMEs: distance is NaN without the DME flag.
         bool dme1 = B(V.Nav1HasDme), dme2 = B(V.Nav2HasDme);
-        v[Ids.Nav1Dme] = dme1 ? 1 : 0; v[Ids.Nav1DmeDist] = dme1 ? F(V.Nav1Dme) : float.NaN;
-        v[Ids.Nav2Dme] = dme2 ? 1 : 0; v[Ids.Nav2DmeDist] = dme2 ? F(V.Nav2Dme) : float.NaN;
+        v[Ids.Nav1HasDme] = dme1 ? 1 : 0; v[Ids.Nav1Dme] = dme1 ? F(V.Nav1Dme) : float.NaN;
+        v[Ids.Nav2HasDme] = dme2 ? 1 : 0; v[Ids.Nav2Dme] = dme2 ? F(V.Nav2Dme) : float.NaN;
 
         v[Ids.Oat] = F(V.Oat);
         v[Ids.OnGround] = B(V.OnGround) ? 1 : 0;
-        v[Ids.LocalTime] = F(V.LocalTime); v[Ids.EngineTime] = F(V.EngineHours);
+        v[Ids.LocalTime] = F(V.LocalTime); v[Ids.TachHours] = F(V.EngineHours);
         v[Ids.TrueAlt] = F(V.TrueAlt);
         float code = F(V.XpdrCode);
         // Checked before the int cast, since NaN has no usable integer code.
-        v[Ids.Xpdr] = float.IsNaN(code) ? float.NaN : XpdrFromSim((int)code);
-        v[Ids.XpdrState] = F(V.XpdrState);
-        v[Ids.Ident] = B(V.XpdrIdent) ? 1 : 0;
+        v[Ids.XpdrCode] = float.IsNaN(code) ? float.NaN : XpdrFromSim((int)code);
+        v[Ids.XpdrMode] = F(V.XpdrState);
+        v[Ids.XpdrIdent] = B(V.XpdrIdent) ? 1 : 0;
         // COM1 wins when both transmit. The result is 1 for COM1, 2 for COM2 and 0 for neither.
-        v[Ids.ComTx] = B(V.Com1Tx) ? 1 : B(V.Com2Tx) ? 2 : 0;
-        v[Ids.Com1Rx] = B(V.Com1Rx) ? 1 : 0; v[Ids.Com2Rx] = B(V.Com2Rx) ? 1 : 0;
+        v[Ids.ComMic] = B(V.Com1Tx) ? 1 : B(V.Com2Tx) ? 2 : 0;
+        v[Ids.Com1Receive] = B(V.Com1Rx) ? 1 : 0; v[Ids.Com2Receive] = B(V.Com2Rx) ? 1 : 0;
         v[Ids.PressAlt] = F(V.PressAlt);
 
         // Autopilot mode mask.
@@ -425,8 +425,8 @@ public static class MsfsMapping
         Bit(ApBit.Fd, B(V.FdOn)); Bit(ApBit.Yd, B(V.ApYd));
         Bit(ApBit.Hdg, B(V.ApHdg)); Bit(ApBit.Nav, B(V.ApNav)); Bit(ApBit.Apr, B(V.ApApr)); Bit(ApBit.Bc, B(V.ApBc));
         Bit(ApBit.Alt, B(V.ApAlt)); Bit(ApBit.Vs, B(V.ApVs)); Bit(ApBit.Flc, B(V.ApFlc)); Bit(ApBit.Lvl, B(V.ApLvl)); Bit(ApBit.Gs, B(V.ApGs));
-        v[Ids.ApState] = ap;
-        v[Ids.ApVsVar] = F(V.ApVsVar);
+        v[Ids.ApModes] = ap;
+        v[Ids.ApVs] = F(V.ApVsVar);
         v[172] = F(V.Marker);
 
         // Audio mask.
@@ -434,16 +434,16 @@ public static class MsfsMapping
         foreach (var (bit, idx) in new[] { (AudioBit.Nav1, V.SndNav1), (AudioBit.Nav2, V.SndNav2), (AudioBit.Dme, V.SndDme),
             (AudioBit.Adf, V.SndAdf), (AudioBit.Mkr, V.SndMkr), (AudioBit.Spkr, V.SndSpkr) })
             if (B(idx)) aud |= 1 << (int)bit;
-        v[Ids.Audio] = aud;
+        v[Ids.AudioKeys] = aud;
 
         // ADF.
         v[Ids.AdfActive] = F(V.AdfActive); v[Ids.AdfStby] = F(V.AdfStby);
-        v[Ids.AdfRadial] = F(V.AdfRadial);
+        v[Ids.AdfBearing] = F(V.AdfRadial);
         // Any positive signal reading becomes 1.
-        v[Ids.AdfSignal] = F(V.AdfSignal) > 0 ? 1 : 0;
+        v[Ids.AdfValid] = F(V.AdfSignal) > 0 ? 1 : 0;
 
         v[Nav2RadialId] = F(V.Nav2Radial);
-        v[Ids.GpsLatPosErr] = F(V.GpsCdi) / 50.8f;
+        v[Ids.GpsCdi] = F(V.GpsCdi) / 50.8f;
 
         // Second engine, NaN on single-engine aircraft.
         float n = F(V.Engines);
@@ -453,10 +453,10 @@ public static class MsfsMapping
         bool twin = !float.IsNaN(n) && n >= 2f;
         v[Ids.Man2] = twin ? F(V.Man2) : float.NaN;
         v[Ids.Rpm2] = twin ? F(V.Rpm2) : float.NaN;
-        v[Ids.Cht2] = twin ? F(V.Cht2) : float.NaN; v[Ids.Egt2] = twin ? F(V.Egt2) : float.NaN;
+        v[Ids.ChtAll2] = twin ? F(V.Cht2) : float.NaN; v[Ids.EgtAll2] = twin ? F(V.Egt2) : float.NaN;
         v[Ids.OilP2] = twin ? F(V.OilP2) : float.NaN; v[Ids.OilT2] = twin ? F(V.OilT2) : float.NaN;
         v[Ids.FuelP2] = twin ? F(V.FuelP2) : float.NaN; v[Ids.FuelF2] = twin ? F(V.FuelF2) : float.NaN;
-        v[Ids.EngineTime2] = twin ? F(V.EngineHours2) : float.NaN;
+        v[Ids.TachHours2] = twin ? F(V.EngineHours2) : float.NaN;
         s.JetOnPistonPlaces();
         v[Ids.Compass] = F(V.Compass); v[Ids.Aoa] = F(V.Aoa); v[Ids.StallAoa] = F(V.StallAoa);
         v[Ids.MagVar] = F(V.MagVar);
@@ -477,27 +477,27 @@ public static class MsfsMapping
         // Cockpit switches.
         v[Ids.Battery] = B(V.Battery) ? 1 : 0;
         v[Ids.AvionicsSwitch] = B(V.AvionicsSwitch) ? 1 : 0; v[Ids.AvionicsBus] = F(V.AvionicsBus);
-        v[Ids.PanelLight] = B(V.PanelLight) ? 1 : 0; v[Ids.NavLight] = B(V.LightNav) ? 1 : 0;
-        v[Ids.Beacon] = B(V.LightBeacon) ? 1 : 0; v[Ids.Strobe] = B(V.LightStrobe) ? 1 : 0;
-        v[Ids.TaxiLight] = B(V.LightTaxi) ? 1 : 0; v[Ids.LandingLight] = B(V.LightLanding) ? 1 : 0;
+        v[Ids.PanelLight] = B(V.PanelLight) ? 1 : 0; v[Ids.LightNav] = B(V.LightNav) ? 1 : 0;
+        v[Ids.LightBeacon] = B(V.LightBeacon) ? 1 : 0; v[Ids.LightStrobe] = B(V.LightStrobe) ? 1 : 0;
+        v[Ids.LightTaxi] = B(V.LightTaxi) ? 1 : 0; v[Ids.LightLanding] = B(V.LightLanding) ? 1 : 0;
         v[Ids.ParkingBrake] = B(V.ParkingBrake) ? 1 : 0; v[Ids.FuelPump] = B(V.FuelPump) ? 1 : 0;
         // Percent to the 0–1 range, so 85 gives 0.85. Readings outside 0–100 are pinned to the
         // ends.
         v[Ids.Mixture] = Math.Clamp(F(V.Mixture) / 100f, 0, 1);
         // The starter overrides the magnetos with 4. Otherwise left adds 2 and right adds 1, so
         // both magnetos give 3.
-        v[Ids.Ignition] = B(V.Starter) ? 4 : (B(V.MagnetoLeft) ? 2 : 0) + (B(V.MagnetoRight) ? 1 : 0);
+        v[Ids.Magnetos] = B(V.Starter) ? 4 : (B(V.MagnetoLeft) ? 2 : 0) + (B(V.MagnetoRight) ? 1 : 0);
         // CarbHeat is read from the var at that V index, GENERAL ENG ANTI ICE POSITION:1.
         v[Ids.PitotHeat] = B(V.PitotHeat) ? 1 : 0; v[Ids.CarbHeat] = B(V.CarbHeat) ? 1 : 0;
         v[Ids.Alternator] = B(V.Alternator) ? 1 : 0; v[Ids.Alternator2] = B(V.Alternator2) ? 1 : 0;
-        v[Ids.DoorState] = Doors(new[] { (F(V.Exit0Open), F(V.Exit0Type)), (F(V.Exit1Open), F(V.Exit1Type)),
+        v[Ids.Doors] = Doors(new[] { (F(V.Exit0Open), F(V.Exit0Type)), (F(V.Exit1Open), F(V.Exit1Type)),
             (F(V.Exit2Open), F(V.Exit2Type)), (F(V.Exit3Open), F(V.Exit3Type)) }, F(V.CanopyOpen));
     }
 
     // Scales a rotorcraft var for its value id.
     public static float HeliValue(int id, double v) => id switch
     {
-        Ids.Gov or Ids.Clutch or Ids.ChipLight => v != 0 ? 1 : 0,  // bool
+        Ids.Governor or Ids.Clutch or Ids.Chip => v != 0 ? 1 : 0,  // bool
         Ids.Collective or Ids.RotorBrake => (float)Math.Clamp(v, 0, 1),
         _ => (float)v,
     };
@@ -505,9 +505,9 @@ public static class MsfsMapping
     // Scales an extra var for its value id.
     public static float SystemValue(int id, double v) => id switch
     {
-        Ids.BatLoad2 => (float)-v,                  // negated like Amps
-        Ids.BrakePower => (float)(v / 550.0),       // ft·lbf/s → hp
-        Ids.ThrottlePct => (float)Math.Clamp(v / 100.0, 0, 1),
+        Ids.Amps2 => (float)-v,                     // negated like Amps
+        Ids.EnginePower => (float)(v / 550.0),      // ft·lbf/s → hp
+        Ids.Throttle => (float)Math.Clamp(v / 100.0, 0, 1),
         _ => (float)v,
     };
 
