@@ -13,7 +13,7 @@ using System.Text.Json;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Torlania.Core;
+using Torlania;
 
 namespace BririVik;
 
@@ -62,7 +62,7 @@ public sealed class MainVM : Observable
         // linked, Buy Pro opens the account; otherwise the shop, watched for the purchase
         BuyProCommand = new Relay(() =>
         {
-            if (hub.Account.Status == HubAccount.State.Linked) Open($"{HubAccount.Site}/pro");
+            if (hub.Account.Status == HubAccount.State.Linked) Open(HubAccount.ProPage);
             else { Open(hub.Pro.BuyUrl); hub.Pro.WatchForPurchase(); }
         });
         hub.Account.Changed += () => ui.BeginInvoke(RaiseAccount);
@@ -75,8 +75,8 @@ public sealed class MainVM : Observable
                 $"Sign this PC out of {hub.Account.Email}? Its place on the account is freed, and the Hub goes back to free unless Pro was bought in it.",
                 "Unlink", "Cancel") == "Unlink") hub.Account.UnlinkAsync();
         });
-        ManageAccountCommand = new Relay(() => Open($"{HubAccount.Site}"));
-        OpenDevicesCommand = new Relay(() => Open($"{HubAccount.Site}/devices"));
+        ManageAccountCommand = new Relay(() => Open(HubAccount.Origin));
+        OpenDevicesCommand = new Relay(() => Open(HubAccount.DevicesPage));
         CheckProCommand = new Relay(() => { hub.Pro.RefreshAsync(); hub.Account.CheckInAsync(); });
         InstallPanelCommand = new Relay(InstallPanel);
         RemovePanelCommand = new Relay(RemovePanel);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows.Input;
+using Torlania;
+using Torlania.Protocol;
 
 namespace BririVik;
 
@@ -37,13 +39,13 @@ public sealed class CockpitSection : Section
             var clear = new JsonObject();
             // Only items the shared state already lists are cleared; with none, an empty object is
             // still shared.
-            foreach (var key in Shared.Fields(SharedState.Checklist))
+            foreach (var key in Shared.Fields(SharedDocs.Checklist))
                 clear[key] = null;   // null clears the item
-            hub.Share(SharedState.Checklist, clear);
+            hub.Share(SharedDocs.Checklist, clear);
         });
 
         // Replace the flight plan with a blank one
-        ClearPlanCommand = new Relay(() => hub.Share(SharedState.Plan, new JsonObject
+        ClearPlanCommand = new Relay(() => hub.Share(SharedDocs.FlightPlan, new JsonObject
         {
             ["plan"] = new JsonObject { ["p"] = new JsonArray(), ["s"] = string.Empty },
             ["leg"] = new JsonObject { ["a"] = 0 },
@@ -63,7 +65,7 @@ public sealed class CockpitSection : Section
             // Text that is not one of LightModes is ignored and nothing is shared.
             int i = Array.IndexOf(LightModes, value);
             if (i >= 0)
-                hub.Share(SharedState.Lighting, new JsonObject { ["mode"] = i });
+                hub.Share(SharedDocs.Lighting, new JsonObject { ["mode"] = i });
         }
     }
 
@@ -75,7 +77,7 @@ public sealed class CockpitSection : Section
     /// Percent is clamped to 0..100 and rounded before scaling, e.g. 42.6 is shared as 0.43 and 150
     /// as 1.0.
     /// </summary>
-    private void Set(string field, double pct) => hub.Share(SharedState.Lighting,
+    private void Set(string field, double pct) => hub.Share(SharedDocs.Lighting,
         new JsonObject { [field] = Math.Round(Math.Clamp(pct, 0, 100)) / 100.0 });
 
     public double Flood { get => Get("flood"); set => Set("flood", value); }
@@ -89,12 +91,12 @@ public sealed class CockpitSection : Section
     {
         // A missing value reads as 0 ("Off"), and anything past 0..3 is clamped to the nearest
         // level.
-        get => NeedleLevels[Math.Clamp((int)(Shared.Number(SharedState.Display, "needles") ?? 0), 0, 3)];
+        get => NeedleLevels[Math.Clamp((int)(Shared.Number(SharedDocs.Instruments, "needles") ?? 0), 0, 3)];
         set
         {
             int i = Array.IndexOf(NeedleLevels, value);
             if (i >= 0)
-                hub.Share(SharedState.Display, new JsonObject { ["needles"] = i });
+                hub.Share(SharedDocs.Instruments, new JsonObject { ["needles"] = i });
         }
     }
 
@@ -104,12 +106,12 @@ public sealed class CockpitSection : Section
     public string VfrCode
     {
         // An unset code reads as 1200, and "0000" pads short codes, e.g. 7 shows "0007".
-        get => ((int)(Shared.Number(SharedState.Controls, "vfr") ?? 1200)).ToString("0000");
+        get => ((int)(Shared.Number(SharedDocs.Transponder, "vfr") ?? 1200)).ToString("0000");
         set
         {
             // Text that does not parse leaves the shared code unchanged.
             if (int.TryParse(value.Trim(), out int code))
-                hub.Share(SharedState.Controls, new JsonObject { ["vfr"] = code });
+                hub.Share(SharedDocs.Transponder, new JsonObject { ["vfr"] = code });
             // Raised on every set, so the box re-reads the stored code: rejected text is replaced
             // and "12" comes back as "0012".
             Raise(nameof(VfrCode));
@@ -118,14 +120,14 @@ public sealed class CockpitSection : Section
     public bool AutoGround
     {
         // An unset switch counts as on.
-        get => Shared.Switch(SharedState.Controls, "autoGround") ?? true;
-        set => hub.Share(SharedState.Controls, new JsonObject { ["autoGround"] = value });
+        get => Shared.Switch(SharedDocs.Transponder, "autoGround") ?? true;
+        set => hub.Share(SharedDocs.Transponder, new JsonObject { ["autoGround"] = value });
     }
 
     // Units shared between boards
 
-    private string Unit(string f, string or) => Shared.Text(SharedState.Units, f) ?? or;
-    private void SetUnit(string f, string v) => hub.Share(SharedState.Units,
+    private string Unit(string f, string or) => Shared.Text(SharedDocs.Units, f) ?? or;
+    private void SetUnit(string f, string v) => hub.Share(SharedDocs.Units,
         new JsonObject { [f] = v });
 
     public string Dist { get => Unit("dist", "nm"); set => SetUnit("dist", value); }
@@ -141,7 +143,7 @@ public sealed class CockpitSection : Section
         get
         {
             var plan = Shared.Plan();
-            return plan is { Wp.Count: > 0 } ? string.Join("  ›  ", plan.Value.Wp) : "No flight plan shared yet";
+            return plan is { WaypointNames.Count: > 0 } ? string.Join("  ›  ", plan.Value.WaypointNames) : "No flight plan shared yet";
         }
     }
 
@@ -152,11 +154,11 @@ public sealed class CockpitSection : Section
         {
             var plan = Shared.Plan();
             // At least two waypoints are needed before a leg is shown.
-            return plan is { Wp.Count: > 1 }
-                ? $"{plan.Value.Wp.Count} waypoints  ·  active leg to {plan.Value.Wp[plan.Value.Active]}" : "";
+            return plan is { WaypointNames.Count: > 1 }
+                ? $"{plan.Value.WaypointNames.Count} waypoints  ·  active leg to {plan.Value.WaypointNames[plan.Value.LegIndex]}" : "";
         }
     }
-    public bool HasPlan => Shared.Plan() is { Wp: { Count: > 0 } };
+    public bool HasPlan => Shared.Plan() is { WaypointNames: { Count: > 0 } };
     public ICommand ClearPlanCommand { get; }
 
     // Checklist progress per list
@@ -165,7 +167,7 @@ public sealed class CockpitSection : Section
         get
         {
             // Only items switched on count; false and unset items are left out.
-            var done = Shared.Fields(SharedState.Checklist).Where(k => Shared.Switch(SharedState.Checklist, k) == true).ToList();
+            var done = Shared.Fields(SharedDocs.Checklist).Where(k => Shared.Switch(SharedDocs.Checklist, k) == true).ToList();
             if (done.Count == 0) return "Nothing checked";
             // One line per list
             return string.Join("\n", done.GroupBy(k => k.Split('/')[0]).OrderBy(g => g.Key)
@@ -175,7 +177,7 @@ public sealed class CockpitSection : Section
     /// <summary>
     /// Counts every known item, checked or not, unlike ChecklistText.
     /// </summary>
-    public bool HasChecks => Shared.Fields(SharedState.Checklist).Count > 0;
+    public bool HasChecks => Shared.Fields(SharedDocs.Checklist).Count > 0;
 
     /// <summary>Wipes every checklist item, everywhere.</summary>
     public ICommand ResetChecklistsCommand { get; }
@@ -184,7 +186,7 @@ public sealed class CockpitSection : Section
         (MainVM.ShowBoards ? " The boards keep their own brightness." : "");
 
     /// <summary>Whether the lighting has been set yet.</summary>
-    public string LightingState => Shared.Rev(SharedState.Lighting) == 0
+    public string LightingState => Shared.Rev(SharedDocs.Lighting) == 0
         ? "Not set yet: the apps keep their own until it's set here or on one of them"
         : "The same on every phone and tablet that follows it";
 
