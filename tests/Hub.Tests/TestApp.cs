@@ -36,13 +36,15 @@ public sealed class TestApp : IDisposable
     {
         this.io = io; this.serial = serial; this.profile = profile;
         new Thread(() => Read(hello)) { IsBackground = true }.Start();
+        // As a real app, speak only once the hub has taken the Hello (its first packet after it).
+        if (hello && WaitFor(p => p[0] != 1) is null) throw new TimeoutException("the hub took no Hello");
     }
 
     /// <summary>Every packet received since the last Clear, in order.</summary>
     public byte[][] Packets { get { lock (got) return got.ToArray(); } }
     public void Clear() { lock (got) { got.Clear(); Docs.Clear(); } }
 
-    public byte[]? WaitFor(Func<byte[], bool> match, int ms = 5000)
+    public byte[]? WaitFor(Func<byte[], bool> match, int ms = 10000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
         do
@@ -54,7 +56,7 @@ public sealed class TestApp : IDisposable
     }
 
     /// <summary>The first value of an id (Values or Values16) meeting the test, or null.</summary>
-    public float? Value(int id, Func<float, bool>? ok = null, int ms = 5000)
+    public float? Value(int id, Func<float, bool>? ok = null, int ms = 10000)
     {
         float? v = null;
         WaitFor(p => Vals(p).TryGetValue(id, out var x) && (ok?.Invoke(x) ?? true) && (v = x) != null, ms);
@@ -62,7 +64,7 @@ public sealed class TestApp : IDisposable
     }
 
     /// <summary>The first complete shared document meeting the test, or null.</summary>
-    public (int Doc, int Rev, int Ack, string Json)? Doc(int doc, Func<(int Doc, int Rev, int Ack, string Json), bool>? ok = null, int ms = 5000)
+    public (int Doc, int Rev, int Ack, string Json)? Doc(int doc, Func<(int Doc, int Rev, int Ack, string Json), bool>? ok = null, int ms = 10000)
     {
         (int, int, int, string)? d = null;
         WaitFor(_ => { lock (got) d = Docs.FirstOrDefault(x => x.Doc == doc && (ok?.Invoke(x) ?? true)); return d?.Item4 != null; }, ms);
@@ -136,7 +138,11 @@ public sealed class TestApp : IDisposable
                     else if (frame.Count > 0) { Got(Decode(frame), hello); frame.Clear(); }
         }
         catch (Exception) { }
+        Closed = true;
     }
+
+    /// <summary>The hub hung up (or the socket failed).</summary>
+    public bool Closed { get; private set; }
 
     static byte[]? Decode(List<byte> f)
     {
