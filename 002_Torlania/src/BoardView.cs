@@ -37,5 +37,6 @@ public sealed class BoardView
     public string Kind => !IsRemote ? "Board" : Link.Info?.Profile is { Length: > 0 } p ? p : "Device";
 
     /// <summary>The board's network address (the IP), or its serial port for USB boards.</summary>
-    public string Address => IsRemote ? Port.Replace("Wi-Fi ", "").Split(':')[0] : Port;
+    public string Address => IsRemote && System.Net.IPEndPoint.TryParse(Port.Replace("Wi-Fi ", ""), out var e)
+        ? (e.Address.IsIPv4MappedToIPv6 ? e.Address.MapToIPv4() : e.Address).ToString() : Port;
 }

@@ -320,11 +320,10 @@ public sealed class HubService : IDisposable
         var info = link.Info!;
         var bs = Settings.For(info.Serial);
         Settings.Save();
+        // First packet: the start page the pilot configured, sent before the passes know the link.
+        link.Send(Packets.Values([(80, (byte)bs.StartPage)]).First());
         lock (gate) streams[link] = new Stream { View = new BoardView { Link = link, Settings = bs } };
         Say($"{bs.Name} connected on {link.PortName} (firmware {info.Firmware})");
-
-        // First packet: the start page the pilot configured.
-        link.Send(Packets.Values([(80, (byte)bs.StartPage)]).First());
 
         BoardsChanged?.Invoke();
     }
