@@ -318,7 +318,7 @@ public sealed class MainVM : Observable
         {
             // When turning off, the note is written before logging stops. When turning on, it is
             // written after logging starts. Either way the note reaches the file.
-            if (!value) App.HubLog.Write("--- log file turned off");
+            if (!value) App.HubLog.WriteNow("--- log file turned off");
             App.HubLog.Enabled = value;
             if (value) App.HubLog.Write("--- log file turned on");
             hub.Settings.KeepLog = value; hub.Settings.Save();

@@ -300,8 +300,8 @@ public static class HubUpdates
                     File.Move(full, old);
                     renamed.Add(full);
                 }
+                written.Add(full); // before extracting, so a file broken off midway is removed too
                 entry.ExtractToFile(full);
-                written.Add(full);
             }
         }
         catch
