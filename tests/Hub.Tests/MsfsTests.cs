@@ -96,7 +96,7 @@ public sealed class MsfsTests : IDisposable
     {
         using var hub = Hub();
         using var app = new TestApp();
-        Assert.True(Until(() => hub.Sim.Connected));
+        Assert.Equal(273f, app.Value(Ids.Hdg));                    // connected, and streaming to the app
         PlanPoint[] plan = [new("LIMC", PlanPoint.Airport, 45.63, 8.72), new("SRN", PlanPoint.Vor, 45.64, 9.02, 5000),
             new("LIML", PlanPoint.Airport, 45.45, 9.28)];
         foreach (var p in Packets.FlightPlan(plan, PacketType.FlightPlanLoad)) app.Send(p);
