@@ -237,4 +237,19 @@ public sealed class AppTests : IDisposable
         Assert.Equal(90f, again.Value(81));
         Assert.Equal(2, log.Count(m => m.StartsWith("GI 275 #1 connected")));
     }
+
+    [Fact]
+    public void Bonjour_AdvertisesTheHubOn49275()
+    {
+        using var mdns = new Makaretu.Dns.MulticastService();
+        var port = 0;
+        mdns.AnswerReceived += (_, e) =>
+        {
+            foreach (var srv in e.Message.Answers.Concat(e.Message.AdditionalRecords).OfType<Makaretu.Dns.SRVRecord>())
+                if (srv.Name.ToString().EndsWith("_gi275._tcp.local")) port = srv.Port;
+        };
+        mdns.Start();
+        Assert.True(Until(() => { mdns.SendQuery("_gi275._tcp.local", type: Makaretu.Dns.DnsType.ANY); return port != 0; }, 10000));
+        Assert.Equal(49275, port);
+    }
 }
