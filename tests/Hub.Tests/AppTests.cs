@@ -231,7 +231,7 @@ public sealed class AppTests : IDisposable
             Assert.Equal(72f, a.Value(56));                          // unchanged, yet sent again
             hub.BoardsChanged += () => changed++;
         }
-        Assert.True(Until(() => hub.Boards.Count == 0) && changed > 0);
+        Assert.True(Until(() => hub.Boards.Count == 0 && changed > 0));
         Assert.NotNull(Logged("GI 275 #1 disconnected"));
         using var again = new TestApp("A1");
         Assert.Equal(90f, again.Value(81));

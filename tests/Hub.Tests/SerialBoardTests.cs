@@ -19,6 +19,7 @@ public sealed class SerialBoardTests : IDisposable
         [DllImport("libc")] static extern IntPtr ptsname(int fd);
         [DllImport("libc")] static extern int poll(ref long fd, uint n, int ms);   // struct pollfd: int fd, short events, revents
 
+        static int next = 90;
         readonly int fd;
         public readonly string Path;
         public readonly FileStream Master;
@@ -29,9 +30,10 @@ public sealed class SerialBoardTests : IDisposable
             if (fd < 0 || grantpt(fd) != 0 || unlockpt(fd) != 0) throw new IOException("no pty");
             var slave = Marshal.PtrToStringAnsi(ptsname(fd))!;
             Master = new FileStream(new SafeFileHandle(fd, true), FileAccess.ReadWrite, 0);
-            for (var n = 90; ; n++)
-                try { File.CreateSymbolicLink(Path = "/dev/ttyUSB" + n, slave); break; }
-                catch (IOException) when (n < 99) { }
+            // A name is never used twice: a hub disposed mid-scan may still open what it listed.
+            for (; ; next++)
+                try { File.CreateSymbolicLink(Path = "/dev/ttyUSB" + next++, slave); break; }
+                catch (IOException) when (next < 199) { }
         }
 
         /// <summary>The port's opener has closed it (POLLHUP on the master once the slave was open).</summary>

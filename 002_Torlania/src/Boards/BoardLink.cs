@@ -190,10 +190,11 @@ public sealed class BoardLink : IDisposable
         // Set before disposing, so the reader's resulting read error ends in a Close that returns
         // early.
         closed = true;
+        // Fires on whichever thread called Close: the reader, a sender or the manager. It fires
+        // first, because closing a serial port whose device went away mid-write can wait for ever.
+        Disconnected?.Invoke(this);
         try { port?.Close(); } catch { }
         try { stream.Dispose(); } catch { }
-        // Fires on whichever thread called Close: the reader, a sender or the manager.
-        Disconnected?.Invoke(this);
     }
 
     public void Dispose() => Close();
