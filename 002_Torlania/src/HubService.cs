@@ -178,6 +178,7 @@ public sealed class HubService : IDisposable
         };
         if (Environment.GetEnvironmentVariable("TORLANIA_DEBUG") == "1")
             boards.Debug += m => Say(m);
+        boards.Start();
         StartNetwork();
 
         // The first pass runs after 100 ms, then every 33 ms, about 30 passes a second.

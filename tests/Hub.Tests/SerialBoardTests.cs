@@ -43,7 +43,7 @@ public sealed class SerialBoardTests : IDisposable
     }
 
     readonly List<string> log = new();
-    readonly HubService hub;
+    HubService hub;
     readonly List<IDisposable> ends = new();
 
     public SerialBoardTests()
@@ -95,6 +95,32 @@ public sealed class SerialBoardTests : IDisposable
         // A serial board gets no wide values, lists, flight plan, shared documents or Pro key.
         Assert.DoesNotContain(board.Packets, p => p[0] is 18 or 19 or 20 or 21 or 22 or 24 or 36 or 38 or 39
             || TestApp.Text(p, 200) != null);
+    }
+
+    /// <summary>A host's token store that takes a second to answer, as a keychain may, while the
+    /// hub starts.</summary>
+    sealed class SlowTokens : ITokenStore
+    {
+        public string Load() { Thread.Sleep(1000); return null!; }
+        public void Save(string token) { }
+        public void Clear() { }
+    }
+
+    [Fact]
+    public void BoardPluggedInBeforeTheStart_AnsweringAtOnce_IsConnected()
+    {
+        hub.Dispose();
+        var pty = new Pty();
+        ends.Add(pty);
+        var plugged = Task.Run(() => new TestApp(pty.Master, "USB4", ""));       // answers HelloReq at once
+        var settings = AppSettings.Load();
+        settings.UseDemo = true;
+        hub = new HubService(settings, new SlowTokens());
+        var board = plugged.Result;                                                // the hub took its Hello
+        ends.Add(board);
+        Assert.True(Until(() => hub.Boards.Count == 1));
+        Assert.Equal(0f, board.Value(80));                                         // the start page
+        Assert.Equal(50f, board.Value(11));                                        // and the stream
     }
 
     [Fact]

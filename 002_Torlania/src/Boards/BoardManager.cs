@@ -40,10 +40,14 @@ public sealed class BoardManager : IDisposable
 
     public BoardManager()
     {
-        // First scan runs immediately, then every 2 s; a tick that lands during a longer scan
-        // returns at once.
-        timer = new Timer(_ => Scan(), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
+        // Nothing is scanned until Start, so a board that answers at once is announced to
+        // handlers that are already attached.
+        timer = new Timer(_ => Scan());
     }
+
+    /// <summary>First scan runs immediately, then every 2 s; a tick that lands during a longer
+    /// scan returns at once.</summary>
+    public void Start() => timer.Change(TimeSpan.Zero, TimeSpan.FromSeconds(2));
 
     public IReadOnlyList<BoardLink> Boards
     {
