@@ -29,7 +29,7 @@ public sealed class App : Application
         HubLog = new LogFile(Folder, "BririVik") { Enabled = settings.KeepLog };
         // What kills the Hub reaches the file before it goes.
         AppDomain.CurrentDomain.UnhandledException += (_, e) => HubLog.WriteNow("crash: " + e.ExceptionObject);
-        var hub = new HubService(settings);
+        var hub = new HubService(settings, new FileTokenStore());
         hub.Log += HubLog.Write;
         try
         {

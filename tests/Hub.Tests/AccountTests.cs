@@ -84,6 +84,24 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Link_IsKeptInTheSettingsFolderBetweenRuns_UntilUnlinked()
+    {
+        HubAccount Start() => new(AppSettings.Load(), new FileTokenStore(), "1.0.0", new HttpClient(new ToStub(stub.Address)), () => clock);
+        using (var first = Start())
+        {
+            await first.StartLinkAsync();
+            await Approve(first.Code!);
+            Assert.Equal(Linked, await first.PollOnceAsync());
+        }
+        using var second = Start();                                    // the Hub started again
+        Assert.Equal((Linked, stub.Email), (second.Status, second.Email));
+        await second.UnlinkAsync();
+        Assert.Equal("POST /v1/auth/sign-out 204", stub.Seen[^1]);     // its token freed the place
+        using var third = Start();
+        Assert.Equal(SignedOut, third.Status);
+    }
+
+    [Fact]
     public async Task Refusals_ExpiredAndFullEndSignedOut_UnreachableKeepsState()
     {
         using var a = Account();
