@@ -119,7 +119,7 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
-    public void FlightPlan_ReachesTheSimulator_ShortClears_Kind11Answers()
+    public void FlightPlan_FromAnAppIsLogged_ShortClears_Kind11SaysUnsupported()
     {
         using var a = new TestApp("A1");
         PlanPoint[] plan = [new("LIML", 0, 45.4451, 9.2767, 353), new("LIN", 1, 45.4333, 9.2833), new("LIME", 0, 45.6689, 9.7003, 782)];

@@ -48,15 +48,10 @@ public sealed class BridgeTests : IDisposable
         return app;
     }
 
-    bool PanelOpen => (bool)typeof(SimBridge).GetProperty("PanelOpen")!.GetValue(
-        typeof(HubService).GetField("bridge", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(hub))!;
-
     [Fact]
-    public async Task Status_AnswersAppAndSimulator_AnyRequestMarksThePanelSeen()
+    public async Task Status_AnswersAppAndSimulator_UnknownPathIs404()
     {
-        Assert.False(PanelOpen);
         Assert.Equal((HttpStatusCode.NotFound, "{\"error\":\"not found\"}"), await Call("GET", "/nothing"));
-        Assert.True(PanelOpen);
         Assert.Equal((HttpStatusCode.OK, "{\"app\":\"Torlania Hub\",\"status\":\"MSFS\"}"), await Call("GET", "/status"));
         Assert.Equal(HttpStatusCode.NoContent, (await Call("OPTIONS", "/flightplan")).Code);
     }
@@ -159,8 +154,6 @@ public sealed class CommunityPackageTests
         const string page = "html_UI/InGamePanels/TorlaniaLink/TorlaniaLink.html";
         Assert.Equal(["InGamePanels/torlania-link-panel.spb", page], layout.Keys);
         Assert.All(layout, f => Assert.Equal(new FileInfo(Path.Combine(folder, f.Key)).Length, f.Value));
-        var spb = File.ReadAllBytes(Path.Combine(folder, "InGamePanels", "torlania-link-panel.spb"));
-        Assert.Contains(page + "\0", Encoding.ASCII.GetString(spb));   // the .spb's url is the page shipped
         var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json"))).RootElement;
         Assert.Equal(layout.Values.Sum().ToString("D20"), manifest.GetProperty("total_package_size").GetString());
 

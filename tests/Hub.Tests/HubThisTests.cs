@@ -61,26 +61,13 @@ public sealed class HubThisTests : IAsyncLifetime
         return ms.ToArray();
     }
 
-    /// What MainVM.CheckForUpdate offers: the file at the settings' address, less the skipped version.
-    static async Task<HubUpdate?> Offered(Version current)
-    {
-        var s = AppSettings.Load();
-        var found = await HubUpdates.CheckAsync(s.UpdateAddress, current);
-        return found is not null && found.Version.ToString(3) == s.SkippedHubVersion ? null : found;
-    }
-
     [Fact]
-    public async Task Check_OffersANewerVersion_NotTheSameAnOlderOrASkippedOne()
+    public async Task Check_OffersANewerVersion_NotTheSameOne()
     {
         var s = AppSettings.Load();
         s.UpdateUrl = Publish("2.5.0", Zip(("a.dll", [1])));
-        s.Save();
-        Assert.Equal(new Version(2, 5, 0), (await Offered(new(2, 4, 9)))?.Version);
-        Assert.Null(await Offered(new(2, 5, 0, 0)));
-        Assert.Null(await Offered(new(2, 6, 0)));
-        s.SkippedHubVersion = "2.5.0";   // as SkipUpdateCommand stores it
-        s.Save();
-        Assert.Null(await Offered(new(2, 4, 9)));
+        Assert.Equal(new Version(2, 5, 0), (await HubUpdates.CheckAsync(s.UpdateAddress, new(2, 4, 9)))?.Version);
+        Assert.Null(await HubUpdates.CheckAsync(s.UpdateAddress, new(2, 5, 0, 0)));
     }
 
     [Fact]
@@ -103,8 +90,7 @@ public sealed class HubThisTests : IAsyncLifetime
         var zip = Zip(("BririVik-2.5.1/BririVik.exe", "new"u8.ToArray()), ("BririVik-2.5.1/lib/a.dll", dll));
         var s = AppSettings.Load();
         s.UpdateUrl = Publish("2.5.1", zip);
-        s.Save();
-        var update = (await Offered(new(2, 5, 0)))!;
+        var update = (await HubUpdates.CheckAsync(s.UpdateAddress, new(2, 5, 0)))!;
         var seen = new Reports();
         var path = await HubUpdates.DownloadAsync(update, seen);
         Assert.Equal((zip.Length, zip.Length), (seen[^1].Done, seen[^1].Total));

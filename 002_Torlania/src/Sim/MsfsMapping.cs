@@ -343,7 +343,7 @@ public static class MsfsMapping
         v[Ids.NavIsLoc] = gps || !B(V.NavHasLoc) ? 0 : 1;
         v[Ids.NavValid] = B(V.CdiValid) ? 1 : 0;
         // The OBS follows the GPS desired track whenever GPS drives NAV1, with no flight-plan
-        // gate, unlike the GpsDtk slot below.
+        // gate, unlike the Dtk slot below.
         v[Ids.Crs] = gps ? F(V.GpsDtk) : F(V.NavObs);
         // A needle reading of 127 gives 2.5. The same divisor is used for both NAV CDIs and the
         // GPS CDI.
@@ -353,7 +353,7 @@ public static class MsfsMapping
         // A glideslope reading of 119 gives 2.5.
         v[Ids.GsDev] = F(V.Gsi) / 47.6f;
         v[Ids.Dist] = F(V.HsiDist);
-        // Gated on GPS driving NAV1, while the Ete slot below is gated on an active flight plan.
+        // Gated on GPS driving NAV1, while the WpEte slot below is gated on an active flight plan.
         // Both are in minutes.
         v[23] = gps ? F(V.Ete) / 60f : float.NaN;
         v[Ids.FdOn] = B(V.FdOn) ? 1 : 0;
