@@ -5,8 +5,9 @@
  *
  * SIMCONNECT_STANDIN_INPUT names a text file, read again for every answer:
  *   NAME=value              a variable of the user's aircraft (absent: 0 or empty)
+ *   VERSION=12              the simulator's version that Open reports (absent: 11)
  *   @ID NAME=value          a variable of another aircraft, object ID (2 and up)
- *   TYPE|ICAO|REGION|FIELD=value|...    a facility (AIRPORT, VOR, NDB, WAYPOINT)
+ *   TYPE|ICAO|REGION|FIELD=value|...    a facility (AIRPORT, VOR, NDB, WAYPOINT); FREQUENCY in Hz
  *   -TYPE|FIELD=value|...   a part of the record above it (RUNWAY, FREQUENCY, HELIPAD, ...),
  *                           one more '-' per level
  * While the file is missing there is no aircraft: no variables are answered.
@@ -194,7 +195,10 @@ int SimConnect_Open(void **h, const char *name, void *hwnd, unsigned userEvent, 
     snprintf(c->log, sizeof c->log, "%s", log ? log : "");
     unsigned char *b = queue(c, 2, 284);
     puts_(b, 12, 256, "SimConnect stand-in");
-    put32(b, 268, 11);
+    Input i = load(c->input);
+    const char *version = value(&i, 0, "VERSION");
+    put32(b, 268, version ? (unsigned)atoi(version) : 11);
+    unload(&i);
     *h = c;
     return OK;
 }
@@ -503,9 +507,8 @@ int SimConnect_RequestFacilitiesList(void *h, unsigned type, unsigned req) {
         if (x->depth != 0 || strcasecmp(x->type, kinds[type])) continue;
         puts_(rec, 0, 6, x->icao); puts_(rec, 6, 3, x->region);
         putd(rec, 12, fieldd(x, "LATITUDE")); putd(rec, 20, fieldd(x, "LONGITUDE")); putd(rec, 28, fieldd(x, "ALTITUDE"));
-        double mag = fmod(fmod(fieldd(x, "MAGVAR"), 360) + 360, 360);
-        if (type == 3) put32(rec, 36, (unsigned)lround(mag * 1000));
-        if (type == 1 || type == 2) { put32(rec, 36, (unsigned)fieldd(x, "FREQUENCY")); put32(rec, 40, (unsigned)lround(mag * 1000)); }
+        if (type > 0) putf(rec, 36, (float)fieldd(x, "MAGVAR"));
+        if (type == 1 || type == 2) put32(rec, 40, (unsigned)fieldd(x, "FREQUENCY"));   /* Hz */
         if (type == 1) put32(rec, 44, (unsigned)fieldd(x, "FLAGS"));
         rec += sizes[type];
     }

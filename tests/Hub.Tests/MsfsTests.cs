@@ -36,7 +36,8 @@ public sealed class MsfsTests : IDisposable
             "AUTOPILOT HEADING LOCK DIR=270", "PLANE LATITUDE=45.63", "PLANE LONGITUDE=8.72", "PLANE ALTITUDE=1500",
             "AIRPORT|LIMC|LI|LATITUDE=45.63|LONGITUDE=8.723|ALTITUDE=234|NAME=MILANO MALPENSA",
             "-RUNWAY|LATITUDE=45.62|LONGITUDE=8.72|HEADING=349|LENGTH=3920|WIDTH=60|PRIMARY_NUMBER=35|PRIMARY_DESIGNATOR=1|SECONDARY_NUMBER=17|SECONDARY_DESIGNATOR=2",
-            "VOR|SRN|LI|LATITUDE=45.64|LONGITUDE=9.02|FLAGS=8", "NDB|MMP|LI|LATITUDE=45.6|LONGITUDE=8.8",
+            "VOR|SRN|LI|LATITUDE=45.64|LONGITUDE=9.02|MAGVAR=2|FREQUENCY=113700000|FLAGS=8",
+            "NDB|MMP|LI|LATITUDE=45.6|LONGITUDE=8.8|MAGVAR=2|FREQUENCY=344000",
             "@2 PLANE LATITUDE=45.7", "@2 PLANE LONGITUDE=8.8", "@2 PLANE ALTITUDE=4000", "@2 GROUND VELOCITY=120", "@2 ATC ID=DLH4AB"]);
     }
 
@@ -107,12 +108,26 @@ public sealed class MsfsTests : IDisposable
     }
 
     [Fact]
+    public void Msfs2024_PlanWithNoPanelSeen_Kind11SaysNoPanel()
+    {
+        File.AppendAllLines(input, ["VERSION=12"]);
+        using var hub = Hub();
+        using var app = new TestApp();
+        Assert.Equal(273f, app.Value(Ids.Hdg));
+        foreach (var p in Packets.FlightPlan([new("LIMC", PlanPoint.Airport, 45.63, 8.72), new("LIML", PlanPoint.Airport, 45.45, 9.28)],
+            PacketType.FlightPlanLoad)) app.Send(p);
+        Assert.Equal("loaded\nmsfs2024\nnopanel", Ascii(app.Ask(11, 7)!));
+    }
+
+    [Fact]
     public void FacilitiesAndTraffic_ReachTheAppAsLists_AndFindIsAnswered()
     {
         using var hub = Hub();
         using var app = new TestApp();
         Assert.NotNull(app.WaitFor(p => p[0] == (byte)PacketType.Airports && Ascii(p).Contains("LIMC")));
-        Assert.NotNull(app.WaitFor(p => p[0] == (byte)PacketType.Navaids && Ascii(p).Contains("SRN") && Ascii(p).Contains("MMP")));
+        var navaids = app.WaitFor(p => p[0] == (byte)PacketType.Navaids && Ascii(p).Contains("SRN") && Ascii(p).Contains("MMP"))!;
+        uint Khz(string ident) => BitConverter.ToUInt32(navaids, Ascii(navaids).IndexOf(ident) + 14);
+        Assert.Equal((113700u, 344u), (Khz("SRN"), Khz("MMP")));
         Assert.NotNull(app.WaitFor(p => p[0] == (byte)PacketType.Traffic && Ascii(p).Contains("DLH4AB")));
         Assert.NotNull(app.WaitFor(p => p[0] == (byte)PacketType.AirportInfo && Ascii(p).Contains("35L/17R")
             && Ascii(p).Contains("Milano Malpensa")));

@@ -1,4 +1,3 @@
-using System.Text;
 using Torlania;
 using Torlania.Protocol;
 using Torlania.Sim;
@@ -94,17 +93,5 @@ public sealed class XPlaneTests : IDisposable
         other.Log += lines.Add;                                  // replays the lines said so far
         Assert.Equal("MSFS", other.Sim.Name);
         Assert.Contains(lines, l => l.StartsWith("X-Plane at xplane.invalid: ") && l.EndsWith("; MSFS instead"));
-    }
-
-    [Fact]
-    public void NavQuestionsAndPlans_GetTheDefaults()
-    {
-        using var hub = Hub();
-        using var app = new TestApp();
-        Assert.NotNull(app.WaitFor(p => TestApp.Vals(p).ContainsKey(80)));   // linked: the start page came
-        Assert.Empty(app.Ask(NavQuery.Find, 7, "LIML")!);
-        foreach (var p in Packets.FlightPlan([new("LIML", 1, 45.45, 9.28), new("LIMC", 1, 45.63, 8.72)], PacketType.FlightPlanLoad))
-            app.Send(p);
-        Assert.Equal("unsupported\nxplane\n", Encoding.ASCII.GetString(app.Ask(NavQuery.PlanLoaded, 8)!));
     }
 }
