@@ -581,6 +581,9 @@ public sealed class HubService : IDisposable
 
                 var values = new List<(int id, float value)>();
                 var wide = new List<(int id, float value)>();
+                // The dedup records are read and written under the lock, which SwitchSim takes to
+                // clear them.
+                lock (gate)
                 foreach (var (id, v) in snap.Values)
                 {
                     // A serial board only ever gets ids up to 255. An id above 255 goes only to a
@@ -600,11 +603,14 @@ public sealed class HubService : IDisposable
                 foreach (var packet in Packets.Values16(wide)) link.Send(packet);
 
                 foreach (var (id, v) in snap.Texts)
-                    if (full || !s.SentText.TryGetValue(id, out var last) || last != v)
+                {
+                    lock (gate)
                     {
+                        if (!full && s.SentText.TryGetValue(id, out var last) && last == v) continue;
                         s.SentText[id] = v;
-                        link.Send(Packets.Text(id, v));
                     }
+                    link.Send(Packets.Text(id, v));
+                }
 
                 // Airports, traffic and navaids come as new lists when they change, so they are
                 // only sent then; a board that joined mid-flight still gets them.

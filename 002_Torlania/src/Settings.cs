@@ -188,14 +188,19 @@ public sealed class AppSettings
         // Runs before the path is picked, so a copied settings.json is found at FilePath.
         try { CopyEarlierFolder(EarlierFolder, Folder); }
         catch { /* the new folder counts as set up once it already exists */ }
+        // The new file comes first, and the GI275Hub one is used only when it is missing.
+        var path = File.Exists(FilePath) ? FilePath : OldFilePath;
         try
         {
-            // The new file comes first, and the GI275Hub one is used only when it is missing.
-            var path = File.Exists(FilePath) ? FilePath : OldFilePath;
             if (File.Exists(path))
                 return (JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), Json) ?? new()).WithNewRules();
         }
-        catch { /* if the file doesn't read, start clean */ }
+        catch
+        {
+            // If the file doesn't read, start clean, with a copy of it kept as settings.json.bad:
+            // the next Save writes over settings.json.
+            try { File.Copy(path, FilePath + ".bad", true); } catch { }
+        }
         // Nothing is written here. Defaults reach disk at the next Save.
         return new AppSettings();
     }

@@ -122,7 +122,9 @@ public sealed class SimBridge : IDisposable
         {
             c.ReceiveTimeout = 5000;
             var s = c.GetStream();
-            var (method, path, body) = await ReadRequest(s);
+            // Asynchronous reads don't heed ReceiveTimeout, so the same time is given as a token.
+            using var timeout = new CancellationTokenSource(c.ReceiveTimeout);
+            var (method, path, body) = await ReadRequest(s, timeout.Token);
             if (method == null) return;
             lock (gate) panelSeen = Environment.TickCount64;   // whatever it asked, it has come
 
@@ -216,14 +218,14 @@ public sealed class SimBridge : IDisposable
     /// answer — so the method has to be there to be tested. And a flight plan is not
     /// one packet: read once, the start of it, which fits, was handed over with no
     /// error and no waypoints in it.
-    private static async Task<(string? Method, string Path, string Body)> ReadRequest(NetworkStream s)
+    private static async Task<(string? Method, string Path, string Body)> ReadRequest(NetworkStream s, CancellationToken ct)
     {
         var buf = new byte[8192];
         var data = new List<byte>();
         int at = -1;    // end of the header section; -1 while it has not arrived
         while (at < 0)
         {
-            int n = await s.ReadAsync(buf);
+            int n = await s.ReadAsync(buf, ct);
             if (n <= 0) return (null, "", "");
             data.AddRange(buf.AsSpan(0, n).ToArray());
             at = IndexOf(data, "\r\n\r\n"u8.ToArray());
@@ -243,7 +245,7 @@ public sealed class SimBridge : IDisposable
         int start = at + 4;
         while (data.Count - start < length)
         {
-            int n = await s.ReadAsync(buf);
+            int n = await s.ReadAsync(buf, ct);
             if (n <= 0) break;
             data.AddRange(buf.AsSpan(0, n).ToArray());
         }
@@ -335,11 +337,11 @@ public sealed class SimBridge : IDisposable
             if (!w.TryGetProperty("lat", out var la) || !w.TryGetProperty("lon", out var lo)) continue;
             if (la.ValueKind != JsonValueKind.Number || lo.ValueKind != JsonValueKind.Number) continue;
 
-            string id = w.TryGetProperty("ident", out var i) ? (i.GetString() ?? "").Trim().ToUpperInvariant() : "";
+            string id = w.TryGetProperty("ident", out var i) && i.ValueKind == JsonValueKind.String ? (i.GetString() ?? "").Trim().ToUpperInvariant() : "";
             if (id.Length == 0) id = "WPT";
             if (id.Length > 7) id = id[..7];
 
-            string t = w.TryGetProperty("type", out var ty) ? (ty.GetString() ?? "") : "";
+            string t = w.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String ? (ty.GetString() ?? "") : "";
             byte kind = t switch { "A" => PlanPoint.Airport, "V" => PlanPoint.Vor, "N" => PlanPoint.Ndb, "W" => PlanPoint.Waypoint, _ => PlanPoint.User };
 
             // The plan's own altitude at this point, for the vertical-profile display.
@@ -358,7 +360,8 @@ public sealed class SimBridge : IDisposable
             // the airway passes through, followed at once by that fix on its own. That
             // second point is where the airway turns, not a new one — so where two
             // points are the same place under the same name, the repeat says nothing.
-            if (points.Count > 0 && points[^1].Ident == id && Math.Abs(points[^1].Lat - lat) < 0.0001) continue;
+            if (points.Count > 0 && points[^1].Ident == id && Math.Abs(points[^1].Lat - lat) < 0.0001
+                && Math.Abs(points[^1].Lon - lon) < 0.0001) continue;
             points.Add(new PlanPoint(id, kind, lat, lon, alt));
         }
         return (points, name);

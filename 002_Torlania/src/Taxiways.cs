@@ -28,13 +28,22 @@ public sealed class Taxiways {
         // For example, maxBytes 60000 with 1000 reserved leaves room for 5363 parkings.
         int parkBudget = System.Math.Max(0, (maxBytes - reserved - 2) / 11);
         if (parkings.Count > parkBudget) parkings = parkings.Take(parkBudget).ToList();          // count prefix kept in step
+        // Points are cut next, the lowest keys kept, while they and the paths drawn between them fit.
+        if (reserved + 2 > maxBytes) {
+            var at = Points.Keys.Select((id, k) => (id, k)).ToDictionary(x => x.id, x => x.k);
+            var closedBy = paths.Where(p => p.Type != 3 && at.ContainsKey(p.Start) && at.ContainsKey(p.End))
+                .ToLookup(p => System.Math.Max(at[p.Start], at[p.End]));
+            int room = maxBytes - 2 - (reserved - points.Count * 5 - paths.Count * 9), keep = 0;
+            while (keep < points.Count && (room -= 5 + closedBy[keep].Count() * 9) >= 0) keep++;
+            points = points.Take(keep).ToList();
+        }
 
         using var ms = new System.IO.MemoryStream();
         using var bw = new System.IO.BinaryWriter(ms);
         bw.Write(Lat); bw.Write(Lon);
         bw.Write((ushort)points.Count);
         var pointIndex = new System.Collections.Generic.Dictionary<int, int>();
-        int i = 0; foreach (var (id, p) in Points) { pointIndex[id] = i++; bw.Write(S(p.X)); bw.Write(S(p.Z)); bw.Write((byte)p.Type); }
+        int i = 0; foreach (var (id, p) in Points) { if (i >= points.Count) break; pointIndex[id] = i++; bw.Write(S(p.X)); bw.Write(S(p.Z)); bw.Write((byte)p.Type); }
         var parkIndex = new System.Collections.Generic.Dictionary<int, int>();
         bw.Write((ushort)parkings.Count);
         i = 0; foreach (var (id, q) in Parkings) {              // parkings use their own flat index space

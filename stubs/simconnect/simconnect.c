@@ -6,7 +6,9 @@
  * SIMCONNECT_STANDIN_INPUT names a text file, read again for every answer:
  *   NAME=value              a variable of the user's aircraft (absent: 0 or empty)
  *   VERSION=12              the simulator's version that Open reports (absent: 11)
- *   @ID NAME=value          a variable of another aircraft, object ID (2 and up)
+ *   @ID NAME=value          a variable of another object, ID 2 and up; its CATEGORY (Airplane,
+ *                           Helicopter, Boat, GroundVehicle) picks the object types that list it
+ *                           (absent: Airplane)
  *   TYPE|ICAO|REGION|FIELD=value|...    a facility (AIRPORT, VOR, NDB, WAYPOINT); FREQUENCY in Hz
  *   -TYPE|FIELD=value|...   a part of the record above it (RUNWAY, FREQUENCY, HELIPAD, ...),
  *                           one more '-' per level
@@ -266,8 +268,9 @@ static double metres(double lat1, double lon1, double lat2, double lon2) {
     return 2 * 6371000 * asin(sqrt(a * a + cos(lat1 * r) * cos(lat2 * r) * o * o));
 }
 
+/* type: 0 the user, 1 every object, 2 airplanes, 3 helicopters, 4 boats, 5 ground vehicles. */
 int SimConnect_RequestDataOnSimObjectType(void *h, unsigned req, unsigned defineId, unsigned radius, unsigned type) {
-    (void)type;
+    static const char *categories[] = { "", "", "Airplane", "Helicopter", "Boat", "GroundVehicle" };
     Conn *c = conn(h);
     if (!c) return FAIL;
     c->packets++;
@@ -281,7 +284,9 @@ int SimConnect_RequestDataOnSimObjectType(void *h, unsigned req, unsigned define
         for (int i = 0; i < in.nvals && n < 256; i++) {
             unsigned o = in.vals[i].obj, seen = 0;
             for (unsigned k = 0; k < n; k++) seen |= ids[k] == o;
-            if (o < 2 || seen) continue;
+            const char *category = value(&in, o, "CATEGORY");
+            if (o < 2 || seen || (type != 1 && (type > 5 || strcasecmp(category ? category : "Airplane", categories[type]))))
+                continue;
             la = value(&in, o, "PLANE LATITUDE"); lo = value(&in, o, "PLANE LONGITUDE");
             if (metres(lat, lon, la ? atof(la) : 0, lo ? atof(lo) : 0) <= radius) ids[n++] = o;
         }
@@ -490,8 +495,9 @@ int SimConnect_RequestFacilityData(void *h, unsigned defineId, unsigned req, con
 
 /* Every facility of the kind, in one list: ident, region, position, then what the kind carries. */
 int SimConnect_RequestFacilitiesList(void *h, unsigned type, unsigned req) {
-    static const char *kinds[] = { "AIRPORT", "VOR", "NDB", "WAYPOINT" };
-    static const int sizes[] = { 36, 48, 44, 40 };
+    /* SimConnect's list types, with the message that carries each list. */
+    static const char *kinds[] = { "AIRPORT", "WAYPOINT", "NDB", "VOR" };
+    static const int sizes[] = { 36, 40, 44, 48 }, ids[] = { 18, 21, 20, 19 };
     Conn *c = conn(h);
     if (!c) return FAIL;
     c->packets++;
@@ -499,7 +505,7 @@ int SimConnect_RequestFacilitiesList(void *h, unsigned type, unsigned req) {
     Input in = load(c->input);
     int n = 0;
     for (int r = 0; r < in.nrecs; r++) n += in.recs[r].depth == 0 && !strcasecmp(in.recs[r].type, kinds[type]);
-    unsigned char *b = queue(c, 18 + type, 28 + n * sizes[type]);
+    unsigned char *b = queue(c, ids[type], 28 + n * sizes[type]);
     put32(b, 12, req); put32(b, 16, n); put32(b, 20, 0); put32(b, 24, 1);
     unsigned char *rec = b + 28;
     for (int r = 0; r < in.nrecs; r++) {
@@ -508,8 +514,8 @@ int SimConnect_RequestFacilitiesList(void *h, unsigned type, unsigned req) {
         puts_(rec, 0, 6, x->icao); puts_(rec, 6, 3, x->region);
         putd(rec, 12, fieldd(x, "LATITUDE")); putd(rec, 20, fieldd(x, "LONGITUDE")); putd(rec, 28, fieldd(x, "ALTITUDE"));
         if (type > 0) putf(rec, 36, (float)fieldd(x, "MAGVAR"));
-        if (type == 1 || type == 2) put32(rec, 40, (unsigned)fieldd(x, "FREQUENCY"));   /* Hz */
-        if (type == 1) put32(rec, 44, (unsigned)fieldd(x, "FLAGS"));
+        if (type == 2 || type == 3) put32(rec, 40, (unsigned)fieldd(x, "FREQUENCY"));   /* Hz */
+        if (type == 3) put32(rec, 44, (unsigned)fieldd(x, "FLAGS"));
         rec += sizes[type];
     }
     unload(&in);

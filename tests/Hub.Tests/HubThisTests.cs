@@ -178,7 +178,7 @@ public sealed class HubThisTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Settings_SavedLoadBack_ProfileForByTitleThenEngineThenFallback()
+    public void Settings_SavedLoadBack_AFileThatDoesNotReadIsKept_ProfileForByTitleThenEngineThenFallback()
     {
         var s = AppSettings.Load();
         s.For("SER1").Brightness = 40;
@@ -188,6 +188,10 @@ public sealed class HubThisTests : IAsyncLifetime
         var back = AppSettings.Load();
         Assert.Equal(("beta", 40, "GI 275 #2"), (back.UpdateChannel, back.For("SER1").Brightness, back.For("SER2").Name));
         Assert.Equal(s.ProfileRules.Count, back.ProfileRules.Count);
+        var broken = File.ReadAllText(AppSettings.FilePath).Replace("\"beta\"", "beta");   // one malformed value
+        File.WriteAllText(AppSettings.FilePath, broken);
+        AppSettings.Load().Save();                               // starts clean, and writes over the file
+        Assert.Equal(broken, File.ReadAllText(AppSettings.FilePath + ".bad"));
         Assert.Equal("r22", back.ProfileFor("Robinson R22 Beta II", 0, true));
         Assert.Equal("gen-heli", back.ProfileFor("Airbus H135", 5, true));
         Assert.Equal("gen-turboprop", back.ProfileFor("Beech King Air 350", 5, false, 2));

@@ -38,7 +38,8 @@ public sealed class MsfsTests : IDisposable
             "-RUNWAY|LATITUDE=45.62|LONGITUDE=8.72|HEADING=349|LENGTH=3920|WIDTH=60|PRIMARY_NUMBER=35|PRIMARY_DESIGNATOR=1|SECONDARY_NUMBER=17|SECONDARY_DESIGNATOR=2",
             "VOR|SRN|LI|LATITUDE=45.64|LONGITUDE=9.02|MAGVAR=2|FREQUENCY=113700000|FLAGS=8",
             "NDB|MMP|LI|LATITUDE=45.6|LONGITUDE=8.8|MAGVAR=2|FREQUENCY=344000",
-            "@2 PLANE LATITUDE=45.7", "@2 PLANE LONGITUDE=8.8", "@2 PLANE ALTITUDE=4000", "@2 GROUND VELOCITY=120", "@2 ATC ID=DLH4AB"]);
+            "@2 PLANE LATITUDE=45.7", "@2 PLANE LONGITUDE=8.8", "@2 PLANE ALTITUDE=4000", "@2 GROUND VELOCITY=120", "@2 ATC ID=DLH4AB",
+            "@3 PLANE LATITUDE=45.62", "@3 PLANE LONGITUDE=8.75", "@3 GROUND VELOCITY=12", "@3 ATC ID=FERRY1", "@3 CATEGORY=Boat"]);
     }
 
     public void Dispose()
@@ -128,7 +129,8 @@ public sealed class MsfsTests : IDisposable
         var navaids = app.WaitFor(p => p[0] == (byte)PacketType.Navaids && Ascii(p).Contains("SRN") && Ascii(p).Contains("MMP"))!;
         uint Khz(string ident) => BitConverter.ToUInt32(navaids, Ascii(navaids).IndexOf(ident) + 14);
         Assert.Equal((113700u, 344u), (Khz("SRN"), Khz("MMP")));
-        Assert.NotNull(app.WaitFor(p => p[0] == (byte)PacketType.Traffic && Ascii(p).Contains("DLH4AB")));
+        var traffic = app.WaitFor(p => p[0] == (byte)PacketType.Traffic && Ascii(p).Contains("DLH4AB"))!;
+        Assert.DoesNotContain("FERRY1", Ascii(traffic));          // a boat is no air traffic
         Assert.NotNull(app.WaitFor(p => p[0] == (byte)PacketType.AirportInfo && Ascii(p).Contains("35L/17R")
             && Ascii(p).Contains("Milano Malpensa")));
         var found = app.Ask(1, 9, "SRN")!;
@@ -136,6 +138,24 @@ public sealed class MsfsTests : IDisposable
         Assert.Equal("SRN", Ascii(found[1..9]).TrimEnd('\0'));
         Assert.Equal(PlanPoint.Vor, found[9]);
         Assert.Equal(45.64f, BitConverter.ToSingle(found, 10), 4);
+    }
+
+    [Fact]
+    public void Taxiways_OverTheBound_AreCutToWholePoints_WithThePathsBetweenThem()
+    {
+        var taxi = new Taxiways();
+        taxi.Parkings[0] = new(1, 0, 1, 90, 10, 0, 0);
+        for (var k = 0; k < 6000; k++)
+        {
+            taxi.Points[k] = new(1, k, 0);
+            if (k > 0) taxi.Paths[k] = new(1, 20, 0, 0, k - 1, k, 0);
+        }
+        var bytes = taxi.Encode(60000);
+        int points = BitConverter.ToUInt16(bytes, 16), at = 18 + points * 5;
+        Assert.Equal((0, 0), (BitConverter.ToUInt16(bytes, at), bytes[at + 2]));   // no parking left, no names
+        Assert.Equal(points - 1, BitConverter.ToUInt16(bytes, at + 3));            // each path between kept points
+        Assert.Equal(at + 5 + (points - 1) * 9, bytes.Length);
+        Assert.InRange(bytes.Length, 59000, 60000);
     }
 
     [Fact]

@@ -26,6 +26,7 @@ public sealed class BoardLink : IDisposable
     /// Volatile because the reader thread, senders and Close all read it without a lock.
     /// </summary>
     private volatile bool closed;
+    private int closing;   // 1 once a Close has begun
     private long framesSent, bytesSent;
 
     public string PortName { get; }
@@ -186,7 +187,8 @@ public sealed class BoardLink : IDisposable
 
     public void Close()
     {
-        if (closed) return;
+        // Only the first of the reader, a sender and the manager closing at once goes on.
+        if (Interlocked.Exchange(ref closing, 1) == 1) return;
         // Set before disposing, so the reader's resulting read error ends in a Close that returns
         // early.
         closed = true;

@@ -34,6 +34,7 @@ public sealed class BoardManager : IDisposable
     /// 1 while a scan is running; stops overlapping timer callbacks from scanning at once.
     /// </summary>
     int scanning;
+    bool disposed;   // set by Dispose, under gate
 
     static readonly TimeSpan HelloTimeout = TimeSpan.FromSeconds(5);
     static readonly TimeSpan RetryNotBoard = TimeSpan.FromSeconds(30);
@@ -114,8 +115,9 @@ public sealed class BoardManager : IDisposable
     private void Attach(BoardLink link, string name)
     {
         // Registered before the handlers are attached; a HELLO arriving in between sets Info
-        // without raising the event, which the check below catches.
-        lock (gate) links[name] = link;
+        // without raising the event, which the check below catches. After Dispose a link that a
+        // scan or the network still opened is closed at once.
+        lock (gate) { if (disposed) { link.Close(); return; } links[name] = link; }
 
         int announced = 0;
         // BoardConnected fires at most once per link, even if the event and the check below both
@@ -136,6 +138,8 @@ public sealed class BoardManager : IDisposable
             if (Volatile.Read(ref announced) == 1) BoardDisconnected?.Invoke(l);
         };
         if (link.Info is not null) Announce(link);
+        // Likewise a link that closed before its Disconnected handler was attached.
+        if (!link.IsOpen) lock (gate) links.Remove(name);
 
         _ = Task.Run(async () =>
         {
@@ -220,7 +224,7 @@ public sealed class BoardManager : IDisposable
         List<BoardLink> all;
         // Snapshot under the lock, closed outside it: each Close raises Disconnected, whose
         // handler takes gate to remove the link.
-        lock (gate) all = links.Values.ToList();
+        lock (gate) { disposed = true; all = links.Values.ToList(); }
         foreach (var l2 in all) l2.Close();
     }
 }

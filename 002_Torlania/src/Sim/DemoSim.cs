@@ -266,6 +266,7 @@ public sealed class DemoSim : ISimSource {
         v[173] = audio;
 
         v[189] = 2;
+        v[161] = (float)(1234.5 + t / 3600);
         // secondary gauges track their primaries with a small error
         foreach (var (read, at, k) in new (int Read, int At, float K)[]
             { (40, 180, .985f), (41, 181, .99f), (65, 186, 1.03f), (66, 187, .98f),
@@ -306,7 +307,6 @@ public sealed class DemoSim : ISimSource {
         v[159] = 0;
         // Local time, while v[121] is UTC.
         v[160] = (float)DateTime.Now.TimeOfDay.TotalSeconds;
-        v[161] = (float)(1234.5 + t / 3600);
         v[162] = v[6];
         var traffic = new List<Traffic>();
         // two circling around the aircraft, on opposite sides

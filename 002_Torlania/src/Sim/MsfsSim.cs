@@ -34,7 +34,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
     const uint RECV_ID_SIMOBJECT_DATA_BYTYPE = 9;
     const uint DEF_TRAFFIC = 3;
     const uint REQ_TRAFFIC = 3;
-    const uint SIMOBJECT_TYPE_AIRCRAFT = 1;       // SIMCONNECT_SIMOBJECT_TYPE_AIRCRAFT
+    const uint SIMOBJECT_TYPE_AIRCRAFT = 2;       // SIMCONNECT_SIMOBJECT_TYPE_AIRCRAFT
     const uint TrafficRadius = 55_560;            // metres: 30 NM
     const int TrafficMax = 30;
     // FacilityListType
@@ -736,8 +736,9 @@ public sealed class MsfsSim : ISimSource, IDisposable
         // Once these ids are removed, late replies find no question and fall through to the
         // airport-record handlers.
         lock (_gate) { foreach (var id in q.Open) _asked.Remove(id); q.Open.Clear(); }
-        // After a timeout the answer is built from whatever has arrived so far.
-        return q.Done.Task.IsCompleted ? q.Done.Task.Result : Result(q);
+        // After a timeout the answer is built from whatever has arrived so far, under the
+        // question's lock, which a reply being read into it holds.
+        lock (q) return q.Done.Task.IsCompleted ? q.Done.Task.Result : Result(q);
     }
 
     void Ask(Asked q)
@@ -804,6 +805,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
         int I32(int o) => Marshal.ReadInt32(d, o);
         int bytes = (int)size - 40;
 
+        lock (q)
         switch (q.Kind)
         {
             case 1:   // find
@@ -1009,8 +1011,9 @@ public sealed class MsfsSim : ISimSource, IDisposable
         lock (_gate) _navJobs.Enqueue(() => Ask(q));
         await Task.WhenAny(q.Done.Task, Task.Delay(TimeSpan.FromSeconds(3)));
         lock (_gate) { foreach (var id in q.Open) _asked.Remove(id); q.Open.Clear(); }
-        // A step whose fix sent no position counts as no answer.
-        return double.IsNaN(q.Lat) ? null : q;
+        // A step whose fix sent no position counts as no answer. Read under the question's lock,
+        // as a timed-out question's answer is.
+        lock (q) return double.IsNaN(q.Lat) ? null : q;
     }
 
     async Task<byte[]?> AirwayAsync(string[] args)
@@ -1289,7 +1292,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
 
     const uint RECV_ID_VOR_LIST = 19, RECV_ID_NDB_LIST = 20, RECV_ID_WAYPOINT_LIST = 21;
     const uint RECV_ID_FACILITY_DATA = 28, RECV_ID_FACILITY_DATA_END = 29;
-    const uint FACILITY_LIST_VOR = 1, FACILITY_LIST_NDB = 2, FACILITY_LIST_WAYPOINT = 3;
+    const uint FACILITY_LIST_WAYPOINT = 1, FACILITY_LIST_NDB = 2, FACILITY_LIST_VOR = 3;
     const uint REQ_VORS = 31, REQ_NDBS = 32, REQ_WAYPOINTS = 33;
 
     const uint DEF_AIRPORT_INFO = 40;            // the airport's own record

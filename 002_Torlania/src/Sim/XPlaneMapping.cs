@@ -301,10 +301,11 @@ public static class XPlaneMapping
     }
 
     /// <summary>
-    /// The argument is in kHz. A localizer is an odd tenth of a MHz between 108.10 and 111.95 MHz:
-    /// 109300 → 1093, which is odd, so true; 109200 → 1092, which is even, so false.
+    /// The argument is in kHz. A localizer is an odd tenth of a MHz between 108.10 and 111.95 MHz,
+    /// with or without 50 kHz: 109300 and 109350 → 1093, which is odd, so true; 109200 → 1092,
+    /// which is even, so false.
     /// </summary>
-    public static bool IsLocalizer(float khz) => khz >= 108100f && khz <= 111950f && (int)Math.Round(khz / 100f) % 2 == 1;
+    public static bool IsLocalizer(float khz) => khz >= 108100f && khz <= 111950f && (int)(khz / 100f) % 2 == 1;
 
     // X-Plane transponder_mode → the MSFS transponder state.
     public static float XpdrModeToMsfs(float xp) => xp switch

@@ -34,7 +34,7 @@ public sealed class XPlaneSim : ISimSource
     private DateTime lastData = DateTime.MinValue;
     private DateTime lastAsked = DateTime.MinValue;
     private int retries;
-    private readonly HashSet<int> heard = new();  // datarefs answered since the last subscribe
+    private readonly HashSet<int> heard = new();  // datarefs answered since the last full subscribe
     private bool connected;
     private string state = "Waiting for X-Plane";
     private XPlaneHelipads? pads;
@@ -86,8 +86,9 @@ public sealed class XPlaneSim : ISimSource
             // spent.
             refresh = DateTime.UtcNow - lastAsked > TimeSpan.FromSeconds(5) && (!now || (retries < 5 && heard.Count < Paths.Length));
             // Retries go back to 0 while disconnected, so each reconnect gets its own 5 tries for
-            // missing datarefs.
-            if (refresh) { lastAsked = DateTime.UtcNow; retries = now ? retries + 1 : 0; }
+            // missing datarefs, and what was heard before is forgotten: a restarted X-Plane has
+            // only the new full subscribe, of which some may be lost.
+            if (refresh) { lastAsked = DateTime.UtcNow; retries = now ? retries + 1 : 0; if (!now) heard.Clear(); }
         }
         // Connected reads the value just set above.  When disconnected this is a full subscribe,
         // name arrays included.
@@ -116,10 +117,14 @@ public sealed class XPlaneSim : ISimSource
             // Name arrays are subscribed only on a full subscribe, never on a missing-only
             // refresh.
             if (onlyMissing) return;
-            for (int n = 0; n < XPlaneMapping.Names.Length; n++)
+            for (int n = 0, sent = 0; n < XPlaneMapping.Names.Length; n++)
                 for (int j = 0; j < XPlaneMapping.Names[n].Max; j++)
+                {
                     // Index NameBase + n * 1000 + j, far above any dataref's, so the two never collide.
                     SendRaw(Rref(on ? 1 : 0, NameBase + n * 1000 + j, XPlaneMapping.Names[n].Path + "[" + j + "]"));
+                    // The same pause after every 20 of them.
+                    if (++sent % 20 == 0) Thread.Sleep(2);
+                }
         }
         catch (Exception ex) { Log?.Invoke("X-Plane: " + ex.Message); }
     }
