@@ -546,12 +546,12 @@ public sealed class MainVM : Observable
         catch (UnauthorizedAccessException)
         {
             SetProgress("");
-            // The notes address doubles as the download page. Without one, the dialog only offers
-            // OK.
+            // The notes address doubles as the download page. Without one, or once the update is
+            // no longer offered (skipped, checks off, another channel), the dialog only offers OK.
             if (Dialog.Show("Update", "The Hub can't write to its folder (" + AppContext.BaseDirectory + "). " +
                 "Download the new version and unzip it over this one, or move the Hub to a folder of yours.",
-                update.NotesUrl is not null ? "Open the download page" : "OK", "Close") == "Open the download page")
-                if (update.NotesUrl is { } n) Open(n);
+                update?.NotesUrl is not null ? "Open the download page" : "OK", "Close") == "Open the download page")
+                if (update?.NotesUrl is { } n) Open(n);
         }
         catch (Exception ex) { SetProgress("Not installed: " + ex.Message); }
         finally { installing = false; }

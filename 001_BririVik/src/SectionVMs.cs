@@ -109,8 +109,8 @@ public sealed class CockpitSection : Section
         get => ((int)(Shared.Number(SharedDocs.Transponder, "vfr") ?? 1200)).ToString("0000");
         set
         {
-            // Text that does not parse leaves the shared code unchanged.
-            if (int.TryParse(value.Trim(), out int code))
+            // Text that is not a code from 0 to 9999 leaves the shared code unchanged.
+            if (int.TryParse(value.Trim(), out int code) && code is >= 0 and <= 9999)
                 hub.Share(SharedDocs.Transponder, new JsonObject { ["vfr"] = code });
             // Raised on every set, so the box re-reads the stored code: rejected text is replaced
             // and "12" comes back as "0012".
