@@ -40,7 +40,7 @@ public sealed class SimBridge : IDisposable
     private int routeId;
     private int routeTaken;                 // Id of the most recent route to have been served
 
-    /// <summary>The hub keeps score of the panel's planner (history.md; doc 96): what
+    /// <summary>The hub keeps score of the panel's planner: what
     /// the avionics said of each plan. The owner gets told when one is refused.</summary>
     public PlanLoadTracker Routes { get; } = new();
 
@@ -78,8 +78,8 @@ public sealed class SimBridge : IDisposable
     // The same test as PanelOpen, for callers that already hold the gate.
     private bool PanelOpenLocked => panelSeen != 0 && Environment.TickCount64 - panelSeen < 15000;
 
-    /// <summary>Puts a plan up for the simulator's own avionics to take
-    /// (doc/details/62-Simulator-Flight-Plan.md §4). Replaces whatever was there:
+    /// <summary>Puts a plan up for the simulator's own avionics to take.
+    /// Replaces whatever was there:
     /// only the newest thing the hub was handed is worth giving the avionics.</summary>
     public void OfferRoute(IReadOnlyList<PlanPoint> points)
     {
@@ -167,28 +167,27 @@ public sealed class SimBridge : IDisposable
                     return;
 
                 case ("POST", "/route-result"):
-                    // What the avionics' route request answered with (doc 88), and on which
+                    // What the avionics' route request answered with, and on which
                     // plan: a result is about one plan, and anything else may not mark it.
-                    var (planId, who, detail) = ParseRouteResult(body);
-                    // The status words a co-pilot reads (doc 95), in the avionics' own order
-                    // (doc/avf/05-The-Flight-Plan.md).
-                    var outcome = who switch
+                    var (planId, verdict, detail) = ParseRouteResult(body);
+                    // The status words a co-pilot reads, in the avionics' own order.
+                    var outcome = verdict switch
                     {
                         "loaded" => PlanLoadStatus.Loaded,
                         "sent" or "unavailable" or "different" => PlanLoadStatus.Unconfirmed,
                         _ => PlanLoadStatus.Rejected,
                     };
-                    if (who == "unavailable") lock (gate) routeUnavailable = true;
+                    if (verdict == "unavailable") lock (gate) routeUnavailable = true;
                     Routes.Report(
                         (uint)planId,
                         outcome,
-                        who == "failed" ? detail : who is "loaded" or "sent" ? "avionics" : who);
-                    Log?.Invoke("Simulator panel: the avionics' flight plan: " + who + (detail.Length > 0 ? $" ({detail})" : ""));
+                        verdict == "failed" ? detail : verdict is "loaded" or "sent" ? "avionics" : verdict);
+                    Log?.Invoke("Simulator panel: the avionics' flight plan: " + verdict + (detail.Length > 0 ? $" ({detail})" : ""));
                     await Respond(s, 200, "{}");
                     return;
 
                 case ("POST", "/airspaces"):
-                    // What the page picked out of the simulator's scenery (doc 99): read
+                    // What the page picked out of the simulator's scenery: read
                     // by the running overlay the way the destination is, because the scan
                     // happens where the scenery is and the drawing happens over the window.
                     var airspaces = Airspaces.Parse(body);
@@ -278,7 +277,7 @@ public sealed class SimBridge : IDisposable
 
     // ── The plan, both ways ────────────────────────────────────────────────
 
-    /// <summary>The plan as the avionics is taught it (doc 88's contract): the same
+    /// <summary>The plan as the avionics is taught it: the same
     /// points the panel was handed, in the wire codes the avionics reads.</summary>
     public static string RouteJson(int id, IReadOnlyList<PlanPoint> points)
     {

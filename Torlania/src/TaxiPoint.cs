@@ -2,6 +2,6 @@ namespace Torlania;
 
 /// <summary>
 /// One point of an aerodrome's taxi network, read from the sim's own scenery
-/// database (doc/details/70-Taxiway-Routing.md).
+/// database.
 /// </summary>
 public sealed record TaxiPoint(int Type, float X, float Z);

@@ -44,9 +44,9 @@ public sealed class BoardLink : IDisposable
     public event Action<BoardLink, BoardEvent>? EventReceived;
     /// <summary>A complete flight plan loaded onto the board (multi-packet, already reassembled).</summary>
     public event Action<BoardLink, List<Sim.PlanPoint>>? FlightPlanReceived;
-    /// <summary>The board is looking something up (page index, request id, then the text).</summary>
+    /// <summary>The board is looking something up (query kind, request id, then the arguments).</summary>
     public event Action<BoardLink, int, int, string[]>? QueryReceived;
-    /// <summary>A share frame arrived (origin, subprotocol, payload).</summary>
+    /// <summary>A share frame arrived (document, sequence, JSON).</summary>
     public event Action<BoardLink, int, int, byte[]>? ShareReceived;
     public event Action<BoardLink>? Disconnected;
 
@@ -177,10 +177,10 @@ public sealed class BoardLink : IDisposable
                 if (planIn.Add(p) is { } plan) FlightPlanReceived?.Invoke(this, plan);
                 break;
             case PacketType.Query:
-                if (NavQuery.Parse(p) is var (pageIx, id, text)) QueryReceived?.Invoke(this, pageIx, id, text);
+                if (NavQuery.Parse(p) is var (kind, id, args)) QueryReceived?.Invoke(this, kind, id, args);
                 break;
             case PacketType.Share:
-                if (shareIn.Add(p) is var (src, st, payload)) ShareReceived?.Invoke(this, src, st, payload);
+                if (shareIn.Add(p) is var (doc, seq, json)) ShareReceived?.Invoke(this, doc, seq, json);
                 break;
         }
     }

@@ -20,8 +20,8 @@ public sealed class BoardManager : IDisposable
     public event Action<BoardLink, Status>? StatusReceived;
     public event Action<BoardLink, BoardEvent>? EventReceived;
     public event Action<BoardLink, List<Sim.PlanPoint>>? FlightPlanReceived; // already reassembled
-    public event Action<BoardLink, int, int, string[]>? QueryReceived;        // page, id, text
-    public event Action<BoardLink, int, int, byte[]>? ShareReceived;          // relay: origin, subprotocol, payload
+    public event Action<BoardLink, int, int, string[]>? QueryReceived;        // kind, id, args
+    public event Action<BoardLink, int, int, byte[]>? ShareReceived;          // doc, seq, json
     public event Action<string>? Debug;
 
     public const int NetworkPort = 49275;

@@ -39,7 +39,7 @@ public sealed class FlightPlanReader
         // Null until every slot is filled. The buffer is not cleared, so a later chunk of the same
         // plan returns the whole plan again with its slots replaced.
         if (!parts.All(x => x != null)) return null;
-        return parts.Select(x => x).ToList();
+        return parts.ToList();
     }
 }
 
@@ -59,11 +59,11 @@ public static class NavQuery
     public const int PlanLoaded = 11;
 
     /// Decode query args; null when malformed.
-    public static (int Page, int Subcmd, string[] Args)? Parse(byte[] p)
+    public static (int Kind, int Id, string[] Args)? Parse(byte[] p)
     {
         if (p.Length < 4) return null;
         var args = Encoding.ASCII.GetString(p, 4, p.Length - 4);
-        // The subcommand is 16-bit little-endian. Arguments are newline-separated, and an empty
+        // The request id is 16-bit little-endian. Arguments are newline-separated, and an empty
         // payload gives one empty argument.
         return (p[1], p[2] | p[3] << 8, args.Split('\n'));
     }

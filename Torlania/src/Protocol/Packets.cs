@@ -45,13 +45,13 @@ public static class Packets
         // An empty list still sends a header-only packet, so the box can replace its list with
         // nothing.
         if (total == 0) { yield return [(byte)PacketType.Airports, 0, 0]; yield break; }
-        const int perCore = 15; // ident5 + lat4 + lon4 + elev2
+        const int recordSize = 15; // ident5 + lat4 + lon4 + elev2
         var first = 0;
         while (first < total)
         {
             // 16 records give 3 + 16*15 = 243 bytes per chunk.
             var take = Math.Min(16, total - first);
-            var p = new byte[3 + take * perCore];
+            var p = new byte[3 + take * recordSize];
             p[0] = (byte)PacketType.Airports;
             p[1] = (byte)total;
             // Index of this chunk's first record, which tells the box where to place the records.
@@ -60,7 +60,7 @@ public static class Packets
             for (var k = 0; k < take; k++)
             {
                 var a = list[first + k];
-                var o = 3 + k * perCore;
+                var o = 3 + k * recordSize;
                 // Idents shorter than five characters leave the rest of the field as zero bytes.
                 System.Text.Encoding.ASCII.GetBytes(a.Ident.Length > 5 ? a.Ident[..5] : a.Ident).CopyTo(p, o);
                 BinaryPrimitives.TryWriteSingleLittleEndian(p.AsSpan(o + 5), (float)a.Lat);
@@ -81,8 +81,7 @@ public static class Packets
         // bytes.
         var p = new byte[7 + hp.Count * 18 + 4];
         p[0] = (byte)PacketType.Helipads;
-        var ib = System.Text.Encoding.ASCII.GetBytes(ident.Length > 5 ? ident[..5] : ident);
-        ib.CopyTo(p, 1);
+        System.Text.Encoding.ASCII.GetBytes(ident.Length > 5 ? ident[..5] : ident).CopyTo(p, 1);
         p[6] = (byte)hp.Count;
         var o = 7;
         foreach (var h in hp)
@@ -122,7 +121,7 @@ public static class Packets
     /// Flight plan chunks: [type][total][first][21-byte records...], 11 per chunk.
     public static IEnumerable<byte[]> FlightPlan(IReadOnlyList<PlanPoint> list, PacketType type = PacketType.FlightPlan)
     {
-        const int perCore = 21; // ident8 + kind1 + lat4 + lon4 + alt4
+        const int recordSize = 21; // ident8 + kind1 + lat4 + lon4 + alt4
         var total = Math.Min(list.Count, 255);
         if (total == 0) { yield return [(byte)type, 0, 0]; yield break; }
         var first = 0;
@@ -130,14 +129,14 @@ public static class Packets
         {
             // 11 records give 3 + 11*21 = 234 bytes.
             var take = Math.Min(11, total - first);
-            var p = new byte[3 + take * perCore];
+            var p = new byte[3 + take * recordSize];
             p[0] = (byte)type;
             p[1] = (byte)total;
             p[2] = (byte)first;
             for (var k = 0; k < take; k++)
             {
                 var w = list[first + k];
-                var o = 3 + k * perCore;
+                var o = 3 + k * recordSize;
                 System.Text.Encoding.ASCII.GetBytes(w.Ident.Length > 8 ? w.Ident[..8] : w.Ident).CopyTo(p, o);
                 p[o + 8] = w.Kind;
                 BinaryPrimitives.TryWriteSingleLittleEndian(p.AsSpan(o + 9), (float)w.Lat);
@@ -152,7 +151,7 @@ public static class Packets
     /// Traffic list v1: 24-byte records, 10 per chunk.
     public static IEnumerable<byte[]> TrafficList(IReadOnlyList<Traffic> list)
     {
-        const int perCore = 24; // lat4 + lon4 + alt/10 2 + track 2 + vs/10 2 + gs 2 + ident8
+        const int recordSize = 24; // lat4 + lon4 + alt/10 2 + track 2 + vs/10 2 + gs 2 + ident8
         var total = Math.Min(list.Count, 255);
         if (total == 0) { yield return [(byte)PacketType.Traffic, 0, 0]; yield break; }
         var first = 0;
@@ -160,14 +159,14 @@ public static class Packets
         {
             // 10 records give 3 + 10*24 = 243 bytes.
             var take = Math.Min(10, total - first);
-            var p = new byte[3 + take * perCore];
+            var p = new byte[3 + take * recordSize];
             p[0] = (byte)PacketType.Traffic;
             p[1] = (byte)total;
             p[2] = (byte)first;
             for (var k = 0; k < take; k++)
             {
                 var t = list[first + k];
-                var o = 3 + k * perCore;
+                var o = 3 + k * recordSize;
                 TrafficEntry(p, o, t);
             }
             yield return p;
@@ -182,13 +181,13 @@ public static class Packets
         var total = Math.Min(list.Count, 255);
         // The seq byte is repeated in every chunk, including the empty one.
         if (total == 0) { yield return [(byte)PacketType.Traffic2, seq, 0, 0]; yield break; }
-        const int perCore = 28;
+        const int recordSize = 28;
         var first = 0;
         while (first < total)
         {
             // 8 records give 4 + 8*28 = 228 bytes.
             var take = Math.Min(8, total - first);
-            var p = new byte[4 + take * perCore];
+            var p = new byte[4 + take * recordSize];
             p[0] = (byte)PacketType.Traffic2;
             p[1] = seq;
             p[2] = (byte)total;
@@ -196,7 +195,7 @@ public static class Packets
             for (var k = 0; k < take; k++)
             {
                 var t = list[first + k];
-                var o = 4 + k * perCore;
+                var o = 4 + k * recordSize;
                 TrafficEntry(p, o, t);
                 // The target id follows the 24-byte core written by TrafficEntry.
                 BinaryPrimitives.TryWriteUInt32LittleEndian(p.AsSpan(o + 24), t.Id);
@@ -226,7 +225,7 @@ public static class Packets
     /// Nav aid list: 18-byte records, 13 per chunk. The frequency is in kHz (0 = none).
     public static IEnumerable<byte[]> NavaidList(IReadOnlyList<Navaid> list)
     {
-        const int perCore = 18; // ident5 + type1 + lat4 + lon4 + freq4
+        const int recordSize = 18; // ident5 + type1 + lat4 + lon4 + freq4
         var total = Math.Min(list.Count, 255);
         if (total == 0) { yield return [(byte)PacketType.Navaids, 0, 0]; yield break; }
         var first = 0;
@@ -234,20 +233,20 @@ public static class Packets
         {
             // Navaid chunks use MaxHelipads as their record count: 3 + 13*18 = 237 bytes.
             var take = Math.Min(MaxHelipads, total - first);
-            var p = new byte[3 + take * perCore];
+            var p = new byte[3 + take * recordSize];
             p[0] = (byte)PacketType.Navaids;
             p[1] = (byte)total;
             p[2] = (byte)first;
             for (var k = 0; k < take; k++)
             {
-                var n2 = list[first + k];
-                var o = 3 + k * perCore;
-                System.Text.Encoding.ASCII.GetBytes(n2.Ident.Length > 5 ? n2.Ident[..5] : n2.Ident).CopyTo(p, o);
-                p[o + 5] = (byte)n2.Type;
-                BinaryPrimitives.TryWriteSingleLittleEndian(p.AsSpan(o + 6), (float)n2.Lat);
-                BinaryPrimitives.TryWriteSingleLittleEndian(p.AsSpan(o + 10), (float)n2.Lon);
+                var navaid = list[first + k];
+                var o = 3 + k * recordSize;
+                System.Text.Encoding.ASCII.GetBytes(navaid.Ident.Length > 5 ? navaid.Ident[..5] : navaid.Ident).CopyTo(p, o);
+                p[o + 5] = (byte)navaid.Type;
+                BinaryPrimitives.TryWriteSingleLittleEndian(p.AsSpan(o + 6), (float)navaid.Lat);
+                BinaryPrimitives.TryWriteSingleLittleEndian(p.AsSpan(o + 10), (float)navaid.Lon);
                 // Negative frequencies are sent as 0, meaning none.
-                BinaryPrimitives.TryWriteUInt32LittleEndian(p.AsSpan(o + 14), (uint)Math.Max(0, n2.FreqKhz));
+                BinaryPrimitives.TryWriteUInt32LittleEndian(p.AsSpan(o + 14), (uint)Math.Max(0, navaid.FreqKhz));
             }
             yield return p;
             first += take;
@@ -267,7 +266,7 @@ public static class Packets
         var name = System.Text.Encoding.ASCII.GetBytes(
             new string(info.Name.Where(c => c is >= (char)32 and <= (char)126).ToArray()));
         // One byte is held back for the name length, so the packet never exceeds 250 bytes.
-        name = name[..Math.Min(name.Length, Math.Max(0, 250 - core - 1))];
+        name = name[..Math.Min(name.Length, Math.Max(0, Frames.MaxPayload - core - 1))];
         // An empty name is left out entirely, including its length byte.
         var p = new byte[core + (name.Length > 0 ? 1 + name.Length : 0)];
         p[0] = (byte)PacketType.AirportInfo;
@@ -307,7 +306,7 @@ public static class Packets
         {
             var take = Math.Min(49, values.Count - start);
             var p = new byte[1 + take * 5];
-            p[0] = 16;
+            p[0] = (byte)PacketType.Values;
             for (var k = 0; k < take; k++)
             {
                 var (id, value) = values[start + k];
@@ -326,7 +325,7 @@ public static class Packets
         {
             var take = Math.Min(41, values.Count - start);
             var p = new byte[1 + take * 6];
-            p[0] = 24;
+            p[0] = (byte)PacketType.Values16;
             for (var k = 0; k < take; k++)
             {
                 var (id, value) = values[start + k];
@@ -349,25 +348,24 @@ public static class Packets
     {
         // Null for a short packet or a wrong type byte. The three strings sit in fixed fields of
         // 13, 16 and 12 bytes ending at byte 44.
-        if (p.Length < 44 || p[0] != 2) return null;
+        if (p.Length < 44 || p[0] != (byte)PacketType.Hello) return null;
         return new Hello(p[1], (Page)p[2], CString(p.AsSpan(3, 13)), CString(p.AsSpan(16, 16)), CString(p.AsSpan(32, 12)));
     }
 
     public static Status ParseStatus(byte[] p)
     {
-        if (p.Length < 14 || p[0] != 33) return null;
-        var page = p[1];
-        var first = BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(2));
-        var second = BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(6));
-        var third = BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(10));
+        if (p.Length < 14 || p[0] != (byte)PacketType.Status) return null;
+        var framesReceived = BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(2));
+        var framesDropped = BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(6));
+        var uptimeSeconds = BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(10));
         // The trailing byte is optional; -1 means the packet had only 14 bytes.
-        var extra = p.Length < 15 ? -1 : p[14];
-        return new Status((Page)page, first, second, third, extra);
+        var follows = p.Length < 15 ? -1 : p[14];
+        return new Status((Page)p[1], framesReceived, framesDropped, uptimeSeconds, follows);
     }
 
     public static BoardEvent ParseEvent(byte[] p)
     {
-        if (p.Length < 4 || p[0] != 32) return null;
+        if (p.Length < 4 || p[0] != (byte)PacketType.Event) return null;
         return new BoardEvent((Command)p[1], BinaryPrimitives.ReadInt16LittleEndian(p.AsSpan(2)));
     }
 

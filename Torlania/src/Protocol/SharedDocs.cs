@@ -22,34 +22,34 @@ public static class SharedDocs
     public const int Stickers = 9;
 
     /// The document ids.
-    public static readonly int[] Known = [1, 2, 3, 4, 5, 6, 7, 8, 9];
+    public static readonly int[] Known = [Lighting, Transponder, Units, Instruments, Aircraft, Navigator, Checklist, FlightPlan, Stickers];
 
     /// <summary>
     /// 255 chunks of 240 bytes allow 61200 bytes, which is above every MaxBytes cap.
     /// </summary>
-    const int Per = 240;
+    const int ChunkBytes = 240;
 
     /// The per-document size cap.
     public static int MaxBytes(int doc) => doc switch
     {
-        6 => 16384,
-        7 => 32768,
-        8 => 60000,
-        9 => 32768,
+        Navigator => 16384,
+        Checklist => 32768,
+        FlightPlan => 60000,
+        Stickers => 32768,
         _ => 4096,
     };
 
     public static string Name(int doc) => doc switch
     {
-        1 => "panel lighting",
-        2 => "transponder",
-        3 => "units",
-        4 => "instruments",
-        5 => "aircraft",
-        6 => "navigator",
-        7 => "checklist",
-        8 => "flight plan",
-        9 => "stickers",
+        Lighting => "panel lighting",
+        Transponder => "transponder",
+        Units => "units",
+        Instruments => "instruments",
+        Aircraft => "aircraft",
+        Navigator => "navigator",
+        Checklist => "checklist",
+        FlightPlan => "flight plan",
+        Stickers => "stickers",
         _ => $"shared document {doc}",
     };
 
@@ -59,7 +59,7 @@ public static class SharedDocs
         foreach (var (i, n, part) in Split(json))
         {
             var p = new byte[6 + part.Length];
-            p[0] = 37;
+            p[0] = (byte)PacketType.Share;
             p[1] = (byte)doc;
             BinaryPrimitives.TryWriteUInt16LittleEndian(p.AsSpan(2), (ushort)seq);
             p[4] = (byte)i;
@@ -75,7 +75,7 @@ public static class SharedDocs
         foreach (var (i, n, part) in Split(json))
         {
             var p = new byte[10 + part.Length];
-            p[0] = 36;
+            p[0] = (byte)PacketType.Shared;
             p[1] = (byte)doc;
             BinaryPrimitives.TryWriteUInt32LittleEndian(p.AsSpan(2), (uint)rev);
             BinaryPrimitives.TryWriteUInt16LittleEndian(p.AsSpan(6), (ushort)ack);
@@ -88,12 +88,12 @@ public static class SharedDocs
 
     static IEnumerable<(int, int, byte[])> Split(byte[] json)
     {
-        var parts = Math.Max(1, (json.Length + Per - 1) / Per);
+        var parts = Math.Max(1, (json.Length + ChunkBytes - 1) / ChunkBytes);
         // A document needing more than 255 chunks yields no packets. An empty document still
         // yields one empty chunk.
         if (parts > 255) yield break;
         for (var i = 0; i < parts; i++)
-            yield return (i, parts, json[(i * Per)..Math.Min((i + 1) * Per, json.Length)]);
+            yield return (i, parts, json[(i * ChunkBytes)..Math.Min((i + 1) * ChunkBytes, json.Length)]);
     }
 }
 
@@ -108,7 +108,7 @@ public sealed class ShareReader
     public (int Doc, int Seq, byte[] Json)? Add(byte[] p)
     {
         // Rejects a zero part count and an index outside it.
-        if (p.Length < 6 || p[0] != 37 || p[5] == 0 || p[4] >= p[5]) return null;
+        if (p.Length < 6 || p[0] != (byte)PacketType.Share || p[5] == 0 || p[4] >= p[5]) return null;
         var d = p[1];
         var s = BinaryPrimitives.ReadUInt16LittleEndian(p.AsSpan(2));
         var i = p[4];
