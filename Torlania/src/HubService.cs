@@ -103,10 +103,10 @@ public sealed class HubService : IDisposable
         Pro.RefreshAsync();      // confirm or clear any saved licence against the server, now
         var version = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0";
         Account = new HubAccount(settings, tokens ?? new MemoryTokenStore(), version);
-        var linked = Account.Status;
+        var lastStatus = Account.Status;
         // Only a change of state is logged. Repeated Changed events in the same state are ignored.
-        Account.Changed += () => { if (Account.Status != linked) { linked = Account.Status;
-            Say(linked switch {
+        Account.Changed += () => { if (Account.Status != lastStatus) { lastStatus = Account.Status;
+            Say(lastStatus switch {
                 HubAccount.State.Linking => "Linking: enter " + Account.Code + " at account.torlania.example/link",
                 HubAccount.State.Linked => "Linked to the Torlania account " + Account.Email,
                 _ => Account.Error ?? "Not linked to a Torlania account",
@@ -137,7 +137,7 @@ public sealed class HubService : IDisposable
             });
         bridge.Log += m => Say(m);
         if (!bridge.Start())
-            Say($"Simulator panel: port {49276} is in use");
+            Say($"Simulator panel: port {SimBridge.Port} is in use");
 
         boards.BoardConnected += OnBoardConnected;
         boards.BoardDisconnected += OnBoardDisconnected;
@@ -152,8 +152,8 @@ public sealed class HubService : IDisposable
                 // by the loaded simulator; what it cannot answer comes back empty.
                 data = kind switch
                 {
-                    5 => AirspacesAround(args),
-                    11 => await PlanLoadedAsync(),
+                    NavQuery.Airspaces => AirspacesAround(args),
+                    NavQuery.PlanLoaded => await PlanLoadedAsync(),
                     _ => await sim.QueryAsync(kind, args) ?? [],
                 };
             }
@@ -277,9 +277,9 @@ public sealed class HubService : IDisposable
     private void StartNetwork()
     {
         // When the port is taken, Bonjour is not advertised either.
-        if (!boards.StartNetwork(49275))
+        if (!boards.StartNetwork(BoardManager.NetworkPort))
         {
-            Say($"Wi-Fi apps: port {49275} is in use, apps can't connect");
+            Say($"Wi-Fi apps: port {BoardManager.NetworkPort} is in use, apps can't connect");
             return;
         }
         try
@@ -287,8 +287,8 @@ public sealed class HubService : IDisposable
             bonjour = new ServiceDiscovery();
             bonjour.Advertise(new ServiceProfile(
                 (DomainName)("Torlania Hub on " + Environment.MachineName),
-                (DomainName)"_gi275._tcp", 49275));
-            Say($"Wi-Fi apps: waiting on port {49275} ({string.Join(", ", LocalAddresses())})");
+                (DomainName)"_gi275._tcp", BoardManager.NetworkPort));
+            Say($"Wi-Fi apps: waiting on port {BoardManager.NetworkPort} ({string.Join(", ", LocalAddresses())})");
         }
         catch (Exception ex)
         {
@@ -322,7 +322,7 @@ public sealed class HubService : IDisposable
         var bs = Settings.For(info.Serial);
         Settings.Save();
         // First packet: the start page the pilot configured, sent before the passes know the link.
-        link.Send(Packets.Values([(80, (byte)bs.StartPage)]).First());
+        link.Send(Packets.Values([(Ids.Page, (byte)bs.StartPage)]).First());
         lock (gate) streams[link] = new Stream { View = new BoardView { Link = link, Settings = bs } };
         Say($"{bs.Name} connected on {link.PortName} (firmware {info.Firmware})");
 
@@ -342,7 +342,7 @@ public sealed class HubService : IDisposable
     {
         string board;
         Stream? s;
-        // An unknown link is named by its port, and s stays null, so Shared1 only logs.
+        // An unknown link is named by its port, and s stays null, so ReportShared only logs.
         lock (gate) board = streams.TryGetValue(link, out s) ? s.View.Settings.Name : link.PortName;
 
         // A lighting control belongs to the person, not the screen, so every linked app shows
@@ -351,7 +351,7 @@ public sealed class HubService : IDisposable
         {
             // Lighting is kept in the shared documents and never sent to the simulator.
             var changed = shared.ApplyLighting(e.Command, e.Delta);
-            if (changed.Count > 0) Shared1(s, board, 1, changed);
+            if (changed.Count > 0) ReportShared(s, board, SharedDocs.Lighting, changed);
             return;
         }
 
@@ -380,11 +380,11 @@ public sealed class HubService : IDisposable
             s.SentShared[doc] = -1;     // make the next Tick send it again
         }
         if (changed.Count > 0)
-            Shared1(s, s.View.Settings.Name, doc, changed);
+            ReportShared(s, s.View.Settings.Name, doc, changed);
     }
 
     /// <summary>Report what just changed, and note it on the board it came from, if any.</summary>
-    private void Shared1(Stream? s, string name, int doc, List<string> changed)
+    private void ReportShared(Stream? s, string name, int doc, List<string> changed)
     {
         var what = shared.Describe(doc, changed);
         Say(name + ": " + what + ", for every app");
@@ -398,7 +398,7 @@ public sealed class HubService : IDisposable
     {
         var changed = shared.Apply(doc, change);
         if (changed.Count > 0)
-            Shared1(null, "Hub", doc, changed);
+            ReportShared(null, "Hub", doc, changed);
     }
 
     /// <summary>Show the board's name on it, so the pilot can tell which board is which.</summary>
@@ -411,7 +411,7 @@ public sealed class HubService : IDisposable
     {
         Settings.Save();
         if (page)
-            b.Link.Send(Packets.Values([(80, (byte)b.Settings.StartPage)]).First());
+            b.Link.Send(Packets.Values([(Ids.Page, (byte)b.Settings.StartPage)]).First());
         // Invalidate the dedup records so the next Tick sends the new values.
         lock (gate)
             if (streams.TryGetValue(b.Link, out var s))
@@ -477,7 +477,7 @@ public sealed class HubService : IDisposable
             lock (gate) all = streams.Values.ToList();
 
             foreach (var s in all)
-                Stream1(s, snap, live, beat);
+                StreamTo(s, snap, live, beat);
 
             // Persist the shared settings once the user stops changing them.
             if (sharedChangedAt != DateTime.MinValue && (DateTime.UtcNow - sharedChangedAt).TotalSeconds >= 1)
@@ -493,7 +493,7 @@ public sealed class HubService : IDisposable
     /// <summary>One board's slice of a pass: styling, the documents shared with the linked
     /// apps, the flight plan, and what the simulator reported (everything again every two
     /// seconds, for anything that missed a packet).</summary>
-    private void Stream1(Stream s, SimSnapshot snap, bool live, bool beat)
+    private void StreamTo(Stream s, SimSnapshot snap, bool live, bool beat)
             {
                 var link = s.View.Link;
                 var b = s.View.Settings;
@@ -501,7 +501,7 @@ public sealed class HubService : IDisposable
                 // SentBrightness starts null, so the first pass always sends it.
                 if (s.SentBrightness != b.Brightness)
                 {
-                    link.Send(Packets.Values([(81, b.Brightness)]).First());
+                    link.Send(Packets.Values([(Ids.Brightness, b.Brightness)]).First());
                     s.SentBrightness = b.Brightness;
                 }
 
@@ -509,12 +509,12 @@ public sealed class HubService : IDisposable
                 // aircraft the simulator reports. One text packet, only when it changes.
                 var want = b.Profile == "auto"
                     ? (snap.AircraftTitle.Length > 0
-                        ? Settings.ProfileFor(snap.AircraftTitle, snap.Get(203), snap.Get(204) == 1f, snap.Get(189))
+                        ? Settings.ProfileFor(snap.AircraftTitle, snap.Get(Ids.EngineType), snap.Get(Ids.Helicopter) == 1f, snap.Get(Ids.Engines))
                         : Settings.FallbackProfile)
                     : b.Profile;
                 if (s.SentProfile != want)
                 {
-                    link.Send(Packets.Text(86, want));
+                    link.Send(Packets.Text(Ids.Profile, want));
                     s.SentProfile = want;
                     s.View.ActiveProfile = want;
                     BoardsChanged?.Invoke();
@@ -562,7 +562,7 @@ public sealed class HubService : IDisposable
                     }
                     // Lighting is document 1. Its lamps also go out as plain values whenever its
                     // revision moves.
-                    var lit = shared.Rev(1);
+                    var lit = shared.Rev(SharedDocs.Lighting);
                     if (s.SentLighting != lit)
                     {
                         s.SentLighting = lit;
@@ -590,7 +590,7 @@ public sealed class HubService : IDisposable
                     // network board, and only if it is a wide id.
                     if (id > 255 && !(Ids.IsWide(id) && link.IsNetwork)) continue;
                     // These compare exactly; everything else to within a hair.
-                    var epsilon = id is 110 or 111 or 123 or 124 ? 0f : 0.0001f;
+                    var epsilon = id is Ids.Lat or Ids.Lon or Ids.LatFine or Ids.LonFine ? 0f : 0.0001f;
                     if (!full && s.Sent.TryGetValue(id, out var last)
                         && (last.Equals(v) || Math.Abs(last - v) < epsilon)) continue;
                     s.Sent[id] = v;
@@ -598,7 +598,7 @@ public sealed class HubService : IDisposable
                 }
                 // The heartbeat is added after the dedup loop, so it goes out on every beat even
                 // though its value is always new.
-                if (beat) values.Add((87, heartbeat));
+                if (beat) values.Add((Ids.Heartbeat, heartbeat));
                 foreach (var packet in Packets.Values(values)) link.Send(packet);
                 foreach (var packet in Packets.Values16(wide)) link.Send(packet);
 

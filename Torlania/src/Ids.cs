@@ -151,9 +151,9 @@ public static class Ids
     public static int WbStationName(int i) => i < 10 ? WbStationName0 + i : i switch { 10 => WbStationName10, 11 => WbStationName11, _ => WbStationName12 };
     /// <summary>
     /// Ids whose value is text rather than a number: Wpt, Appr, Profile, WpPrev and the four
-    /// station names. These are literal numbers, so keep them in step with those constants.
+    /// station names.
     /// </summary>
-    public static readonly int[] TextIds = { 24, 25, 86, 120, 150, 151, 152, 153 };
+    public static readonly int[] TextIds = { Wpt, Appr, Profile, WpPrev, Com1Station, Com2Station, Nav1Station, Nav2Station };
 
     // door states, a bitmask
     public const int Doors = 253;

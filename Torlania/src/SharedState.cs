@@ -284,12 +284,12 @@ public sealed class SharedState
     // Lighting commands with their panel address, JSON field and default level.
     private static readonly (Command Cmd, int Address, string Field, float Start)[] Light =
     {
-        (Command.LightMode,        88, "mode", 0),
-        (Command.LightFlood,       89, "flood", 1f),
-        (Command.LightBacklight,   90, "backlight", 0.8f),
-        (Command.LightDisplay,     91, "display", 1f),
-        (Command.LightGlare,      108, "glare", 0),
-        (Command.LightInstruments,109, "instruments", 0.35f),
+        (Command.LightMode,        Ids.LightMode, "mode", 0),
+        (Command.LightFlood,       Ids.LightFlood, "flood", 1f),
+        (Command.LightBacklight,   Ids.LightBacklight, "backlight", 0.8f),
+        (Command.LightDisplay,     Ids.LightDisplay, "display", 1f),
+        (Command.LightGlare,       Ids.LightGlare, "glare", 0),
+        (Command.LightInstruments, Ids.LightInstruments, "instruments", 0.35f),
     };
 
     // The fields that carry a level (every step lighting field except the mode).
@@ -302,9 +302,8 @@ public sealed class SharedState
     {
         // An unknown command yields the default tuple, whose null field marks it as not a lighting
         // control.
-        var (_, _, f, _) = Light.FirstOrDefault(x => x.Cmd == c);
-        if (f is null) return new();
-        var (_, _, field, start) = Light.First(y => y.Cmd == c);
+        var (_, _, field, _) = Light.FirstOrDefault(x => x.Cmd == c);
+        if (field is null) return new();
         // The local control applies the same patch every crewmate receives.
         JsonObject patch = new() { [field] = c == Command.LightMode ? value : Math.Clamp(value, 0, 100) / 100.0 };
         // The mode value goes through as sent, and Check rejects anything but 0, 1 or 2. Dimmer
@@ -315,7 +314,7 @@ public sealed class SharedState
     // The crew's current level for one dimmer field, in the 0..1 domain the
     // strip reports; defaults are only the moment before anyone has set a value.
     public double Lighting(string field) =>
-        Number(PanelLighting, field) ?? Light.FirstOrDefault(l => l.Item3 == field).Start;
+        Number(PanelLighting, field) ?? Light.FirstOrDefault(l => l.Field == field).Start;
 
     // Every lighting slider's current level by its panel address; none before
     // anyone has agreed a panel.

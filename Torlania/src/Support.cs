@@ -6,18 +6,14 @@ namespace Torlania;
 /// <summary>Where a user who has something to say can say it, and the words a report
 /// of a problem needs.</summary>
 ///
-/// <seealso href="../doc/133-Support-and-Help.md">doc/133-Support-and-Help.md</seealso>
-///
 /// The app must work the same in every language, so the reach points are URLs and
 /// addresses rather than translated text.
-/// <seealso href="../doc/140-Reach-Points-And-Trust.md">the reach points</seealso>
 public static class Support
 {
     public const string Email = "support@torlania.example";
 
     /// <summary>The reach points and what is behind each. A network with no address
-    /// is a row with nothing in it, and so does not appear: visibility is the feature
-    /// (doc 140 s3).</summary>
+    /// is a row with nothing in it, and so does not appear: visibility is the feature.</summary>
     public static IEnumerable<(string Name, string Url)> SocialShown
         => Social.Where(s => s.Url.Length > 0);
 
@@ -36,7 +32,7 @@ public static class Support
     public static string MailTo =>
         "mailto:" + Email + "?subject=" + Uri.EscapeDataString("Torlania Hub support");
 
-    /// <summary>The diagnostic pack (doc 133 §2): everything a report is missing
+    /// <summary>The diagnostic pack: everything a report is missing
     /// without it, already gathered.
     ///
     /// The activity log may hold an email in a line, and this text leaves the

@@ -46,14 +46,14 @@ public sealed class Taxiways {
         int i = 0; foreach (var (id, p) in Points) { if (i >= points.Count) break; pointIndex[id] = i++; bw.Write(S(p.X)); bw.Write(S(p.Z)); bw.Write((byte)p.Type); }
         var parkIndex = new System.Collections.Generic.Dictionary<int, int>();
         bw.Write((ushort)parkings.Count);
-        i = 0; foreach (var (id, q) in Parkings) {              // parkings use their own flat index space
+        i = 0; foreach (var (id, park) in Parkings) {              // parkings use their own flat index space
             // The kept parkings are the lowest keys, so stopping here keeps parking indices
             // matching the written count.
             if (i >= parkings.Count) break;
             parkIndex[id] = i++;
-            bw.Write(S(q.X)); bw.Write(S(q.Z)); bw.Write((byte)q.Type); bw.Write((byte)q.Name);
+            bw.Write(S(park.X)); bw.Write(S(park.Z)); bw.Write((byte)park.Type); bw.Write((byte)park.Name);
             // Heading is normalised, so -90 is written as 270.
-            bw.Write((ushort)System.Math.Clamp(q.Number, 0, 65535)); bw.Write((ushort)System.Math.Round((q.Heading % 360 + 360) % 360)); bw.Write((byte)System.Math.Clamp(System.Math.Round(q.Radius), 0, 255));
+            bw.Write((ushort)System.Math.Clamp(park.Number, 0, 65535)); bw.Write((ushort)System.Math.Round((park.Heading % 360 + 360) % 360)); bw.Write((byte)System.Math.Clamp(System.Math.Round(park.Radius), 0, 255));
         }
         bw.Write((byte)names.Count);
         foreach (var n in names) { var b = Encoding.ASCII.GetBytes(n.Length > 8 ? n[..8] : n); bw.Write((byte)b.Length); bw.Write(b); }   // byte length + ASCII
