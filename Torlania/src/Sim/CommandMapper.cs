@@ -18,29 +18,29 @@ public static class CommandMapper
     /// </summary>
     static readonly (int FreqId, bool Com, string SetEvent, string SwapEvent)[] Radios =
     {
-        (101, true, "COM_STBY_RADIO_SET_HZ", "COM_STBY_RADIO_SWAP"),
-        (103, true, "COM2_STBY_RADIO_SET_HZ", "COM2_RADIO_SWAP"),
-        (105, false, "NAV1_STBY_SET_HZ", "NAV1_RADIO_SWAP"),
-        (107, false, "NAV2_STBY_SET_HZ", "NAV2_RADIO_SWAP"),
+        (Ids.Com1Sby, true, "COM_STBY_RADIO_SET_HZ", "COM_STBY_RADIO_SWAP"),
+        (Ids.Com2Sby, true, "COM2_STBY_RADIO_SET_HZ", "COM2_RADIO_SWAP"),
+        (Ids.Nav1Sby, false, "NAV1_STBY_SET_HZ", "NAV1_RADIO_SWAP"),
+        (Ids.Nav2Sby, false, "NAV2_STBY_SET_HZ", "NAV2_RADIO_SWAP"),
     };
 
     /// knob-panel switch -> (sim id of its state, toggle event, label)
     static readonly Dictionary<SwitchBit, (int SimId, string Event, string Label)> Switches = new()
     {
-        [SwitchBit.Battery] = (196, "TOGGLE_MASTER_BATTERY", "master BAT"),
-        [SwitchBit.Alternator] = (78, "TOGGLE_MASTER_ALTERNATOR", "master ALT"),
-        [SwitchBit.FuelPump] = (73, "TOGGLE_ELECT_FUEL_PUMP1", "fuel pump"),
-        [SwitchBit.Beacon] = (67, "TOGGLE_BEACON_LIGHTS", "beacon"),
-        [SwitchBit.Landing] = (70, "LANDING_LIGHTS_TOGGLE", "landing light"),
-        [SwitchBit.Taxi] = (71, "TOGGLE_TAXI_LIGHTS", "taxi light"),
-        [SwitchBit.Nav] = (68, "TOGGLE_NAV_LIGHTS", "nav lights"),
-        [SwitchBit.Strobe] = (69, "STROBES_TOGGLE", "strobes"),
-        [SwitchBit.PitotHeat] = (76, "PITOT_HEAT_TOGGLE", "pitot heat"),
-        [SwitchBit.Avionics] = (197, "TOGGLE_AVIONICS_MASTER", "avionics"),
-        [SwitchBit.ParkingBrake] = (72, "PARKING_BRAKES", "parking brake"),
-        [SwitchBit.CarbHeat] = (77, "ANTI_ICE_TOGGLE_ENG1", "carb heat"),
-        [SwitchBit.Gen1] = (78, "TOGGLE_ALTERNATOR1", "L GEN"),
-        [SwitchBit.Gen2] = (82, "TOGGLE_ALTERNATOR2", "R GEN"),
+        [SwitchBit.Battery] = (Ids.Battery, "TOGGLE_MASTER_BATTERY", "master BAT"),
+        [SwitchBit.Alternator] = (Ids.Alternator, "TOGGLE_MASTER_ALTERNATOR", "master ALT"),
+        [SwitchBit.FuelPump] = (Ids.FuelPump, "TOGGLE_ELECT_FUEL_PUMP1", "fuel pump"),
+        [SwitchBit.Beacon] = (Ids.LightBeacon, "TOGGLE_BEACON_LIGHTS", "beacon"),
+        [SwitchBit.Landing] = (Ids.LightLanding, "LANDING_LIGHTS_TOGGLE", "landing light"),
+        [SwitchBit.Taxi] = (Ids.LightTaxi, "TOGGLE_TAXI_LIGHTS", "taxi light"),
+        [SwitchBit.Nav] = (Ids.LightNav, "TOGGLE_NAV_LIGHTS", "nav lights"),
+        [SwitchBit.Strobe] = (Ids.LightStrobe, "STROBES_TOGGLE", "strobes"),
+        [SwitchBit.PitotHeat] = (Ids.PitotHeat, "PITOT_HEAT_TOGGLE", "pitot heat"),
+        [SwitchBit.Avionics] = (Ids.AvionicsSwitch, "TOGGLE_AVIONICS_MASTER", "avionics"),
+        [SwitchBit.ParkingBrake] = (Ids.ParkingBrake, "PARKING_BRAKES", "parking brake"),
+        [SwitchBit.CarbHeat] = (Ids.CarbHeat, "ANTI_ICE_TOGGLE_ENG1", "carb heat"),
+        [SwitchBit.Gen1] = (Ids.Alternator, "TOGGLE_ALTERNATOR1", "L GEN"),
+        [SwitchBit.Gen2] = (Ids.Alternator2, "TOGGLE_ALTERNATOR2", "R GEN"),
     };
 
     private static SimAction? Radio(Command cmd, int delta, Func<int, float> get, PendingSettings? pending)
@@ -64,13 +64,13 @@ public static class CommandMapper
 
         int v_khz = (int)Math.Round(v);
         int mhz = v_khz / 1000, khz = v_khz % 1000;
-        int baseMhz = com ? 118 : 108, loMhz = com ? 136 : 117;
+        int baseMhz = com ? 118 : 108, topMhz = com ? 136 : 117;
         int step = com ? 25 : 50; // NAV standby kHz only moves in 50 kHz
 
-        // Wraps MHz within baseMhz to loMhz inclusive (19 COM values, 10 NAV values). The second
+        // Wraps MHz within baseMhz to topMhz inclusive (19 COM values, 10 NAV values). The second
         // modulo keeps a negative remainder positive, so COM 118 with delta -1 gives ((0 - 1) % 19
         // + 19) % 19 = 18, which is 136.
-        if (part == 0) mhz = baseMhz + ((mhz - baseMhz + delta) % (loMhz - baseMhz + 1) + (loMhz - baseMhz + 1)) % (loMhz - baseMhz + 1);
+        if (part == 0) mhz = baseMhz + ((mhz - baseMhz + delta) % (topMhz - baseMhz + 1) + (topMhz - baseMhz + 1)) % (topMhz - baseMhz + 1);
         else khz = (((int)Math.Round(khz / (double)step) * step + delta * step) % 1000 + 1000) % 1000;
 
         int next = mhz * 1000 + khz;
@@ -93,83 +93,83 @@ public static class CommandMapper
         // Prefers the last value sent for this id over the snapshot, so quick knob steps build on
         // each other instead of on a stale sim value. Without pending it is just the snapshot
         // value.
-        float Wfile(int id) => (float?)pending?.Base(id, s.Get(id)) ?? s.Get(id);
+        float Current(int id) => pending?.Base(id, s.Get(id)) ?? s.Get(id);
         SimAction? Req(int id, double v, SimAction a) { pending?.Sent(id, v); return a; }
 
         switch (cmd)
         {
             case Command.Baro:
                 {
-                    float cur = Wfile(8);
+                    float cur = Current(Ids.Baro);
                     if (float.IsNaN(cur)) return null;
                     double v = Math.Round(cur + delta * 0.01, 2);
-                    return Req(8, v, new("KOHLSMAN_SET", (uint)Math.Round(v * InHgToMb16), $"baro {v:0.00} inHg"));
+                    return Req(Ids.Baro, v, new("KOHLSMAN_SET", (uint)Math.Round(v * InHgToMb16), $"baro {v:0.00} inHg"));
                 }
             // 16212 is 1013.25 mb × 16. The pending value is kept in inHg, as on the knob path.
-            case Command.BaroStd: return Req(8, 29.92, new("KOHLSMAN_SET", 16212, "baro 29.92 inHg"));
+            case Command.BaroStd: return Req(Ids.Baro, 29.92, new("KOHLSMAN_SET", 16212, "baro 29.92 inHg"));
             case Command.HdgBug:
                 {
-                    float cur = Wfile(11);
+                    float cur = Current(Ids.SelHdg);
                     if (float.IsNaN(cur)) return null;
                     // Steps from the rounded value and wraps into 1-360, e.g. 358 + 5 gives 3 and
                     // 355 + 5 gives 360.
                     uint v = Deg(Math.Round(cur) + delta);
-                    return Req(11, v, new("HEADING_BUG_SET", v, $"heading bug {v:000}°"));
+                    return Req(Ids.SelHdg, v, new("HEADING_BUG_SET", v, $"heading bug {v:000}°"));
                 }
             case Command.HdgSync:
                 {
                     // Reads the snapshot heading, not pending, but records the result under the
                     // bug id 11 so later bug steps start from it.
-                    float hdg = s.Get(9);
+                    float hdg = s.Get(Ids.Hdg);
                     if (float.IsNaN(hdg)) return null;
                     uint v = Deg(hdg);
-                    return Req(11, v, new("HEADING_BUG_SYNC", v, $"heading gyro synced, heading bug to heading {v:000}°"));
+                    return Req(Ids.SelHdg, v, new("HEADING_BUG_SYNC", v, $"heading gyro synced, heading bug to heading {v:000}°"));
                 }
             case Command.AltSel:
                 {
-                    float cur = Wfile(12);
+                    float cur = Current(Ids.SelAlt);
                     if (float.IsNaN(cur)) return null;
                     // Snaps to hundreds before stepping and never goes below 0. Halves round to
                     // even, so 2450 snaps to 2400 and 2550 to 2600.
                     double v = Math.Max(0, Math.Round(cur / 100.0) * 100 + delta * 100);
-                    return Req(12, v, new("AP_ALT_VAR_SET_ENGLISH", (uint)v, $"altitude {v:0} ft"));
+                    return Req(Ids.SelAlt, v, new("AP_ALT_VAR_SET_ENGLISH", (uint)v, $"altitude {v:0} ft"));
                 }
             case Command.AltSync:
                 {
-                    float cur = s.Get(6);
+                    float cur = s.Get(Ids.Alt);
                     if (float.IsNaN(cur)) return null;
                     double v = Math.Max(0, Math.Round(cur / 100.0) * 100);
-                    return Req(12, v, new("AP_ALT_VAR_SET_ENGLISH", (uint)v, $"altitude to current {v:0} ft"));
+                    return Req(Ids.SelAlt, v, new("AP_ALT_VAR_SET_ENGLISH", (uint)v, $"altitude to current {v:0} ft"));
                 }
             case Command.SpdSel:
                 {
-                    float cur = Wfile(13);
+                    float cur = Current(Ids.SelSpd);
                     if (float.IsNaN(cur)) return null;
                     double v = Math.Max(0, Math.Round(cur) + delta);
-                    return Req(13, v, new("AP_SPD_VAR_SET", (uint)v, $"speed {v:0} kt"));
+                    return Req(Ids.SelSpd, v, new("AP_SPD_VAR_SET", (uint)v, $"speed {v:0} kt"));
                 }
             case Command.SpdSync:
                 {
-                    float ias = s.Get(3);
+                    float ias = s.Get(Ids.Ias);
                     if (float.IsNaN(ias)) return null;
                     double v = Math.Max(0, Math.Round(ias));
-                    return Req(13, v, new("AP_SPD_VAR_SET", (uint)v, $"speed to current {v:0} kt"));
+                    return Req(Ids.SelSpd, v, new("AP_SPD_VAR_SET", (uint)v, $"speed to current {v:0} kt"));
                 }
             case Command.Crs:
                 {
-                    float cur = Wfile(1001);
+                    float cur = Current(MsfsMapping.NavObsId);
                     if (float.IsNaN(cur)) return null;
                     uint v = Deg(Math.Round(cur) + delta);
-                    return Req(1001, v, new("VOR1_SET", v, $"course {v:000}°"));
+                    return Req(MsfsMapping.NavObsId, v, new("VOR1_SET", v, $"course {v:000}°"));
                 }
             case Command.CrsSync:
                 {
-                    float dtk = s.Get(1000);
-                    if (float.IsNaN(dtk)) return null;
-                    // Sets the course 180° from the value at id 1000, e.g. 90 gives 270 and 180
+                    float radial = s.Get(MsfsMapping.NavRadialId);
+                    if (float.IsNaN(radial)) return null;
+                    // Sets the course 180° from the NAV1 radial, e.g. 90 gives 270 and 180
                     // gives 360.
-                    uint v = Deg(dtk + 180);
-                    return Req(1001, v, new("VOR1_SET", v, $"course centered {v:000}°"));
+                    uint v = Deg(radial + 180);
+                    return Req(MsfsMapping.NavObsId, v, new("VOR1_SET", v, $"course centered {v:000}°"));
                 }
             // Cases are tried in order, so this catches only commands below Com1Whole that no
             // case above matched.
@@ -177,20 +177,20 @@ public static class CommandMapper
                 return new("TOGGLE_GPS_DRIVES_NAV1", 0, "CDI: next navigation source");
             // This range must span exactly four radios × three commands to stay inside Radios.
             case >= Command.Com1Whole and <= Command.Nav2Swap:
-                return Radio(cmd, delta, Wfile, pending);
+                return Radio(cmd, delta, Current, pending);
             case Command.Crs2:
                 {
-                    float cur = Wfile(1002);
+                    float cur = Current(MsfsMapping.Nav2ObsId);
                     if (float.IsNaN(cur)) return null;
                     uint w = Deg(Math.Round(cur) + delta);
-                    return Req(1002, w, new("VOR2_SET", w, $"NAV2 course {w:000}°"));
+                    return Req(MsfsMapping.Nav2ObsId, w, new("VOR2_SET", w, $"NAV2 course {w:000}°"));
                 }
             case Command.Crs2Sync:
                 {
-                    float dtk = s.Get(1003);
-                    if (float.IsNaN(dtk)) return null;
-                    uint v = Deg(dtk + 180);
-                    return Req(1002, v, new("VOR2_SET", v, $"NAV2 course centered {v:000}°"));
+                    float radial = s.Get(MsfsMapping.Nav2RadialId);
+                    if (float.IsNaN(radial)) return null;
+                    uint v = Deg(radial + 180);
+                    return Req(MsfsMapping.Nav2ObsId, v, new("VOR2_SET", v, $"NAV2 course centered {v:000}°"));
                 }
             case >= Command.PayloadSet0 and <= Command.PayloadSet9:
             case >= Command.PayloadSet10 and <= Command.PayloadSet12:
@@ -209,7 +209,7 @@ public static class CommandMapper
                     // Absolute gallons, clamped to 0-2000. tank (0-6) indexes both TankVars and
                     // the pending id 228 + tank.
                     int gal = Math.Clamp(delta, 0, 2000);
-                    pending?.Sent(228 + tank, gal);
+                    pending?.Sent(Ids.Tank0 + tank, gal);
                     return new SimAction("", (uint)gal, $"fuel tank {tank + 1}: {gal} gal") { SetVar = MsfsMapping.TankVars[tank], SetUnits = "gallons" };
                 }
             case Command.GpsObs: { uint v = Deg(delta); return new("GPS_OBS_SET", v, $"GPS OBS course {v:000}°"); }
@@ -231,7 +231,7 @@ public static class CommandMapper
             case Command.FuelShutoff:
                 {
                     // Only toggles when the valve isn't already in the wanted state
-                    float shutoff = s.Get(129);
+                    float shutoff = s.Get(Ids.FuelShutoff);
                     // An unknown (NaN) valve state always toggles.
                     return !float.IsNaN(shutoff) && (shutoff != 0) == (delta != 0)
                         ? null
@@ -268,41 +268,41 @@ public static class CommandMapper
             case Command.Flaps:
                 {
                     // Whole notches, sent as a position of 0-16383
-                    float n = Wfile(135), max = s.Get(136);
+                    float n = Current(Ids.FlapsIndex), max = s.Get(Ids.FlapsPositions);
                     // A max below 1 would divide by zero or mean there are no flap notches, so
                     // nothing is sent.
                     if (float.IsNaN(n) || float.IsNaN(max) || max < 1) return null;
                     double v = Math.Clamp(Math.Round(n) + delta, 0, max);
-                    pending?.Sent(135, v);
+                    pending?.Sent(Ids.FlapsIndex, v);
                     // Notch 2 of 4 is 0.5 × 16383 = 8191.5, which rounds to even as 8192.
                     return new("FLAPS_SET", (uint)Math.Round(v / max * 16383.0), $"flaps {v:0} of {max:0}");
                 }
             case Command.ElevTrim:
                 {
-                    float pos = Wfile(138);
+                    float pos = Current(Ids.ElevTrim);
                     if (float.IsNaN(pos)) return null;
                     // Steps in whole percent while pending keeps -1 to 1, e.g. 0.25 with delta 3
                     // gives 0.28.
                     double v = Math.Clamp(Math.Round(pos * 100) + delta, -100, 100) / 100.0;
-                    pending?.Sent(138, v);
+                    pending?.Sent(Ids.ElevTrim, v);
                     // Negative trim goes through int, so the uint carries its two's-complement
                     // bits: -1.0 sends -16383, which is 4294950913.
                     return new("ELEVATOR_TRIM_SET", (uint)(int)Math.Round(v * 16383.0), $"elevator trim {v * 100:+0;-0;0} %");
                 }
             case Command.RudderTrim:
                 {
-                    float pos = Wfile(139);
+                    float pos = Current(Ids.RudderTrim);
                     if (float.IsNaN(pos)) return null;
                     double v = Math.Clamp(Math.Round(pos * 100) + delta, -100, 100) / 100.0;
-                    pending?.Sent(139, v);
+                    pending?.Sent(Ids.RudderTrim, v);
                     return new("RUDDER_TRIM_SET", (uint)(int)Math.Round(v * 16383.0), $"rudder trim {v * 100:+0;-0;0} %");
                 }
             // Propeller and cowl flaps share the same handling
             case Command.PropLever or Command.CowlFlaps:
                 {
                     bool prop = cmd == Command.PropLever;
-                    int id = prop ? 256 : 257;
-                    float frac = Wfile(id);
+                    int id = prop ? Ids.PropLever : Ids.CowlFlaps;
+                    float frac = Current(id);
                     if (float.IsNaN(frac)) return null;
                     double v = Math.Clamp(Math.Round(frac * 100) + delta, 0, 100) / 100.0;
                     pending?.Sent(id, v);
@@ -312,10 +312,10 @@ public static class CommandMapper
                 }
             case Command.Throttle:
                 {
-                    float frac = Wfile(260);
+                    float frac = Current(Ids.Throttle);
                     if (float.IsNaN(frac)) return null;
                     double v = Math.Clamp(Math.Round(frac * 100) + delta, 0, 100) / 100.0;
-                    pending?.Sent(260, v);
+                    pending?.Sent(Ids.Throttle, v);
                     return new("THROTTLE1_SET", (uint)Math.Round(v * 16383.0), $"throttle {v * 100:0} %");
                 }
             case Command.XpdrCode:
@@ -323,11 +323,11 @@ public static class CommandMapper
                     // The sim takes the code as BCD; the pending value stays a plain 0-7777
                     uint? bcd = MsfsMapping.XpdrBco(delta);
                     // A null from XpdrBco sends nothing and leaves pending unchanged.
-                    return bcd == null ? null : Req(163, delta, new SimAction("XPNDR_SET", bcd.Value, $"transponder {delta:0000}"));
+                    return bcd == null ? null : Req(Ids.XpdrCode, delta, new SimAction("XPNDR_SET", bcd.Value, $"transponder {delta:0000}"));
                 }
             // The transponder mode is written as a sim variable, not sent as an event
             case Command.XpdrMode when delta is >= 0 and <= 4:
-                pending?.Sent(164, delta);
+                pending?.Sent(Ids.XpdrMode, delta);
                 return new SimAction("", (uint)delta, "transponder " + new[] { "OFF", "STBY", "TEST", "ON", "ALT" }[delta]) { SetVar = "TRANSPONDER STATE:1" };
             case Command.XpdrIdent: return new("XPNDR_IDENT_ON", 0, "transponder IDENT");
             case Command.ComMic:
@@ -366,27 +366,27 @@ public static class CommandMapper
             case Command.ApWheel:
                 {
                     // What the wheel adjusts = the held mode (VS wins over IAS)
-                    int held = (int)(Wfile(170) is float hm && !float.IsNaN(hm) ? hm : 0);
+                    int held = (int)(Current(Ids.ApModes) is float hm && !float.IsNaN(hm) ? hm : 0);
                     // VS is tested before IAS, so it wins when both bits are set.
                     if ((held & 0x100) != 0)
                     {
-                        float cur = Wfile(171);
+                        float cur = Current(Ids.ApVs);
                         if (float.IsNaN(cur)) return null;
                         // Math.Round rounds halves to even, so a current -450 fpm snaps to -400
                         // before the step.
                         double v = Math.Clamp(Math.Round(cur / 100.0) * 100 + delta * 100, -3000, 3000);
                         // Negative vertical speeds pass through the int cast as two's-complement
                         // bits, like the trims.
-                        return Req(171, v, new("AP_VS_VAR_SET_ENGLISH", (uint)(int)v, $"vertical speed {v:+0;-0;0} fpm"));
+                        return Req(Ids.ApVs, v, new("AP_VS_VAR_SET_ENGLISH", (uint)(int)v, $"vertical speed {v:+0;-0;0} fpm"));
                     }
                     if ((held & 0x200) != 0)
                     {
-                        float cur = Wfile(13);
+                        float cur = Current(Ids.SelSpd);
                         if (float.IsNaN(cur)) return null;
                         // delta is subtracted here but added in the VS branch, so one wheel
                         // direction raises VS and lowers the target speed.
                         double v = Math.Max(0, Math.Round(cur) - delta);
-                        return Req(13, v, new("AP_SPD_VAR_SET", (uint)v, $"speed {v:0} kt"));
+                        return Req(Ids.SelSpd, v, new("AP_SPD_VAR_SET", (uint)v, $"speed {v:0} kt"));
                     }
                     return delta > 0 ? new SimAction("AP_PITCH_REF_INC_UP", 0, "pitch up") : new SimAction("AP_PITCH_REF_INC_DN", 0, "pitch down");
                 }
@@ -404,12 +404,12 @@ public static class CommandMapper
             case Command.AdfTune:
                 {
                     // 1 kHz steps, wrapping within 190-1799 kHz
-                    float cur = Wfile(175);
+                    float cur = Current(Ids.AdfStby);
                     if (float.IsNaN(cur)) return null;
                     // 190-1799 holds 1610 values, so 1799 + 1 wraps to 190 and 190 - 1 wraps to
                     // 1799.
                     int khz = (int)(190 + (((int)Math.Round(cur) - 190 + delta) % 1610 + 1610) % 1610);
-                    pending?.Sent(175, khz);
+                    pending?.Sent(Ids.AdfStby, khz);
                     return new SimAction("ADF_STBY_SET", MsfsMapping.BcdHz(khz * 1000L), $"ADF standby {khz} kHz");
                 }
             case Command.AdfSwap: return new("ADF1_RADIO_SWAP", 0, "ADF swap");

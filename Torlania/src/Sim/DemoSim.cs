@@ -67,13 +67,13 @@ public sealed class DemoSim : ISimSource {
         new Dictionary<string, AirportInfo>
         {
             ["LIML"] = new AirportInfo("LIML",
-                [new Runway("17/35", 176, 8005, 197, 45.4451, 9.2767, (byte)4)],
+                [new Runway("17/35", 176, 8005, 197, 45.4451, 9.2767, 4)],
                 [new AirportFrequency(1, 121850),
                  new AirportFrequency(6, 118100),
                  new AirportFrequency(5, 121800),
                  new AirportFrequency(8, 126750)], "Milan Linate"),
             ["LIME"] = new AirportInfo("LIME",
-                [new Runway("10/28", 104, 9564, 148, 45.6689, 9.7003, (byte)4)],
+                [new Runway("10/28", 104, 9564, 148, 45.6689, 9.7003, 4)],
                 [new AirportFrequency(1, 128350),
                  new AirportFrequency(6, 120375),
                  new AirportFrequency(5, 121775)], "Bergamo Orio al Serio"),
@@ -84,10 +84,10 @@ public sealed class DemoSim : ISimSource {
                  new AirportFrequency(6, 119000),
                  new AirportFrequency(5, 121900)], "Milan Malpensa"),
             ["LIMB"] = new AirportInfo("LIMB",
-                [new Runway("18/36", 180, 3500, 82, 45.5422, 9.2033, (byte)4)],
+                [new Runway("18/36", 180, 3500, 82, 45.5422, 9.2033, 4)],
                 [new AirportFrequency(6, 120250)], "Milan Bresso"),
             ["LILV"] = new AirportInfo("LILV",
-                [new Runway("01/19", 10, 2600, 98, 45.7206, 9.5947, (byte)1)],
+                [new Runway("01/19", 10, 2600, 98, 45.7206, 9.5947, 1)],
                 [new AirportFrequency(4, 130500)], "Valbrembo"),
         };
 
@@ -95,16 +95,16 @@ public sealed class DemoSim : ISimSource {
     // per transition.
     static readonly PlanPoint[] demoFixes =
     [
-        new("ORA01", 3, 45.70, 9.80),
-        new("ORA02", 3, 45.78, 9.95),
-        new("BG280", 3, 45.6585, 9.8590, 3000),
-        new("BG100", 3, 45.6790, 9.5410, 3000),
-        new("ARB01", 3, 45.55, 9.40),
-        new("ARB02", 3, 45.60, 9.55),
-        new("LN350", 3, 45.3550, 9.2720, 3000),
-        new("LN170", 3, 45.5350, 9.2810, 3000),
-        new("LND01", 3, 45.52, 9.18),
-        new("LNA01", 3, 45.30, 9.35),
+        new("ORA01", PlanPoint.Waypoint, 45.70, 9.80),
+        new("ORA02", PlanPoint.Waypoint, 45.78, 9.95),
+        new("BG280", PlanPoint.Waypoint, 45.6585, 9.8590, 3000),
+        new("BG100", PlanPoint.Waypoint, 45.6790, 9.5410, 3000),
+        new("ARB01", PlanPoint.Waypoint, 45.55, 9.40),
+        new("ARB02", PlanPoint.Waypoint, 45.60, 9.55),
+        new("LN350", PlanPoint.Waypoint, 45.3550, 9.2720, 3000),
+        new("LN170", PlanPoint.Waypoint, 45.5350, 9.2810, 3000),
+        new("LND01", PlanPoint.Waypoint, 45.52, 9.18),
+        new("LNA01", PlanPoint.Waypoint, 45.30, 9.35),
     ];
     static readonly Dictionary<string, (string Level, string Name, string[] Fixes)[]> demoProcs = new()
     {
@@ -151,49 +151,49 @@ public sealed class DemoSim : ISimSource {
         double tas = ias * 1.08;
         double vs = 270 * Math.Cos(t * 0.03);
 
-        v[9] = (float)Wrap(hdgT);
-        v[10] = (float)Wrap(hdgT + 8);                          // reference swung right
-        v[3] = (float)ias; v[4] = (float)tas; v[5] = (float)(tas - 8);
+        v[Ids.Hdg] = Wrap(hdgT);
+        v[Ids.Trk] = Wrap(hdgT + 8);                          // reference swung right
+        v[Ids.Ias] = (float)ias; v[Ids.Tas] = (float)tas; v[Ids.Gs] = (float)(tas - 8);
         // The 3.6 amplitude in bank is the derivative of hdgT (60 × 0.06), so it is the turn rate
         // in degrees per second. This line is the coordinated-turn bank atan(v·ω/g), with 0.5144
         // turning knots into m/s and 0.01745 and 57.3 converting between degrees and radians. At
         // 118.8 kt TAS and 3.6°/s: 61.1 m/s × 0.0628 / 9.81 ≈ 0.39, about 21°.
-        v[1] = (float)(Math.Atan(tas * 0.5144 * bank * 0.01745 / 9.81) * 57.3); // bank hangs from the speed
-        v[30] = (float)bank;
-        v[2] = (float)(0.15 * Math.Sin(t * 0.3));
-        v[6] = (float)(2000 + 150 * Math.Sin(t * 0.03));
-        v[7] = (float)vs;
-        v[0] = (float)(2.5 + vs / 250);
+        v[Ids.Roll] = (float)(Math.Atan(tas * 0.5144 * bank * 0.01745 / 9.81) * 57.3); // bank hangs from the speed
+        v[Ids.TurnRate] = (float)bank;
+        v[Ids.Slip] = (float)(0.15 * Math.Sin(t * 0.3));
+        v[Ids.Alt] = (float)(2000 + 150 * Math.Sin(t * 0.03));
+        v[Ids.Vs] = (float)vs;
+        v[Ids.Pitch] = (float)(2.5 + vs / 250);
 
         lock (gate) {
-            v[8] = (float)baro; v[11] = (float)selHdg; v[12] = (float)selAlt; v[13] = (float)selSpd;
-            v[14] = gpsDrivesNav1 ? 0 : 1; v[17] = (float)(gpsDrivesNav1 ? crsGps : crsNav); }
-        v[15] = 0; v[16] = 1;
-        v[18] = (float)(1.6 * Math.Sin(t * 0.2)); v[19] = 1;     // GS alive
-        v[20] = gpsDrivesNav1 ? 1 : 0;
-        v[21] = (float)(1.2 * Math.Sin(t * 0.15 + 1));
-        // v[22] falls from 14.7 by 3 over every minute. v[23] is the minutes to go at groundspeed
-        // v[5]: 14.7 / 110.8 × 60 ≈ 8.
-        v[22] = (float)(14.7 - (t % 60) * 0.05); v[23] = v[22] / v[5] * 60;
-        v[26] = 1; v[27] = v[0] + (float)(1.5 * Math.Sin(t * 0.25));
-        v[28] = v[1] + (float)(6 * Math.Sin(t * 0.18 + 0.5));
-        v[29] = 0;
-        s.Texts[25] = gpsDrivesNav1 ? "LPV" : "";
+            v[Ids.Baro] = (float)baro; v[Ids.SelHdg] = (float)selHdg; v[Ids.SelAlt] = (float)selAlt; v[Ids.SelSpd] = (float)selSpd;
+            v[Ids.NavSrc] = gpsDrivesNav1 ? 0 : 1; v[Ids.Crs] = (float)(gpsDrivesNav1 ? crsGps : crsNav); }
+        v[Ids.NavIsLoc] = 0; v[Ids.NavValid] = 1;
+        v[Ids.Cdi] = (float)(1.6 * Math.Sin(t * 0.2)); v[Ids.ToFrom] = 1;     // GS alive
+        v[Ids.GsValid] = gpsDrivesNav1 ? 1 : 0;
+        v[Ids.GsDev] = (float)(1.2 * Math.Sin(t * 0.15 + 1));
+        // v[Ids.Dist] falls from 14.7 by 3 over every minute. v[Ids.Ete] is the minutes to go at groundspeed
+        // v[Ids.Gs]: 14.7 / 110.8 × 60 ≈ 8.
+        v[Ids.Dist] = (float)(14.7 - (t % 60) * 0.05); v[Ids.Ete] = v[Ids.Dist] / v[Ids.Gs] * 60;
+        v[Ids.FdOn] = 1; v[Ids.FdPitch] = v[Ids.Pitch] + (float)(1.5 * Math.Sin(t * 0.25));
+        v[Ids.FdRoll] = v[Ids.Roll] + (float)(6 * Math.Sin(t * 0.18 + 0.5));
+        v[Ids.Glide] = 0;
+        s.Texts[Ids.Appr] = gpsDrivesNav1 ? "LPV" : "";
 
-        v[41] = (float)(2350 + 40 * Math.Sin(t * 0.2));
-        v[40] = float.NaN;
-        v[65] = (float)(370 + 8 * Math.Sin(t * 0.1));
-        v[66] = (float)(1380 + 30 * Math.Sin(t * 0.15));
-        v[56] = 72; v[57] = 195; v[59] = 9.8f; v[258] = (float)(118 + 3 * Math.Sin(t * 0.2));
-        v[259] = float.NaN; v[60] = 5;
+        v[Ids.Rpm] = (float)(2350 + 40 * Math.Sin(t * 0.2));
+        v[Ids.Man] = float.NaN;
+        v[Ids.ChtAll] = (float)(370 + 8 * Math.Sin(t * 0.1));
+        v[Ids.EgtAll] = (float)(1380 + 30 * Math.Sin(t * 0.15));
+        v[Ids.OilP] = 72; v[Ids.OilT] = 195; v[Ids.FuelF] = 9.8f; v[Ids.EnginePower] = (float)(118 + 3 * Math.Sin(t * 0.2));
+        v[Ids.Coolant] = float.NaN; v[Ids.Vac] = 5;
         // Reaches zero after about 17 100 s and stays there.
-        v[61] = (float)Math.Max(0, 24 - t * 0.0014);
-        v[62] = (float)Math.Max(0, 24 - t * 0.0014);
-        v[63] = 6; v[64] = 28.1f;
+        v[Ids.FuelL] = (float)Math.Max(0, 24 - t * 0.0014);
+        v[Ids.FuelR] = (float)Math.Max(0, 24 - t * 0.0014);
+        v[Ids.Amps] = 6; v[Ids.Volts] = 28.1f;
 
         // VOR 1's reciprocal radial, wobbling a little.
-        v[1000] = (float)Wrap(crsNav + 180 + 4 * Math.Sin(t * 0.2));
-        v[1001] = (float)crsNav;
+        v[MsfsMapping.NavRadialId] = (float)Wrap(crsNav + 180 + 4 * Math.Sin(t * 0.2));
+        v[MsfsMapping.NavObsId] = (float)crsNav;
 
         // Integrate the track on the ground.
         var dt = Math.Clamp(t - lastT, 0, 1); lastT = t;
@@ -209,105 +209,106 @@ public sealed class DemoSim : ISimSource {
         if (lat > NextLat - 0.02) { lat = PrevLat; lon = PrevLon; }
         double dLat = (NextLat - lat) * 60, dLon = (NextLon - lon) * 60 * Math.Cos(lat * Math.PI / 180);
         double dist = Math.Sqrt(dLat * dLat + dLon * dLon);
-        v[110] = (float)lat; v[111] = (float)lon; v[123] = Ids.Fine(lat); v[124] = Ids.Fine(lon);
-        v[114] = (float)PrevLat; v[115] = (float)PrevLon; v[112] = (float)NextLat; v[113] = (float)NextLon;
-        v[116] = 1;
+        v[Ids.Lat] = (float)lat; v[Ids.Lon] = (float)lon; v[Ids.LatFine] = Ids.Fine(lat); v[Ids.LonFine] = Ids.Fine(lon);
+        v[Ids.WpPrevLat] = (float)PrevLat; v[Ids.WpPrevLon] = (float)PrevLon; v[Ids.WpNextLat] = (float)NextLat; v[Ids.WpNextLon] = (float)NextLon;
+        v[Ids.PlanActive] = 1;
         // Atan2(east, north) gives a bearing clockwise from north, matching the heading
         // convention.
-        v[117] = Wrap(Math.Atan2(dLon, dLat) * 180 / Math.PI);
-        v[118] = (float)dist;
-        v[119] = (float)(dist / (tas - 8) * 60);
-        s.Texts[120] = "LIML";
-        s.Texts[201] = "I-CRSK"; s.Texts[202] = "Cessna Skyhawk (demo)";
-        v[203] = 0; v[204] = 0; v[205] = 40; v[206] = 48;
-        v[207] = 124; v[208] = 55; s.Texts[209] = "C172";
-        for (var i = 0; i < WbNames.Length; i++) s.Texts[243 + i] = WbNames[i];
+        v[Ids.Dtk] = Wrap(Math.Atan2(dLon, dLat) * 180 / Math.PI);
+        v[Ids.WpDist] = (float)dist;
+        v[Ids.WpEte] = (float)(dist / (tas - 8) * 60);
+        s.Texts[Ids.WpPrev] = "LIML";
+        s.Texts[Ids.AtcId] = "I-CRSK"; s.Texts[Ids.AircraftName] = "Cessna Skyhawk (demo)";
+        v[Ids.EngineType] = 0; v[Ids.Helicopter] = 0; v[Ids.DesignVs0] = 40; v[Ids.DesignVs1] = 48;
+        v[Ids.DesignVc] = 124; v[Ids.DesignVr] = 55; s.Texts[Ids.AircraftModel] = "C172";
+        for (var i = 0; i < WbNames.Length; i++) s.Texts[Ids.WbStationName0 + i] = WbNames[i];
 
         // controls settle towards where the setter left them
         lock (gate) {
             var flapsTarget = (double)flapsIndex * 10;
             // Flaps move at most 2° per second towards 10° per position, so 0 → 30° takes 15 s.
             flapsAngle += Math.Clamp(flapsTarget - flapsAngle, -2 * dt, 2 * dt);
-            v[130] = 1; v[131] = v[132] = v[133] = 1; v[134] = 0;
-            v[135] = flapsIndex; v[136] = 3; v[137] = (float)flapsAngle;
-            v[138] = (float)elevTrim; v[139] = (float)rudderTrim; v[256] = (float)propLever;
-            v[257] = (float)cowlFlaps; v[260] = (float)throttle; v[140] = 0; }
+            v[Ids.GearHandle] = 1; v[Ids.GearNose] = v[Ids.GearLeft] = v[Ids.GearRight] = 1; v[Ids.GearRetractable] = 0;
+            v[Ids.FlapsIndex] = flapsIndex; v[Ids.FlapsPositions] = 3; v[Ids.FlapsAngle] = (float)flapsAngle;
+            v[Ids.ElevTrim] = (float)elevTrim; v[Ids.RudderTrim] = (float)rudderTrim; v[Ids.PropLever] = (float)propLever;
+            v[Ids.CowlFlaps] = (float)cowlFlaps; v[Ids.Throttle] = (float)throttle; v[Ids.AileronTrim] = 0; }
 
         // Two radios, each with its flags, plus the system that runs through
         // them: the transponder, the intercom and the autopilot.
         lock (gate) {
         // Each 4° the course is turned away from 50 moves the needle by one unit, within ±2.5.
-        v[141] = (float)Math.Clamp(1.6 * Math.Sin(t * 0.2) + (crsNav - 50) / 4, -2.5, 2.5);
-        v[142] = 1; v[143] = 1;          // NAV1 has a station; its GS is the live one
-        v[144] = (float)crsNav;
+        v[Ids.Nav1Cdi] = (float)Math.Clamp(1.6 * Math.Sin(t * 0.2) + (crsNav - 50) / 4, -2.5, 2.5);
+        v[Ids.Nav1ToFrom] = 1; v[Ids.Nav1Valid] = 1;          // NAV1 has a station; its GS is the live one
+        v[Ids.Nav1Obs] = (float)crsNav;
         // Same scheme around a course of 165.
-        v[145] = (float)Math.Clamp(-0.8 + (crsNav2 - 165) / 4, -2.5, 2.5);  // NAV2 carries the ILS
-        v[146] = 2; v[147] = 1;
-        v[148] = (float)crsNav2;
-        v[1002] = (float)crsNav2;
-        v[154] = 1;
-        v[155] = (float)(18 - 6 * Math.Sin(t * 0.02));
-        v[156] = 1;
-        v[157] = (float)(9 + 6 * Math.Sin(t * 0.02));
+        v[Ids.Nav2Cdi] = (float)Math.Clamp(-0.8 + (crsNav2 - 165) / 4, -2.5, 2.5);  // NAV2 carries the ILS
+        v[Ids.Nav2ToFrom] = 2; v[Ids.Nav2Valid] = 1;
+        v[Ids.Nav2Obs] = (float)crsNav2;
+        v[MsfsMapping.Nav2ObsId] = (float)crsNav2;
+        v[Ids.Nav1HasDme] = 1;
+        v[Ids.Nav1Dme] = (float)(18 - 6 * Math.Sin(t * 0.02));
+        v[Ids.Nav2HasDme] = 1;
+        v[Ids.Nav2Dme] = (float)(9 + 6 * Math.Sin(t * 0.02));
         // Idents appear only for the demo's own frequencies; any other tuning shows an empty name.
-        s.Texts[150] = act[0] == 118100 ? "LIML TWR" : act[0] == 120375 ? "LIME TWR" : "";
-        s.Texts[151] = act[1] == 121500 ? "GUARD" : "";
-        s.Texts[152] = act[2] == 116650 ? "LIN" : act[2] == 113700 ? "SRN" : "";
-        s.Texts[153] = act[3] == 113700 ? "SRN" : act[3] == 115800 ? "MIL" : "";
+        s.Texts[Ids.Com1Station] = act[0] == 118100 ? "LIML TWR" : act[0] == 120375 ? "LIME TWR" : "";
+        s.Texts[Ids.Com2Station] = act[1] == 121500 ? "GUARD" : "";
+        s.Texts[Ids.Nav1Station] = act[2] == 116650 ? "LIN" : act[2] == 113700 ? "SRN" : "";
+        s.Texts[Ids.Nav2Station] = act[3] == 113700 ? "SRN" : act[3] == 115800 ? "MIL" : "";
         // Transponder and intercom follow the client's actions.
-        v[163] = xpdrCode; v[164] = xpdrMode; v[165] = DateTime.UtcNow < identUntil ? 1 : 0;
+        v[Ids.XpdrCode] = xpdrCode; v[Ids.XpdrMode] = xpdrMode; v[Ids.XpdrIdent] = DateTime.UtcNow < identUntil ? 1 : 0;
         // A radio is heard when its receive flag is on or when it is the transmit radio.
-        v[166] = mic; v[167] = (rx1 || mic == 1) ? 1 : 0; v[168] = (rx2 || mic == 2) ? 1 : 0;
+        v[Ids.ComMic] = mic; v[Ids.Com1Receive] = (rx1 || mic == 1) ? 1 : 0; v[Ids.Com2Receive] = (rx2 || mic == 2) ? 1 : 0;
         // indicated altitude shifts with the baro setting
-        v[169] = v[6] - (float)((baro - 29.92) * 1000);
-        v[170] = apModes; v[171] = (float)apVs;
+        v[Ids.PressAlt] = v[Ids.Alt] - (float)((baro - 29.92) * 1000);
+        v[Ids.ApModes] = apModes; v[Ids.ApVs] = (float)apVs;
         // Every 48 s cycles through eight 6-second slots. Slots 0–2 give 1–3, the rest 0.
-        v[172] = (int)(t / 6) % 8 is var arm && arm < 3 ? arm + 1 : 0;
-        v[173] = audio;
+        v[Ids.Marker] = (int)(t / 6) % 8 is var arm && arm < 3 ? arm + 1 : 0;
+        v[Ids.AudioKeys] = audio;
 
-        v[189] = 2;
-        v[161] = (float)(1234.5 + t / 3600);
+        v[Ids.Engines] = 2;
+        v[Ids.TachHours] = (float)(1234.5 + t / 3600);
         // secondary gauges track their primaries with a small error
         foreach (var (read, at, k) in new (int Read, int At, float K)[]
-            { (40, 180, .985f), (41, 181, .99f), (65, 186, 1.03f), (66, 187, .98f),
-              (56, 182, 1.04f), (57, 183, 1.02f), (58, 184, 1.0f), (59, 185, .97f), (161, 188, 1.0f) })
+            { (Ids.Man, Ids.Man2, .985f), (Ids.Rpm, Ids.Rpm2, .99f), (Ids.ChtAll, Ids.ChtAll2, 1.03f), (Ids.EgtAll, Ids.EgtAll2, .98f),
+              (Ids.OilP, Ids.OilP2, 1.04f), (Ids.OilT, Ids.OilT2, 1.02f), (Ids.FuelP, Ids.FuelP2, 1.0f), (Ids.FuelF, Ids.FuelF2, .97f),
+              (Ids.TachHours, Ids.TachHours2, 1.0f) })
             if (v.TryGetValue(read, out var m)) v[at] = m * k;
-        if (v.TryGetValue(9, out var hdg)) v[190] = (float)(((hdg + 3 * Math.Sin(t * 0.7)) % 360 + 360) % 360);
-        v[192] = 16; v[193] = 3.5f; v[194] = 110;
-        v[195] = (float)(8 + 2 * Math.Sin(t * 0.05));
-        v[196] = 1; v[197] = 1;
-        v[198] = 28;
-        v[199] = 0;
+        if (v.TryGetValue(Ids.Hdg, out var hdg)) v[Ids.Compass] = (float)(((hdg + 3 * Math.Sin(t * 0.7)) % 360 + 360) % 360);
+        v[Ids.StallAoa] = 16; v[Ids.MagVar] = 3.5f; v[Ids.WindDir] = 110;
+        v[Ids.WindSpd] = (float)(8 + 2 * Math.Sin(t * 0.05));
+        v[Ids.Battery] = 1; v[Ids.AvionicsSwitch] = 1;
+        v[Ids.AvionicsBus] = 28;
+        v[Ids.PanelLight] = 0;
         foreach (var (key, val) in new (int key, float val)[]
         {
-            (67, 1), (68, 1), (69, 1),
-            (70, 0), (71, 0), (72, 0),
-            (73, 0), (74, 0.75f), (75, 3), (76, 0),
-            (77, 0), (78, 1), (253, 0),
+            (Ids.LightBeacon, 1), (Ids.LightNav, 1), (Ids.LightStrobe, 1),
+            (Ids.LightLanding, 0), (Ids.LightTaxi, 0), (Ids.ParkingBrake, 0),
+            (Ids.FuelPump, 0), (Ids.Mixture, 0.75f), (Ids.Magnetos, 3), (Ids.PitotHeat, 0),
+            (Ids.CarbHeat, 0), (Ids.Alternator, 1), (Ids.Doors, 0),
         }) v[key] = val;
         // Called inside the lock because it reads wbLoad and wbFuel, which Send changes.
         DemoWeightAndBalance(v);
 
-        v[191] = (float)(4 + 5 * Math.Max(0, Math.Sin(t * 0.03)) + 0.4 * Math.Sin(t * 0.9));
-        v[178] = (float)Math.Clamp(0.6 * Math.Sin(t * 0.05), -2.5, 2.5);
-        v[1003] = 345;
-        v[174] = adfActive; v[175] = adfStby;
+        v[Ids.Aoa] = (float)(4 + 5 * Math.Max(0, Math.Sin(t * 0.03)) + 0.4 * Math.Sin(t * 0.9));
+        v[Ids.GpsCdi] = (float)Math.Clamp(0.6 * Math.Sin(t * 0.05), -2.5, 2.5);
+        v[MsfsMapping.Nav2RadialId] = 345;
+        v[Ids.AdfActive] = adfActive; v[Ids.AdfStby] = adfStby;
         // Only the 362 tuning, the BG NDB, gives a moving bearing and a signal flag. Anything else
         // reads 90 with no signal.
-        v[176] = adfActive == 362 ? (float)((40 - 15 * Math.Sin(t * 0.05) + 360) % 360) : 90;
-        v[177] = adfActive == 362 ? 1 : 0;
+        v[Ids.AdfBearing] = adfActive == 362 ? (float)((40 - 15 * Math.Sin(t * 0.05) + 360) % 360) : 90;
+        v[Ids.AdfValid] = adfActive == 362 ? 1 : 0;
         }
 
         s.Airports = airports; s.Navaids = navaids; s.AirportInfos = infos;
         var now = DateTime.UtcNow;
-        v[121] = (float)now.TimeOfDay.TotalSeconds;
-        v[122] = now.DayOfYear;
+        v[Ids.ZuluTime] = (float)now.TimeOfDay.TotalSeconds;
+        v[Ids.ZuluDay] = now.DayOfYear;
         // 2° per 1000 ft from 15 °C: 2000 ft reads 11.
-        v[158] = (float)(15 - v[6] / 1000 * 2);
-        v[159] = 0;
-        // Local time, while v[121] is UTC.
-        v[160] = (float)DateTime.Now.TimeOfDay.TotalSeconds;
-        v[162] = v[6];
+        v[Ids.Oat] = (float)(15 - v[Ids.Alt] / 1000 * 2);
+        v[Ids.OnGround] = 0;
+        // Local time, while v[Ids.ZuluTime] is UTC.
+        v[Ids.LocalTime] = (float)DateTime.Now.TimeOfDay.TotalSeconds;
+        v[Ids.TrueAlt] = v[Ids.Alt];
         var traffic = new List<Traffic>();
         // two circling around the aircraft, on opposite sides
         for (var i = 0; i < 2; i++) {
@@ -316,19 +317,19 @@ public sealed class DemoSim : ISimSource {
             double ang = t * 0.02 + i * Math.PI, radius = 3 + i * 4;
             traffic.Add(new Traffic(i == 0 ? "I-AMCO" : "I-BLUE", lat + radius * Math.Cos(ang) / 60,
                 lon + radius * Math.Sin(ang) / (60 * Math.Cos(lat * Math.PI / 180)),
-                v[6] + (i == 0 ? 700 : -1500), 95, (ang * 180 / Math.PI + 90) % 360, i == 0 ? 0 : 600));
+                v[Ids.Alt] + (i == 0 ? 700 : -1500), 95, (ang * 180 / Math.PI + 90) % 360, i == 0 ? 0 : 600));
         }
         // one ahead on the track, closing in and starting over every two minutes
         double closing = 8 - t % 120 / 120 * 8, trk = (hdgT + 8) * Math.PI / 180;
         traffic.Add(new Traffic("AZA123", lat + closing * Math.Cos(trk) / 60,
             lon + closing * Math.Sin(trk) / (60 * Math.Cos(lat * Math.PI / 180)),
-            v[6] + 300, 140, (hdgT + 188) % 360, -400));
+            v[Ids.Alt] + 300, 140, (hdgT + 188) % 360, -400));
         s.Traffic = traffic;
-        s.Texts[24] = "LIME";
+        s.Texts[Ids.Wpt] = "LIME";
 
         lock (gate) {
-            var freqs = new[] { 100, 102, 104, 106 };
-            var stbys = new[] { 101, 103, 105, 107 };
+            var freqs = new[] { Ids.Com1, Ids.Com2, Ids.Nav1, Ids.Nav2 };
+            var stbys = new[] { Ids.Com1Sby, Ids.Com2Sby, Ids.Nav1Sby, Ids.Nav2Sby };
             for (var i = 0; i < 4; i++) { v[freqs[i]] = act[i]; v[stbys[i]] = sby[i]; } }
         // The snapshot is built outside the lock and published by one swap. Latest hands out
         // clones, so readers never share this instance.
@@ -340,26 +341,26 @@ public sealed class DemoSim : ISimSource {
         // Empty weight and moment, an arm of 39.2 in. Station loads and fuel add to both, so the
         // CG below is moment / weight.
         double weight = 1680, moment = 65856;
-        v[210] = WbNames.Length;
+        v[Ids.WbStations] = WbNames.Length;
         // Thirteen station slots are always written; those past the five named ones read 0.
         for (var i = 0; i < 13; i++) {
             var load = i < wbLoad.Length ? wbLoad[i] : 0;
             v[Ids.WbStation(i)] = (float)load;
             if (i < wbLoad.Length) { weight += load; moment += load * WbArms[i]; }
         }
-        for (var i = 0; i < 7; i++) {
-            v[228 + i] = i < 2 ? (float)wbFuel[i] : 0;
-            v[235 + i] = i < 2 ? 28 : 0;
+        for (var i = 0; i < Ids.Tanks; i++) {
+            v[Ids.Tank0 + i] = i < 2 ? (float)wbFuel[i] : 0;
+            v[Ids.TankCap0 + i] = i < 2 ? 28 : 0;
         }
         // 6 lb per gallon, on an arm of 48.
         var fuelLb = (wbFuel[0] + wbFuel[1]) * 6;
         weight += fuelLb; moment += fuelLb * 48;
-        v[221] = (float)weight;
-        v[222] = 1680; v[223] = 2550;
+        v[Ids.TotalWeight] = (float)weight;
+        v[Ids.EmptyWeight] = 1680; v[Ids.MaxGross] = 2550;
         // CG as a percentage over the span 25.9 + 58.8. With the default loads, 95230 lb·in / 2348
         // lb = 40.56, and (40.56 − 25.9) / 58.8 ≈ 24.9 %.
-        v[224] = (float)((moment / weight - 25.9) / 58.8 * 100);
-        v[225] = 15.476191f; v[226] = 36.394558f; v[227] = 6;
+        v[Ids.CgPct] = (float)((moment / weight - 25.9) / 58.8 * 100);
+        v[Ids.CgFwd] = 15.476191f; v[Ids.CgAft] = 36.394558f; v[Ids.FuelPerGal] = 6;
     }
 
     public SimSnapshot Latest() { lock (gate) return latest.Clone(); }
@@ -376,7 +377,7 @@ public sealed class DemoSim : ISimSource {
                 case "TOGGLE_GPS_DRIVES_NAV1": gpsDrivesNav1 = !gpsDrivesNav1; break;
                 case "VOR2_SET": crsNav2 = a.Data % 360; break;
                 // Maps 0..16383 onto positions 0..3, rounded. 16383 → 3, 5461 → 1. This matches
-                // the 3 written to v[136].
+                // the 3 written to v[Ids.FlapsPositions].
                 case "FLAPS_SET": flapsIndex = (int)Math.Round(a.Data / 16383.0 * 3); break;
                 case "ELEVATOR_TRIM_SET": elevTrim = (int)a.Data / 16383.0; break;
                 case "RUDDER_TRIM_SET": rudderTrim = (int)a.Data / 16383.0; break;
@@ -464,9 +465,9 @@ public sealed class DemoSim : ISimSource {
 
     // Every name the selectors could pick resolves to coordinates in the demo too.
     IEnumerable<PlanPoint> DemoFind(string ident) =>
-        airports.Where(a => a.Ident == ident).Select(a => new PlanPoint(a.Ident, 0, a.Lat, a.Lon, (float)a.ElevationFt))
+        airports.Where(a => a.Ident == ident).Select(a => new PlanPoint(a.Ident, PlanPoint.Airport, a.Lat, a.Lon, (float)a.ElevationFt))
             .Concat(navaids.Where(n => n.Ident == ident)
-                .Select(n => new PlanPoint(n.Ident, n.Type == NavaidType.Ndb ? (byte)2 : (byte)1, n.Lat, n.Lon)))
+                .Select(n => new PlanPoint(n.Ident, n.Type == NavaidType.Ndb ? PlanPoint.Ndb : PlanPoint.Vor, n.Lat, n.Lon)))
             .Concat(demoFixes.Where(w => w.Ident == ident));
     public Task<byte[]?> QueryAsync(int kind, string[] args) {
         var ident = args.Length > 0 ? args[0].Trim().ToUpperInvariant() : "";

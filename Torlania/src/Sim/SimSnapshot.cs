@@ -23,14 +23,14 @@ public sealed class SimSnapshot
     public void JetOnPistonPlaces()
     {
         // An absent 203 reads as NaN, and NaN never equals 1, so nothing is copied.
-        if (Get(203) != 1) return;
+        if (Get(Ids.EngineType) != 1) return;
         // A missing 189 is NaN, which fails the comparison and counts as single spool.
-        var twinSpool = Get(189) >= 2;
-        Values[41] = Get(92);
-        Values[65] = Get(94);
+        var twinSpool = Get(Ids.Engines) >= 2;
+        Values[Ids.Rpm] = Get(Ids.N1);
+        Values[Ids.ChtAll] = Get(Ids.Itt);
         // NaN rather than a leftover value marks the second spool as having no reading.
-        Values[181] = twinSpool ? Get(98) : float.NaN;
-        Values[186] = twinSpool ? Get(125) : float.NaN;
+        Values[Ids.Rpm2] = twinSpool ? Get(Ids.N1_2) : float.NaN;
+        Values[Ids.ChtAll2] = twinSpool ? Get(Ids.Itt2) : float.NaN;
     }
 
     public float Get(int id) => Values.TryGetValue(id, out var v) ? v : float.NaN;

@@ -95,17 +95,17 @@ public static class XPlaneMapping
         if (b.Length > 0)
         {
             // Falls back to the description when the name is empty, then cuts to 60 characters.
-            s.Texts[202] = b.Length > 60 ? b.Substring(0, 60) : b;
+            s.Texts[Ids.AircraftName] = b.Length > 60 ? b.Substring(0, 60) : b;
         }
         var c = N(2).Length;
         // The ICAO code is kept only at 2 to 8 characters, upper-cased.
         if (c >= 2 && c <= 8)
         {
-            s.Texts[209] = N(2).ToUpperInvariant();
+            s.Texts[Ids.AircraftModel] = N(2).ToUpperInvariant();
         }
         if (N(3).Length > 0)
         {
-            s.Texts[201] = N(3);
+            s.Texts[Ids.AtcId] = N(3);
         }
     }
 
@@ -332,28 +332,28 @@ public static class XPlaneMapping
         // Slots are written by index. Slots with no X-Plane source get NaN (or 0) on every call
         // instead of keeping their previous value.
         var o = s.Values;
-        o[0] = N("sim/flightmodel/position/theta");
-        o[1] = N("sim/flightmodel/position/phi");
+        o[Ids.Pitch] = N("sim/flightmodel/position/theta");
+        o[Ids.Roll] = N("sim/flightmodel/position/phi");
         // ±8° of slip fills the ball's range: 4° → 0.5, and anything beyond ±8° pins at ±1.
-        o[2] = Math.Clamp(N("sim/cockpit2/gauges/indicators/slip_deg") / 8f, -1, 1);
-        o[3] = N("sim/cockpit2/gauges/indicators/airspeed_kts_pilot");
+        o[Ids.Slip] = Math.Clamp(N("sim/cockpit2/gauges/indicators/slip_deg") / 8f, -1, 1);
+        o[Ids.Ias] = N("sim/cockpit2/gauges/indicators/airspeed_kts_pilot");
         // True airspeed and groundspeed arrive in m/s: 50 m/s → 97.2 kt.
-        o[4] = N("sim/flightmodel/position/true_airspeed") * MsToKt;
-        o[5] = N("sim/flightmodel/position/groundspeed") * MsToKt;
-        o[6] = N("sim/cockpit2/gauges/indicators/altitude_ft_pilot");
-        o[7] = N("sim/flightmodel/position/vh_ind_fpm");
-        o[8] = N("sim/cockpit2/gauges/actuators/barometer_setting_in_hg_pilot"); // inHg
+        o[Ids.Tas] = N("sim/flightmodel/position/true_airspeed") * MsToKt;
+        o[Ids.Gs] = N("sim/flightmodel/position/groundspeed") * MsToKt;
+        o[Ids.Alt] = N("sim/cockpit2/gauges/indicators/altitude_ft_pilot");
+        o[Ids.Vs] = N("sim/flightmodel/position/vh_ind_fpm");
+        o[Ids.Baro] = N("sim/cockpit2/gauges/actuators/barometer_setting_in_hg_pilot"); // inHg
         // display heading: AHARS, else the magnetic heading
         var gyro = N("sim/cockpit2/gauges/indicators/heading_AHARS_deg_mag_pilot");
         // The NaN test covers a missing AHARS value. mag_psi is then wrapped into [0, 360): −10 →
         // 350.
-        o[9] = float.IsNaN(gyro) ? Deg(N("sim/flightmodel/position/mag_psi")) : gyro;
-        o[149] = N("sim/cockpit2/gauges/indicators/heading_vacuum_deg_mag_pilot");
-        o[10] = MsfsMapping.Track(N("sim/cockpit2/gauges/indicators/ground_track_mag_pilot"), o[5]);
-        o[11] = N("sim/cockpit2/autopilot/heading_dial_deg_mag_pilot");
-        o[12] = N("sim/cockpit2/autopilot/altitude_dial_ft");
-        o[13] = N("sim/cockpit2/autopilot/airspeed_dial_kts_mach");
-        o[30] = TurnRate(N("sim/flightmodel/position/Q"), N("sim/flightmodel/position/R"),
+        o[Ids.Hdg] = float.IsNaN(gyro) ? Deg(N("sim/flightmodel/position/mag_psi")) : gyro;
+        o[Ids.DgHdg] = N("sim/cockpit2/gauges/indicators/heading_vacuum_deg_mag_pilot");
+        o[Ids.Trk] = MsfsMapping.Track(N("sim/cockpit2/gauges/indicators/ground_track_mag_pilot"), o[Ids.Gs]);
+        o[Ids.SelHdg] = N("sim/cockpit2/autopilot/heading_dial_deg_mag_pilot");
+        o[Ids.SelAlt] = N("sim/cockpit2/autopilot/altitude_dial_ft");
+        o[Ids.SelSpd] = N("sim/cockpit2/autopilot/airspeed_dial_kts_mach");
+        o[Ids.TurnRate] = TurnRate(N("sim/flightmodel/position/Q"), N("sim/flightmodel/position/R"),
             N("sim/flightmodel/position/phi"), N("sim/flightmodel/position/theta"),
             N("sim/cockpit2/gauges/indicators/turn_rate_heading_deg_pilot"));
 
@@ -361,130 +361,131 @@ public static class XPlaneMapping
         var gps = N("sim/cockpit2/radios/actuators/HSI_source_select_pilot") == 2f;
         var fromTo = N("sim/cockpit2/radios/indicators/hsi_flag_from_to_pilot");
         // navMode is 1 unless the HSI source is 2.
-        o[14] = !gps ? 1 : 0;                                     // navMode
+        o[Ids.NavSrc] = !gps ? 1 : 0;                                     // navMode
         // nav1_frequency_hz holds 10 kHz units, so ×10 gives kHz: 10930 → 109300. IsLocalizer and
-        // o[104] both work on that scale.
-        var navMhz = N("sim/cockpit2/radios/actuators/nav1_frequency_hz") * 10f;
-        o[15] = !gps && IsLocalizer(navMhz) ? 1 : 0;
-        o[16] = float.IsNaN(fromTo) || fromTo == 0f ? 0 : 1;
-        o[17] = N("sim/cockpit2/radios/actuators/hsi_obs_deg_mag_pilot"); // course
-        o[18] = N("sim/cockpit2/radios/indicators/hsi_hdef_dots_pilot"); // lateralCdi
-        o[19] = fromTo; // toFrom
+        // o[Ids.Nav1] both work on that scale.
+        var nav1Khz = N("sim/cockpit2/radios/actuators/nav1_frequency_hz") * 10f;
+        o[Ids.NavIsLoc] = !gps && IsLocalizer(nav1Khz) ? 1 : 0;
+        o[Ids.NavValid] = float.IsNaN(fromTo) || fromTo == 0f ? 0 : 1;
+        o[Ids.Crs] = N("sim/cockpit2/radios/actuators/hsi_obs_deg_mag_pilot"); // course
+        o[Ids.Cdi] = N("sim/cockpit2/radios/indicators/hsi_hdef_dots_pilot"); // lateralCdi
+        o[Ids.ToFrom] = fromTo; // toFrom
         // Valid only when the flag is exactly 0. A missing flag (NaN) gives 0.
-        o[20] = N("sim/cockpit2/radios/indicators/hsi_flag_glideslope_pilot") == 0 ? 1 : 0; // gsValid
-        o[21] = N("sim/cockpit2/radios/indicators/hsi_vdef_dots_pilot"); // gsCdi
-        o[22] = N("sim/cockpit2/radios/indicators/hsi_dme_distance_nm_pilot"); // dme
-        o[23] = float.NaN;
+        o[Ids.GsValid] = N("sim/cockpit2/radios/indicators/hsi_flag_glideslope_pilot") == 0 ? 1 : 0; // gsValid
+        o[Ids.GsDev] = N("sim/cockpit2/radios/indicators/hsi_vdef_dots_pilot"); // gsCdi
+        o[Ids.Dist] = N("sim/cockpit2/radios/indicators/hsi_dme_distance_nm_pilot"); // dme
+        o[Ids.Ete] = float.NaN;
 
         // ─── Flight director ─────────────────────────────────────────────
         // FD "in use" = mode != 0
-        o[26] = N("sim/cockpit2/autopilot/flight_director_mode") >= 1 ? 1 : 0;
-        o[27] = N("sim/cockpit2/autopilot/flight_director_pitch_deg");
-        o[28] = N("sim/cockpit2/autopilot/flight_director_roll_deg");
+        o[Ids.FdOn] = N("sim/cockpit2/autopilot/flight_director_mode") >= 1 ? 1 : 0;
+        o[Ids.FdPitch] = N("sim/cockpit2/autopilot/flight_director_pitch_deg");
+        o[Ids.FdRoll] = N("sim/cockpit2/autopilot/flight_director_roll_deg");
 
         // 1 only when engine 0 is not reported running and the aircraft is not on the ground.
         // Missing values count as false.
-        o[29] = Nf("sim/flightmodel/engine/ENGN_running[0]")
+        o[Ids.Glide] = Nf("sim/flightmodel/engine/ENGN_running[0]")
             || Nf("sim/flightmodel/failures/onground_any") ? 0 : 1;
         var numEng = N("sim/aircraft/engine/acf_num_engines");
         var twin = !float.IsNaN(numEng) && numEng >= 2;
-        o[189] = numEng; // the actual engine count
+        o[Ids.Engines] = numEng; // the actual engine count
         var eType = N("sim/aircraft/prop/acf_en_type[0]");
         // X-Plane engine types other than 0, 1, 2, 4, 5 and 8 give NaN.
-        o[203] = float.IsNaN(eType) ? float.NaN : (int)eType switch
+        o[Ids.EngineType] = float.IsNaN(eType) ? float.NaN : (int)eType switch
         {
             0 or 1 => 0, 2 or 8 => 5, 4 or 5 => 1, _ => float.NaN
         };
         var heli = N("sim/aircraft2/metadata/is_helicopter") >= 1;
-        o[204] = heli ? 1 : 0;
-        o[205] = Sane("sim/aircraft/view/acf_Vso");
-        o[206] = Sane("sim/aircraft/view/acf_Vs");
-        o[207] = Sane("sim/aircraft/view/acf_Vno");
-        o[208] = float.NaN;
+        o[Ids.Helicopter] = heli ? 1 : 0;
+        o[Ids.DesignVs0] = Sane("sim/aircraft/view/acf_Vso");
+        o[Ids.DesignVs1] = Sane("sim/aircraft/view/acf_Vs");
+        o[Ids.DesignVc] = Sane("sim/aircraft/view/acf_Vno");
+        o[Ids.DesignVr] = float.NaN;
         // Slot order is manifold, RPM, CHT, EGT, oil pressure, oil temperature, fuel pressure,
         // fuel flow.
-        Piston(0, 40, 41, 65, 66, 56, 57, 58, 59); Piston(1, 180, 181, 186, 187, 182, 183, 184, 185);
-        o[55] = float.NaN;
+        Piston(0, Ids.Man, Ids.Rpm, Ids.ChtAll, Ids.EgtAll, Ids.OilP, Ids.OilT, Ids.FuelP, Ids.FuelF);
+        Piston(1, Ids.Man2, Ids.Rpm2, Ids.ChtAll2, Ids.EgtAll2, Ids.OilP2, Ids.OilT2, Ids.FuelP2, Ids.FuelF2);
+        o[Ids.Tit] = float.NaN;
         var trqMax = N("sim/aircraft/controls/acf_trq_max_eng");
         // Slot order is N1, N2, ITT, torque %, prop RPM. Turbine captures trqMax, so trqMax must
         // be assigned before these calls.
-        Turbine(0, 92, 93, 94, 95, 96); Turbine(1, 98, 99, 125, 126, 127);
-        o[97] = RotorPct(N(RotorRef), N("sim/aircraft/controls/acf_RSC_redline_prp"), heli);
+        Turbine(0, Ids.N1, Ids.N2, Ids.Itt, Ids.Torque, Ids.PropRpm);
+        Turbine(1, Ids.N1_2, Ids.N2_2, Ids.Itt2, Ids.Torque2, Ids.PropRpm2);
+        o[Ids.RotorRpm] = RotorPct(N(RotorRef), N("sim/aircraft/controls/acf_RSC_redline_prp"), heli);
         s.JetOnPistonPlaces();
-        o[60] = N("sim/cockpit/misc/vacuum"); // inHg
+        o[Ids.Vac] = N("sim/cockpit/misc/vacuum"); // inHg
         // fuel: XP quantities are KILOGRAMS, our snapshot US GALLONS
-        o[61] = N("sim/cockpit2/fuel/fuel_quantity[0]") / KgPerGal;
-        o[62] = N("sim/cockpit2/fuel/fuel_quantity[1]") / KgPerGal;
-        o[63] = N("sim/cockpit2/electrical/battery_amps[0]");
-        o[64] = N("sim/cockpit2/electrical/bus_volts[0]");
-        o[31] = N("sim/cockpit2/electrical/battery_amps[1]");
-        o[32] = N("sim/cockpit2/electrical/generator_amps[0]");
-        o[33] = N("sim/cockpit2/electrical/generator_amps[1]");
-        o[34] = N("sim/cockpit2/pressurization/indicators/pressure_diffential_psi");
-        o[35] = N("sim/cockpit2/pressurization/indicators/cabin_vvi_fpm"); // fpm
-        o[36] = N("sim/cockpit2/pressurization/indicators/cabin_altitude_ft");
+        o[Ids.FuelL] = N("sim/cockpit2/fuel/fuel_quantity[0]") / KgPerGal;
+        o[Ids.FuelR] = N("sim/cockpit2/fuel/fuel_quantity[1]") / KgPerGal;
+        o[Ids.Amps] = N("sim/cockpit2/electrical/battery_amps[0]");
+        o[Ids.Volts] = N("sim/cockpit2/electrical/bus_volts[0]");
+        o[Ids.Amps2] = N("sim/cockpit2/electrical/battery_amps[1]");
+        o[Ids.GenAmps1] = N("sim/cockpit2/electrical/generator_amps[0]");
+        o[Ids.GenAmps2] = N("sim/cockpit2/electrical/generator_amps[1]");
+        o[Ids.CabinDiff] = N("sim/cockpit2/pressurization/indicators/pressure_diffential_psi");
+        o[Ids.CabinRate] = N("sim/cockpit2/pressurization/indicators/cabin_vvi_fpm"); // fpm
+        o[Ids.CabinAlt] = N("sim/cockpit2/pressurization/indicators/cabin_altitude_ft");
         // 4448 N → 1000 lb, and 74570 W → 100 hp.
-        o[37] = N("sim/flightmodel/engine/POINT_thrust[0]") / NewtonsPerLbf; // lb
-        o[258] = N("sim/flightmodel/engine/ENGN_power[0]") / WattsPerHp; // watts → horsepower
-        o[259] = float.NaN;
-        o[260] = Math.Clamp(N(ThrottleRef), 0, 1);
+        o[Ids.Thrust] = N("sim/flightmodel/engine/POINT_thrust[0]") / NewtonsPerLbf; // lb
+        o[Ids.EnginePower] = N("sim/flightmodel/engine/ENGN_power[0]") / WattsPerHp; // watts → horsepower
+        o[Ids.Coolant] = float.NaN;
+        o[Ids.Throttle] = Math.Clamp(N(ThrottleRef), 0, 1);
         // On fixed-wing aircraft these slots are NaN. Transmission oil temperature goes through
         // TempF with a threshold of 160.
-        o[261] = HeliOnly(N("sim/cockpit2/transmissions/indicators/oil_pressure"));
-        o[262] = HeliOnly(TempF(N("sim/cockpit2/transmissions/indicators/oil_temperature"),
+        o[Ids.XmsnOilP] = HeliOnly(N("sim/cockpit2/transmissions/indicators/oil_pressure"));
+        o[Ids.XmsnOilT] = HeliOnly(TempF(N("sim/cockpit2/transmissions/indicators/oil_temperature"),
             N("sim/aircraft/engine/acf_max_OILT"), 160));
-        o[263] = N("sim/cockpit2/gauges/indicators/radio_altimeter_height_ft_pilot");
+        o[Ids.RadioAlt] = N("sim/cockpit2/gauges/indicators/radio_altimeter_height_ft_pilot");
         // vz is negated and vx is not. Both go from m/s to kt: a vz of −10 m/s → 19.4.
-        o[264] = -N("sim/flightmodel/forces/vz_acf_axis") * MsToKt;
-        o[265] = N("sim/flightmodel/forces/vx_acf_axis") * MsToKt;
-        o[266] = HeliOnly(Math.Clamp(N(PropRef), 0, 1));
-        o[267] = HeliOnly(Nf("sim/cockpit2/engine/actuators/governor_on[0]") ? 1 : 0);
-        o[268] = HeliOnly(Math.Clamp(N("sim/cockpit2/switches/clutch_ratio"), 0, 1));
-        o[269] = HeliOnly(Math.Clamp(N("sim/cockpit2/switches/rotor_brake_ratio"), 0, 1));
-        o[270] = HeliOnly(Nf("sim/cockpit2/annunciators/chip_detect") ? 1 : 0);
+        o[Ids.BodyFwd] = -N("sim/flightmodel/forces/vz_acf_axis") * MsToKt;
+        o[Ids.BodyRight] = N("sim/flightmodel/forces/vx_acf_axis") * MsToKt;
+        o[Ids.Collective] = HeliOnly(Math.Clamp(N(PropRef), 0, 1));
+        o[Ids.Governor] = HeliOnly(Nf("sim/cockpit2/engine/actuators/governor_on[0]") ? 1 : 0);
+        o[Ids.Clutch] = HeliOnly(Math.Clamp(N("sim/cockpit2/switches/clutch_ratio"), 0, 1));
+        o[Ids.RotorBrake] = HeliOnly(Math.Clamp(N("sim/cockpit2/switches/rotor_brake_ratio"), 0, 1));
+        o[Ids.Chip] = HeliOnly(Nf("sim/cockpit2/annunciators/chip_detect") ? 1 : 0);
         // Low rotor gives 1, high rotor gives 2, and both give 3.
-        o[271] = HeliOnly((Nf("sim/cockpit2/annunciators/low_rotor") ? 1 : 0)
+        o[Ids.RotorWarn] = HeliOnly((Nf("sim/cockpit2/annunciators/low_rotor") ? 1 : 0)
             + (Nf("sim/cockpit2/annunciators/high_rotor") ? 2 : 0));
-        o[272] = N("sim/cockpit2/engine/indicators/carburetor_temperature_C[0]");
-        o[100] = N("sim/cockpit2/radios/actuators/com1_frequency_hz_833");
-        o[101] = N("sim/cockpit2/radios/actuators/com1_standby_frequency_hz_833");
-        o[102] = N("sim/cockpit2/radios/actuators/com2_frequency_hz_833");
-        o[103] = N("sim/cockpit2/radios/actuators/com2_standby_frequency_hz_833");
-        o[104] = navMhz;
-        var nav1Sdby = N("sim/cockpit2/radios/actuators/nav1_standby_frequency_hz") * 10f;
-        o[105] = nav1Sdby;
-        o[106] = N("sim/cockpit2/radios/actuators/nav2_frequency_hz") * 10f;
-        o[107] = N("sim/cockpit2/radios/actuators/nav2_standby_frequency_hz") * 10f;
-        o[110] = N("sim/flightmodel/position/latitude"); o[111] = N("sim/flightmodel/position/longitude");
-        o[116] = 0;
-        foreach (var i in new[] { 112, 113, 114, 115, 117, 118, 119 }) { o[i] = float.NaN; }
-        o[121] = N("sim/time/zulu_time_sec");
+        o[Ids.CarbTemp] = N("sim/cockpit2/engine/indicators/carburetor_temperature_C[0]");
+        o[Ids.Com1] = N("sim/cockpit2/radios/actuators/com1_frequency_hz_833");
+        o[Ids.Com1Sby] = N("sim/cockpit2/radios/actuators/com1_standby_frequency_hz_833");
+        o[Ids.Com2] = N("sim/cockpit2/radios/actuators/com2_frequency_hz_833");
+        o[Ids.Com2Sby] = N("sim/cockpit2/radios/actuators/com2_standby_frequency_hz_833");
+        o[Ids.Nav1] = nav1Khz;
+        o[Ids.Nav1Sby] = N("sim/cockpit2/radios/actuators/nav1_standby_frequency_hz") * 10f;
+        o[Ids.Nav2] = N("sim/cockpit2/radios/actuators/nav2_frequency_hz") * 10f;
+        o[Ids.Nav2Sby] = N("sim/cockpit2/radios/actuators/nav2_standby_frequency_hz") * 10f;
+        o[Ids.Lat] = N("sim/flightmodel/position/latitude"); o[Ids.Lon] = N("sim/flightmodel/position/longitude");
+        o[Ids.PlanActive] = 0;
+        foreach (var i in new[] { Ids.WpNextLat, Ids.WpNextLon, Ids.WpPrevLat, Ids.WpPrevLon, Ids.Dtk, Ids.WpDist, Ids.WpEte }) { o[i] = float.NaN; }
+        o[Ids.ZuluTime] = N("sim/time/zulu_time_sec");
         // The day count is shifted by one: 0 → 1.
-        o[122] = N("sim/time/local_date_days") + 1;
-        o[160] = N("sim/time/local_time_sec");
+        o[Ids.ZuluDay] = N("sim/time/local_date_days") + 1;
+        o[Ids.LocalTime] = N("sim/time/local_time_sec");
 
         // ─── gear & flaps ────────────────────────────────────────────────
-        o[130] = Nf("sim/cockpit2/controls/gear_handle_down") ? 1 : 0;
-        o[131] = N("sim/flightmodel2/gear/deploy_ratio[0]");
-        o[132] = N("sim/flightmodel2/gear/deploy_ratio[1]");
-        o[133] = N("sim/flightmodel2/gear/deploy_ratio[2]");
-        o[134] = Nf("sim/aircraft/gear/acf_gear_retract") ? 1 : 0;
+        o[Ids.GearHandle] = Nf("sim/cockpit2/controls/gear_handle_down") ? 1 : 0;
+        o[Ids.GearNose] = N("sim/flightmodel2/gear/deploy_ratio[0]");
+        o[Ids.GearLeft] = N("sim/flightmodel2/gear/deploy_ratio[1]");
+        o[Ids.GearRight] = N("sim/flightmodel2/gear/deploy_ratio[2]");
+        o[Ids.GearRetractable] = Nf("sim/aircraft/gear/acf_gear_retract") ? 1 : 0;
         var detents = N("sim/aircraft/controls/acf_flap_detents");
-        o[136] = detents;
+        o[Ids.FlapsPositions] = detents;
         // Handle ratio × detents, rounded: 0.66 × 3 = 1.98 → 2. Missing detents give NaN.
-        o[135] = (float)Math.Round(N("sim/cockpit2/controls/flap_handle_deploy_ratio") * detents);
-        o[137] = N("sim/flightmodel2/wing/flap1_deg[0]");
+        o[Ids.FlapsIndex] = (float)Math.Round(N("sim/cockpit2/controls/flap_handle_deploy_ratio") * detents);
+        o[Ids.FlapsAngle] = N("sim/flightmodel2/wing/flap1_deg[0]");
 
         // ─── trims ───────────────────────────────────────────────────────
-        o[138] = N("sim/cockpit2/controls/elevator_trim");
-        o[139] = N("sim/cockpit2/controls/rudder_trim");
-        o[140] = N("sim/cockpit2/controls/aileron_trim");
+        o[Ids.ElevTrim] = N("sim/cockpit2/controls/elevator_trim");
+        o[Ids.RudderTrim] = N("sim/cockpit2/controls/rudder_trim");
+        o[Ids.AileronTrim] = N("sim/cockpit2/controls/aileron_trim");
 
         // ─── NAV1 / NAV2 ─────────────────────────────────────────────────
         foreach (var (n, hdef, flag, valid, obs, hasDme, dme, obsCopy, bearing) in new[]
                  {
-                     (1, 141, 142, 143, 144, 154, 155, 1001, 1000),
-                     (2, 145, 146, 147, 148, 156, 157, 1002, 1003),
+                     (1, Ids.Nav1Cdi, Ids.Nav1ToFrom, Ids.Nav1Valid, Ids.Nav1Obs, Ids.Nav1HasDme, Ids.Nav1Dme, MsfsMapping.NavObsId, MsfsMapping.NavRadialId),
+                     (2, Ids.Nav2Cdi, Ids.Nav2ToFrom, Ids.Nav2Valid, Ids.Nav2Obs, Ids.Nav2HasDme, Ids.Nav2Dme, MsfsMapping.Nav2ObsId, MsfsMapping.Nav2RadialId),
                  })
         {
             var navFlag = N($"sim/cockpit2/radios/indicators/nav{n}_flag_from_to_pilot");
@@ -499,26 +500,26 @@ public static class XPlaneMapping
             // Reciprocal bearing: 90 → 270, and 270 → 450 → 90.
             o[bearing] = Deg(N($"sim/cockpit2/radios/indicators/nav{n}_bearing_deg_mag") + 180f);
         }
-        o[178] = N("sim/cockpit2/radios/indicators/gps_hdef_dots_pilot");
+        o[Ids.GpsCdi] = N("sim/cockpit2/radios/indicators/gps_hdef_dots_pilot");
 
         // ─── fixed extras ────────────────────────────────────────────────
-        o[158] = N("sim/cockpit2/temperature/outside_air_temp_degc");
-        o[159] = Nf("sim/flightmodel/failures/onground_any") ? 1 : 0;
+        o[Ids.Oat] = N("sim/cockpit2/temperature/outside_air_temp_degc");
+        o[Ids.OnGround] = Nf("sim/flightmodel/failures/onground_any") ? 1 : 0;
         var tt = N("sim/time/hobbs_time");
         // Seconds to hours: 7200 → 2. A NaN or negative reading gives NaN. The second hour slot is
         // filled only on twins.
-        o[161] = tt >= 0 ? tt / 3600f : float.NaN; // s → h
-        o[188] = twin && tt >= 0 ? tt / 3600f : float.NaN;
-        o[162] = N("sim/flightmodel/position/elevation") * MToFt; // m → ft
-        o[169] = N("sim/flightmodel2/position/pressure_altitude");
-        o[163] = N("sim/cockpit2/radios/actuators/transponder_code");
-        o[164] = XpdrModeToMsfs(N("sim/cockpit2/radios/actuators/transponder_mode"));
-        o[165] = Nf("sim/cockpit2/radios/indicators/transponder_id") ? 1 : 0;
+        o[Ids.TachHours] = tt >= 0 ? tt / 3600f : float.NaN; // s → h
+        o[Ids.TachHours2] = twin && tt >= 0 ? tt / 3600f : float.NaN;
+        o[Ids.TrueAlt] = N("sim/flightmodel/position/elevation") * MToFt; // m → ft
+        o[Ids.PressAlt] = N("sim/flightmodel2/position/pressure_altitude");
+        o[Ids.XpdrCode] = N("sim/cockpit2/radios/actuators/transponder_code");
+        o[Ids.XpdrMode] = XpdrModeToMsfs(N("sim/cockpit2/radios/actuators/transponder_mode"));
+        o[Ids.XpdrIdent] = Nf("sim/cockpit2/radios/indicators/transponder_id") ? 1 : 0;
         var audio = N("sim/cockpit2/radios/actuators/audio_com_selection");
         // 6 and 7 are the values COM1/COM2_TRANSMIT_SELECT write in Translate.
-        o[166] = audio == 6 ? 1 : audio == 7 ? 2 : 0;
-        o[167] = Nf("sim/cockpit2/radios/actuators/audio_selection_com1") ? 1 : 0;
-        o[168] = Nf("sim/cockpit2/radios/actuators/audio_selection_com2") ? 1 : 0;
+        o[Ids.ComMic] = audio == 6 ? 1 : audio == 7 ? 2 : 0;
+        o[Ids.Com1Receive] = Nf("sim/cockpit2/radios/actuators/audio_selection_com1") ? 1 : 0;
+        o[Ids.Com2Receive] = Nf("sim/cockpit2/radios/actuators/audio_selection_com2") ? 1 : 0;
 
         // ─── autopilot annunciators ──────────────────────────────────────
         var ap = 0;
@@ -534,10 +535,10 @@ public static class XPlaneMapping
         Bit(ApBit.Flc, ApStatus("speed_status"));
         Bit(ApBit.Lvl, ApStatus("roll_status"));
         Bit(ApBit.Gs, ApStatus("glideslope_status"));
-        o[170] = ap;
-        o[171] = N("sim/cockpit2/autopilot/vvi_dial_fpm");
+        o[Ids.ApModes] = ap;
+        o[Ids.ApVs] = N("sim/cockpit2/autopilot/vvi_dial_fpm");
         // The first lit marker wins: outer over middle over inner.
-        o[172] = Nf("sim/cockpit2/radios/indicators/outer_marker_lit") ? 1
+        o[Ids.Marker] = Nf("sim/cockpit2/radios/indicators/outer_marker_lit") ? 1
             : Nf("sim/cockpit2/radios/indicators/middle_marker_lit") ? 2
             : Nf("sim/cockpit2/radios/indicators/inner_marker_lit") ? 3 : 0;
 
@@ -555,53 +556,53 @@ public static class XPlaneMapping
                 listen |= 1 << (int)bit;
             }
         }
-        o[173] = listen;
+        o[Ids.AudioKeys] = listen;
 
         // ─── ADF, compass, wind ──────────────────────────────────────────
-        o[174] = N("sim/cockpit2/radios/actuators/adf1_frequency_hz");
-        o[175] = N("sim/cockpit2/radios/actuators/adf1_standby_frequency_hz");
-        o[176] = N("sim/cockpit2/radios/indicators/adf1_relative_bearing_deg");
+        o[Ids.AdfActive] = N("sim/cockpit2/radios/actuators/adf1_frequency_hz");
+        o[Ids.AdfStby] = N("sim/cockpit2/radios/actuators/adf1_standby_frequency_hz");
+        o[Ids.AdfBearing] = N("sim/cockpit2/radios/indicators/adf1_relative_bearing_deg");
         // The ADF counts as present only with a positive frequency. NaN gives 0.
-        o[177] = o[174] > 0f ? 1 : 0;
-        o[190] = N("sim/cockpit2/gauges/indicators/compass_heading_deg_mag");
-        o[191] = N("sim/flightmodel2/misc/AoA_angle_degrees");
-        o[192] = N("sim/aircraft/overflow/acf_stall_warn_alpha");
+        o[Ids.AdfValid] = o[Ids.AdfActive] > 0f ? 1 : 0;
+        o[Ids.Compass] = N("sim/cockpit2/gauges/indicators/compass_heading_deg_mag");
+        o[Ids.Aoa] = N("sim/flightmodel2/misc/AoA_angle_degrees");
+        o[Ids.StallAoa] = N("sim/aircraft/overflow/acf_stall_warn_alpha");
         // The sign is flipped and then added to the wind heading: wind 350 with magVar 15 → 5.
         var magVar = -N("sim/flightmodel/position/magnetic_variation");
-        o[193] = magVar;
-        o[194] = Deg(N("sim/cockpit2/gauges/indicators/wind_heading_deg_mag") + magVar);
-        o[195] = N("sim/cockpit2/gauges/indicators/wind_speed_kts");
+        o[Ids.MagVar] = magVar;
+        o[Ids.WindDir] = Deg(N("sim/cockpit2/gauges/indicators/wind_heading_deg_mag") + magVar);
+        o[Ids.WindSpd] = N("sim/cockpit2/gauges/indicators/wind_speed_kts");
 
         // ─── switches ────────────────────────────────────────────────────
-        o[196] = Nf("sim/cockpit2/electrical/battery_on[0]") ? 1 : 0;
-        o[197] = Nf("sim/cockpit2/switches/avionics_power_on") ? 1 : 0;
-        // Reuses the bus voltage in o[64] while avionics power is on, and gives 0 when it is off.
-        o[198] = Nf("sim/cockpit2/switches/avionics_power_on") ? o[64] : 0f;
-        o[67] = Nf("sim/cockpit2/switches/beacon_on") ? 1 : 0;
-        o[68] = Nf("sim/cockpit2/switches/navigation_lights_on") ? 1 : 0;
-        o[69] = Nf("sim/cockpit2/switches/strobe_lights_on") ? 1 : 0;
-        o[70] = Nf("sim/cockpit2/switches/landing_lights_on") ? 1 : 0;
-        o[71] = Nf("sim/cockpit2/switches/taxi_light_on") ? 1 : 0;
+        o[Ids.Battery] = Nf("sim/cockpit2/electrical/battery_on[0]") ? 1 : 0;
+        o[Ids.AvionicsSwitch] = Nf("sim/cockpit2/switches/avionics_power_on") ? 1 : 0;
+        // Reuses the bus voltage in o[Ids.Volts] while avionics power is on, and gives 0 when it is off.
+        o[Ids.AvionicsBus] = Nf("sim/cockpit2/switches/avionics_power_on") ? o[Ids.Volts] : 0f;
+        o[Ids.LightBeacon] = Nf("sim/cockpit2/switches/beacon_on") ? 1 : 0;
+        o[Ids.LightNav] = Nf("sim/cockpit2/switches/navigation_lights_on") ? 1 : 0;
+        o[Ids.LightStrobe] = Nf("sim/cockpit2/switches/strobe_lights_on") ? 1 : 0;
+        o[Ids.LightLanding] = Nf("sim/cockpit2/switches/landing_lights_on") ? 1 : 0;
+        o[Ids.LightTaxi] = Nf("sim/cockpit2/switches/taxi_light_on") ? 1 : 0;
         // A ratio above 0.5 counts as set.
-        o[72] = N("sim/cockpit2/controls/parking_brake_ratio") > 0.5f ? 1 : 0;
-        o[73] = Nf("sim/cockpit2/engine/actuators/fuel_pump_on[0]") ? 1 : 0;
-        o[74] = Math.Clamp(N("sim/cockpit2/engine/actuators/mixture_ratio[0]"), 0, 1);
-        o[128] = FuelSelectorFromXp(N(FuelSelectorRef));
-        o[129] = Nf(FuelShutoffRef) ? 1 : 0;
-        o[256] = Math.Clamp(N(PropRef), 0, 1);
-        o[257] = Math.Clamp(N(CowlRef), 0, 1);
+        o[Ids.ParkingBrake] = N("sim/cockpit2/controls/parking_brake_ratio") > 0.5f ? 1 : 0;
+        o[Ids.FuelPump] = Nf("sim/cockpit2/engine/actuators/fuel_pump_on[0]") ? 1 : 0;
+        o[Ids.Mixture] = Math.Clamp(N("sim/cockpit2/engine/actuators/mixture_ratio[0]"), 0, 1);
+        o[Ids.FuelSelector] = FuelSelectorFromXp(N(FuelSelectorRef));
+        o[Ids.FuelShutoff] = Nf(FuelShutoffRef) ? 1 : 0;
+        o[Ids.PropLever] = Math.Clamp(N(PropRef), 0, 1);
+        o[Ids.CowlFlaps] = Math.Clamp(N(CowlRef), 0, 1);
         // Clamped to 0..4; 4 is what MAGNETO1_START writes.
-        o[75] = Math.Clamp(N("sim/cockpit2/engine/actuators/ignition_key[0]"), 0, 4);
-        o[76] = Nf("sim/cockpit2/ice/ice_pitot_heat_on_pilot") ? 1 : 0;
-        o[77] = N("sim/cockpit2/engine/actuators/carb_heat_ratio[0]") > 0.5f ? 1 : 0;
-        o[78] = Nf("sim/cockpit2/electrical/generator_on[0]") ? 1 : 0;
-        o[82] = Nf("sim/cockpit2/electrical/generator_on[1]") ? 1 : 0;
+        o[Ids.Magnetos] = Math.Clamp(N("sim/cockpit2/engine/actuators/ignition_key[0]"), 0, 4);
+        o[Ids.PitotHeat] = Nf("sim/cockpit2/ice/ice_pitot_heat_on_pilot") ? 1 : 0;
+        o[Ids.CarbHeat] = N("sim/cockpit2/engine/actuators/carb_heat_ratio[0]") > 0.5f ? 1 : 0;
+        o[Ids.Alternator] = Nf("sim/cockpit2/electrical/generator_on[0]") ? 1 : 0;
+        o[Ids.Alternator2] = Nf("sim/cockpit2/electrical/generator_on[1]") ? 1 : 0;
 
         // doors: 1 = a cabin door or the canopy open, +2 = the baggage door open
         var door = N("sim/flightmodel2/misc/door_open_ratio[0]");
         // NaN whenever door 0 is missing, even if the others are known. Each door counts as open
         // above 0.05: cabin door at 0.3 plus baggage door open → 3.
-        o[253] = float.IsNaN(door) ? float.NaN
+        o[Ids.Doors] = float.IsNaN(door) ? float.NaN
             : (door > 0.05f || N("sim/flightmodel2/misc/door_open_ratio[1]") > 0.05f
                || N("sim/flightmodel2/misc/canopy_open_ratio") > 0.05f ? 1 : 0)
               + (N("sim/flightmodel2/misc/door_open_ratio[2]") > 0.05f ? 2 : 0);

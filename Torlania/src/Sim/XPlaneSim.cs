@@ -79,16 +79,16 @@ public sealed class XPlaneSim : ISimSource
         {
             // Connected means some RREF pair arrived in the last 3 seconds; packets that parse to
             // nothing never count.
-            bool now = DateTime.UtcNow - lastData < TimeSpan.FromSeconds(3);
-            if (now != connected) { connected = now; state = now ? "X-Plane connected" : $"Waiting for X-Plane on {xplane}"; changed = true; }
+            bool nowConnected = DateTime.UtcNow - lastData < TimeSpan.FromSeconds(3);
+            if (nowConnected != connected) { connected = nowConnected; state = nowConnected ? "X-Plane connected" : $"Waiting for X-Plane on {xplane}"; changed = true; }
             // Re-ask at most every 5 seconds.  While disconnected, always re-ask.  While
             // connected, only when datarefs are still unheard and fewer than 5 retries have been
             // spent.
-            refresh = DateTime.UtcNow - lastAsked > TimeSpan.FromSeconds(5) && (!now || (retries < 5 && heard.Count < Paths.Length));
+            refresh = DateTime.UtcNow - lastAsked > TimeSpan.FromSeconds(5) && (!nowConnected || (retries < 5 && heard.Count < Paths.Length));
             // Retries go back to 0 while disconnected, so each reconnect gets its own 5 tries for
             // missing datarefs, and what was heard before is forgotten: a restarted X-Plane has
             // only the new full subscribe, of which some may be lost.
-            if (refresh) { lastAsked = DateTime.UtcNow; retries = now ? retries + 1 : 0; if (!now) heard.Clear(); }
+            if (refresh) { lastAsked = DateTime.UtcNow; retries = nowConnected ? retries + 1 : 0; if (!nowConnected) heard.Clear(); }
         }
         // Connected reads the value just set above.  When disconnected this is a full subscribe,
         // name arrays included.
@@ -175,7 +175,7 @@ public sealed class XPlaneSim : ISimSource
                 XPlaneMapping.ToInstrument(raw, snap);
                 XPlaneMapping.Identify(snap, names.Select(AircraftName).ToArray());
                 pads ??= new XPlaneHelipads(m => Log?.Invoke(m));
-                snap.Helipads = pads.Around(snap.Get(110), snap.Get(111));
+                snap.Helipads = pads.Around(snap.Get(Ids.Lat), snap.Get(Ids.Lon));
                 // The snapshot is replaced, never changed in place, and Latest hands out clones,
                 // so callers cannot alter it.
                 latest = snap;

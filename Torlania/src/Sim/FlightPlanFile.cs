@@ -33,7 +33,7 @@ public static class FlightPlanFile
             // Kind is the index into Types, matched case-insensitively; any unknown type name ends
             // up as 4 ("User").
             var kind = (byte)Math.Max(0, Array.FindIndex(Types, t => t.Equals(type, StringComparison.OrdinalIgnoreCase)));
-            if (Array.FindIndex(Types, t => t.Equals(type, StringComparison.OrdinalIgnoreCase)) < 0) kind = (byte)4;
+            if (Array.FindIndex(Types, t => t.Equals(type, StringComparison.OrdinalIgnoreCase)) < 0) kind = PlanPoint.User;
             list.Add(new PlanPoint(ident.Trim(), kind, lat, lon, alt));
         }
         return list;
@@ -112,9 +112,9 @@ public static class FlightPlanFile
                 new XElement("AppVersionBuild", "282174")),
             points.Select((p, i) => new XElement("ATCWaypoint",
                 new XAttribute("id", string.IsNullOrEmpty(p.Ident) ? $"WP{i}" : p.Ident),
-                new XElement("ATCWaypointType", Types[Math.Min(p.Kind, (byte)4)]),
+                new XElement("ATCWaypointType", Types[Math.Min(p.Kind, PlanPoint.User)]),
                 new XElement("WorldPosition", Lla(p)),
-                p.Kind == 4 ? null : new XElement("ICAO", new XElement("ICAOIdent", p.Ident)))));
+                p.Kind == PlanPoint.User ? null : new XElement("ICAO", new XElement("ICAOIdent", p.Ident)))));
         var doc = new XDocument(new XDeclaration("1.0", "UTF-8", null), new XElement("SimBase.Document",
             new XAttribute("Type", "AceXML"), new XAttribute("version", "1,0"), new XElement("Descr", "AceXML Document"), plan));
         // XDocument.ToString leaves out the declaration, so it is written in front by hand.
