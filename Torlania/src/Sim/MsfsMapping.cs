@@ -18,10 +18,10 @@ public static class MsfsMapping
     // Aux slot, ident var and optional type var per tuned station.
     public static readonly (int Slot, string Ident, string? Type)[] Stations =
     {
-        (150, "COM ACTIVE FREQ IDENT:1", "COM ACTIVE FREQ TYPE:1"),
-        (151, "COM ACTIVE FREQ IDENT:2", "COM ACTIVE FREQ TYPE:2"),
-        (152, "NAV IDENT:1", null),
-        (153, "NAV IDENT:2", null),
+        (Ids.Com1Station, "COM ACTIVE FREQ IDENT:1", "COM ACTIVE FREQ TYPE:1"),
+        (Ids.Com2Station, "COM ACTIVE FREQ IDENT:2", "COM ACTIVE FREQ TYPE:2"),
+        (Ids.Nav1Station, "NAV IDENT:1", null),
+        (Ids.Nav2Station, "NAV IDENT:2", null),
     };
 
     // Index in this array is the V value; keep the two in step.
@@ -332,7 +332,7 @@ public static class MsfsMapping
         v[Ids.Slip] = F(V.Ball) / 127f;
         v[Ids.Ias] = F(V.Ias); v[Ids.Tas] = F(V.Tas); v[Ids.Gs] = F(V.Gs);
         v[Ids.Alt] = F(V.Alt); v[Ids.Vs] = F(V.Vs); v[Ids.Baro] = F(V.Baro);
-        v[Ids.Hdg] = F(V.Hdg); v[149] = F(V.Hdg);
+        v[Ids.Hdg] = F(V.Hdg); v[Ids.DgHdg] = F(V.Hdg);
         // A NaN groundspeed also fails the 3 kt test and gives NaN. At 2.9 kt Track is NaN, while
         // 3.0 kt passes.
         v[Ids.Trk] = Track(F(V.Trk), F(V.Gs));
@@ -355,7 +355,7 @@ public static class MsfsMapping
         v[Ids.Dist] = F(V.HsiDist);
         // Gated on GPS driving NAV1, while the WpEte slot below is gated on an active flight plan.
         // Both are in minutes.
-        v[23] = gps ? F(V.Ete) / 60f : float.NaN;
+        v[Ids.Ete] = gps ? F(V.Ete) / 60f : float.NaN;
         v[Ids.FdOn] = B(V.FdOn) ? 1 : 0;
         v[Ids.FdPitch] = -F(V.FdPitch); v[Ids.FdRoll] = -F(V.FdBank);
         // 1 only when the engine is not burning and the aircraft is off the ground.
@@ -377,7 +377,7 @@ public static class MsfsMapping
         v[Ids.Lat] = F(V.Lat); v[Ids.Lon] = F(V.Lon);
         // Passes the unconverted doubles from r rather than the float values written to Lat
         // and Lon.
-        v[123] = Ids.Fine(r[(int)V.Lat]); v[124] = Ids.Fine(r[(int)V.Lon]);
+        v[Ids.LatFine] = Ids.Fine(r[(int)V.Lat]); v[Ids.LonFine] = Ids.Fine(r[(int)V.Lon]);
         v[Ids.WpNextLat] = P(V.WpNextLat); v[Ids.WpNextLon] = P(V.WpNextLon);
         v[Ids.WpPrevLat] = P(V.WpPrevLat); v[Ids.WpPrevLon] = P(V.WpPrevLon);
         v[Ids.PlanActive] = plan ? 1 : 0;
@@ -393,7 +393,7 @@ public static class MsfsMapping
         v[Ids.Nav1Cdi] = F(V.Nav1Cdi) / 50.8f;
         v[Ids.Nav1ToFrom] = F(V.Nav1ToFrom);
         v[Ids.Nav1Valid] = B(V.Nav1HasNav) ? 1 : 0;
-        v[144] = F(V.NavObs);
+        v[Ids.Nav1Obs] = F(V.NavObs);
         v[Ids.Nav2Cdi] = F(V.Nav2Cdi) / 50.8f;
         v[Ids.Nav2ToFrom] = F(V.Nav2ToFrom); v[Ids.Nav2Valid] = B(V.Nav2HasNav) ? 1 : 0;
         v[Ids.Nav2Obs] = F(V.Nav2Obs);
@@ -427,7 +427,7 @@ public static class MsfsMapping
         Bit(ApBit.Alt, B(V.ApAlt)); Bit(ApBit.Vs, B(V.ApVs)); Bit(ApBit.Flc, B(V.ApFlc)); Bit(ApBit.Lvl, B(V.ApLvl)); Bit(ApBit.Gs, B(V.ApGs));
         v[Ids.ApModes] = ap;
         v[Ids.ApVs] = F(V.ApVsVar);
-        v[172] = F(V.Marker);
+        v[Ids.Marker] = F(V.Marker);
 
         // Audio mask.
         int aud = 0;
@@ -472,7 +472,7 @@ public static class MsfsMapping
         v[Ids.CgFwd] = F(V.CgFwd); v[Ids.CgAft] = F(V.CgAft); v[Ids.FuelPerGal] = F(V.FuelPerGal);
 
         // Fuel tank quantities and capacities.
-        for (int i = 0; i < 7; i++) { v[228 + i] = F((V)((int)V.Tank0 + i)); v[235 + i] = F((V)((int)V.TankCap0 + i)); }
+        for (int i = 0; i < Ids.Tanks; i++) { v[Ids.Tank0 + i] = F((V)((int)V.Tank0 + i)); v[Ids.TankCap0 + i] = F((V)((int)V.TankCap0 + i)); }
 
         // Cockpit switches.
         v[Ids.Battery] = B(V.Battery) ? 1 : 0;

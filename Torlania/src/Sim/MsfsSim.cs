@@ -72,27 +72,27 @@ public sealed class MsfsSim : ISimSource, IDisposable
     // Each asked under its own definition. No units: a string (the category, and the ATC model).
     static readonly (string Name, string? Units, int Key)[] KindVars =
     [
-        ("ENGINE TYPE", "enum", 203),
-        ("DESIGN SPEED VS0", "knots", 205),
-        ("DESIGN SPEED VS1", "knots", 206),
-        ("DESIGN SPEED VC", "knots", 207),
-        ("DESIGN TAKEOFF SPEED", "knots", 208),
-        ("CATEGORY", null, 204),
-        ("ATC MODEL", null, 209),
+        ("ENGINE TYPE", "enum", Ids.EngineType),
+        ("DESIGN SPEED VS0", "knots", Ids.DesignVs0),
+        ("DESIGN SPEED VS1", "knots", Ids.DesignVs1),
+        ("DESIGN SPEED VC", "knots", Ids.DesignVc),
+        ("DESIGN TAKEOFF SPEED", "knots", Ids.DesignVr),
+        ("CATEGORY", null, Ids.Helicopter),
+        ("ATC MODEL", null, Ids.AircraftModel),
     ];
     static readonly (string Name, string Units, int Key)[] TurbVars =
     [
-        ("TURB ENG N1:1", "percent", 92),
-        ("TURB ENG N2:1", "percent", 93),
-        ("TURB ENG ITT:1", "celsius", 94),
-        ("TURB ENG MAX TORQUE PERCENT:1", "percent", 95),
-        ("PROP RPM:1", "rpm", 96),
-        ("ROTOR RPM PCT:1", "percent", 97),
-        ("TURB ENG N1:2", "percent", 98),
-        ("TURB ENG N2:2", "percent", 99),
-        ("TURB ENG ITT:2", "celsius", 125),
-        ("TURB ENG MAX TORQUE PERCENT:2", "percent", 126),
-        ("PROP RPM:2", "rpm", 127),
+        ("TURB ENG N1:1", "percent", Ids.N1),
+        ("TURB ENG N2:1", "percent", Ids.N2),
+        ("TURB ENG ITT:1", "celsius", Ids.Itt),
+        ("TURB ENG MAX TORQUE PERCENT:1", "percent", Ids.Torque),
+        ("PROP RPM:1", "rpm", Ids.PropRpm),
+        ("ROTOR RPM PCT:1", "percent", Ids.RotorRpm),
+        ("TURB ENG N1:2", "percent", Ids.N1_2),
+        ("TURB ENG N2:2", "percent", Ids.N2_2),
+        ("TURB ENG ITT:2", "celsius", Ids.Itt2),
+        ("TURB ENG MAX TORQUE PERCENT:2", "percent", Ids.Torque2),
+        ("PROP RPM:2", "rpm", Ids.PropRpm2),
     ];
     static readonly string[] AvionicsCircuitVars = ["CIRCUIT AUTOPILOT ON", "CIRCUIT MARKER BEACON ON"];
     // The tank selector and the engine's fuel valve.
@@ -115,15 +115,15 @@ public sealed class MsfsSim : ISimSource, IDisposable
 
     static string OurPlan => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "BririVik", "Torlania GTN.pln");
 
-    [DllImport("SimConnect.dll", CharSet = CharSet.Ansi)]
+    [DllImport(Dll, CharSet = CharSet.Ansi)]
     static extern int SimConnect_FlightPlanLoad(nint h, string fileName);
-    [DllImport("SimConnect.dll", CharSet = CharSet.Ansi)]
+    [DllImport(Dll, CharSet = CharSet.Ansi)]
     static extern int SimConnect_RequestSystemState(nint h, uint requestId, string state);
-    [DllImport("SimConnect.dll", CharSet = CharSet.Ansi)]
+    [DllImport(Dll, CharSet = CharSet.Ansi)]
     static extern int SimConnect_SubscribeToSystemEvent(nint h, uint eventId, string eventName);
-    [DllImport("SimConnect.dll", CharSet = CharSet.Ansi)]
+    [DllImport(Dll, CharSet = CharSet.Ansi)]
     static extern int SimConnect_AddToFacilityDefinition(nint h, uint defineId, string fieldName);
-    [DllImport("SimConnect.dll", CharSet = CharSet.Ansi)]
+    [DllImport(Dll, CharSet = CharSet.Ansi)]
     static extern int SimConnect_RequestFacilityData(nint h, uint defineId, uint requestId,
         string icao, string region);
 
@@ -258,10 +258,9 @@ public sealed class MsfsSim : ISimSource, IDisposable
         // The path text starts at 24, so a message needs at least one byte past it.
         if (size < 8 + 16 + 1) return false;
         // && binds tighter than ||. A system-state reply carries its request id at 12, while the
-        // filename event carries its event id at 16. Both are compared to 900, because
-        // EVT_FLIGHT_PLAN and REQ_FLIGHT_PLAN share that number.
+        // filename event carries its event id at 16.
         if (id == RECV_ID_SYSTEM_STATE && Marshal.ReadInt32(p, 12) == REQ_FLIGHT_PLAN
-            || id == RECV_ID_EVENT_FILENAME && Marshal.ReadInt32(p, 16) == REQ_FLIGHT_PLAN)
+            || id == RECV_ID_EVENT_FILENAME && Marshal.ReadInt32(p, 16) == EVT_FLIGHT_PLAN)
         {
             System.Threading.Tasks.TaskCompletionSource<IReadOnlyList<PlanPoint>?>? ask = null;
             // Only a system-state reply answers an app that is waiting. An activation event leaves
@@ -476,7 +475,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
         if (vor) _vors = new(_vorsIn); else _ndbs = new(_ndbsIn);
         lock (_gate)
         {
-            float lat = _latest.Get(110), lon = _latest.Get(111);
+            float lat = _latest.Get(Ids.Lat), lon = _latest.Get(Ids.Lon);
             // The nearest navaids are chosen only once the aircraft's own position is known.
             if (!float.IsNaN(lat))
                 _latest.Navaids = Navaid.Nearest(_vors.Concat(_ndbs), lat, lon, NearestNavaids);
@@ -498,7 +497,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                 double lon = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(rec, latAt + 8));
                 // Coordinates out of range are not a position
                 if (name.Length > 0 && Math.Abs(lat) <= 90 && Math.Abs(lon) <= 180)
-                    _fixesIn.Add(new(name, 3, lat, lon, float.NaN));
+                    _fixesIn.Add(new(name, PlanPoint.Waypoint, lat, lon, float.NaN));
             }
         }
         if (index < total - 1) return;
@@ -633,7 +632,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             "OPEN ENROUTE_TRANSITION", "NAME", .. Leg("OPEN APPROACH_LEG", "CLOSE APPROACH_LEG"),
             "CLOSE ENROUTE_TRANSITION", close
         ];
-        void K(uint def, string[] fields)
+        void AddFields(uint def, string[] fields)
         {
             foreach (var f in fields)
             {
@@ -645,30 +644,30 @@ public sealed class MsfsSim : ISimSource, IDisposable
         // Old request ids mean nothing on a new connection, so questions still waiting just time
         // out.
         _asked.Clear();
-        K(DEF_FIND_APT, ["OPEN AIRPORT", "LATITUDE", "LONGITUDE", "ALTITUDE", "CLOSE AIRPORT"]);
-        K(DEF_FIND_VOR, ["OPEN VOR", "VOR_LATITUDE", "VOR_LONGITUDE", "CLOSE VOR"]);
-        K(DEF_FIND_NDB, ["OPEN NDB", "LATITUDE", "LONGITUDE", "CLOSE NDB"]);
-        K(DEF_FIND_WPT, ["OPEN WAYPOINT", "LATITUDE", "LONGITUDE", "CLOSE WAYPOINT"]);
-        K(DEF_PROCS, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE", "SUFFIX", "RUNWAY_NUMBER",
+        AddFields(DEF_FIND_APT, ["OPEN AIRPORT", "LATITUDE", "LONGITUDE", "ALTITUDE", "CLOSE AIRPORT"]);
+        AddFields(DEF_FIND_VOR, ["OPEN VOR", "VOR_LATITUDE", "VOR_LONGITUDE", "CLOSE VOR"]);
+        AddFields(DEF_FIND_NDB, ["OPEN NDB", "LATITUDE", "LONGITUDE", "CLOSE NDB"]);
+        AddFields(DEF_FIND_WPT, ["OPEN WAYPOINT", "LATITUDE", "LONGITUDE", "CLOSE WAYPOINT"]);
+        AddFields(DEF_PROCS, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE", "SUFFIX", "RUNWAY_NUMBER",
             "RUNWAY_DESIGNATOR", "CLOSE APPROACH", "OPEN DEPARTURE", "NAME", "CLOSE DEPARTURE",
             "OPEN ARRIVAL", "NAME", "CLOSE ARRIVAL", "CLOSE AIRPORT"]);
-        K(DEF_LEGS_P, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE",
+        AddFields(DEF_LEGS_P, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE",
             .. Leg("OPEN FINAL_APPROACH_LEG", "CLOSE FINAL_APPROACH_LEG"), "CLOSE APPROACH", "CLOSE AIRPORT"]);
-        K(DEF_LEGS_D, ["OPEN AIRPORT", "LATITUDE", "OPEN DEPARTURE", "NAME",
+        AddFields(DEF_LEGS_D, ["OPEN AIRPORT", "LATITUDE", "OPEN DEPARTURE", "NAME",
             .. Leg("OPEN APPROACH_LEG", "CLOSE APPROACH_LEG"), "CLOSE DEPARTURE", "CLOSE AIRPORT"]);
-        K(DEF_LEGS_A, ["OPEN AIRPORT", "LATITUDE", "OPEN ARRIVAL", "NAME",
+        AddFields(DEF_LEGS_A, ["OPEN AIRPORT", "LATITUDE", "OPEN ARRIVAL", "NAME",
             .. Leg("OPEN APPROACH_LEG", "CLOSE APPROACH_LEG"), "CLOSE ARRIVAL", "CLOSE AIRPORT"]);
-        K(DEF_TRANS, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE",
+        AddFields(DEF_TRANS, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE",
             "OPEN APPROACH_TRANSITION", "IAF_ICAO", "CLOSE APPROACH_TRANSITION", "CLOSE APPROACH",
             .. RwyEnr("OPEN DEPARTURE", "CLOSE DEPARTURE"),
             .. RwyEnr("OPEN ARRIVAL", "CLOSE ARRIVAL"),
             "CLOSE AIRPORT"]);
-        K(DEF_LEGS_D_T, ["OPEN AIRPORT", "LATITUDE", .. WithTrans("OPEN DEPARTURE", "CLOSE DEPARTURE"), "CLOSE AIRPORT"]);
-        K(DEF_LEGS_A_T, ["OPEN AIRPORT", "LATITUDE", .. WithTrans("OPEN ARRIVAL", "CLOSE ARRIVAL"), "CLOSE AIRPORT"]);
-        K(DEF_LEGS_P_T, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE", "OPEN APPROACH_TRANSITION", "IAF_ICAO",
+        AddFields(DEF_LEGS_D_T, ["OPEN AIRPORT", "LATITUDE", .. WithTrans("OPEN DEPARTURE", "CLOSE DEPARTURE"), "CLOSE AIRPORT"]);
+        AddFields(DEF_LEGS_A_T, ["OPEN AIRPORT", "LATITUDE", .. WithTrans("OPEN ARRIVAL", "CLOSE ARRIVAL"), "CLOSE AIRPORT"]);
+        AddFields(DEF_LEGS_P_T, ["OPEN AIRPORT", "LATITUDE", "OPEN APPROACH", "TYPE", "OPEN APPROACH_TRANSITION", "IAF_ICAO",
             .. Leg("OPEN APPROACH_LEG", "CLOSE APPROACH_LEG"), "CLOSE APPROACH_TRANSITION",
             .. Leg("OPEN FINAL_APPROACH_LEG", "CLOSE FINAL_APPROACH_LEG"), "CLOSE APPROACH", "CLOSE AIRPORT"]);
-        K(DEF_TAXI, [
+        AddFields(DEF_TAXI, [
             "OPEN AIRPORT", "LATITUDE", "LONGITUDE",
             "OPEN TAXI_POINT", "TYPE", "ORIENTATION", "BIAS_X", "BIAS_Z", "CLOSE TAXI_POINT",
             "OPEN TAXI_PARKING", "TYPE", "NAME", "NUMBER", "HEADING", "RADIUS", "BIAS_X", "BIAS_Z",
@@ -677,13 +676,13 @@ public sealed class MsfsSim : ISimSource, IDisposable
             "NAME_INDEX", "CLOSE TAXI_PATH",
             "OPEN TAXI_NAME", "NAME", "CLOSE TAXI_NAME",
             "CLOSE AIRPORT"]);
-        K(DEF_ILS_RWY, [
+        AddFields(DEF_ILS_RWY, [
             "OPEN AIRPORT", "LATITUDE",
             "OPEN RUNWAY", "PRIMARY_NUMBER", "PRIMARY_DESIGNATOR", "PRIMARY_ILS_ICAO", "PRIMARY_ILS_REGION",
             "SECONDARY_NUMBER", "SECONDARY_DESIGNATOR", "SECONDARY_ILS_ICAO", "SECONDARY_ILS_REGION",
             "CLOSE RUNWAY", "CLOSE AIRPORT"]);
-        K(DEF_ILS_LOC, ["OPEN VOR", "FREQUENCY", "LOCALIZER", "HAS_GLIDE_SLOPE", "CLOSE VOR"]);
-        K(DEF_AIRWAY, [
+        AddFields(DEF_ILS_LOC, ["OPEN VOR", "FREQUENCY", "LOCALIZER", "HAS_GLIDE_SLOPE", "CLOSE VOR"]);
+        AddFields(DEF_AIRWAY, [
             "OPEN WAYPOINT", "LATITUDE", "LONGITUDE",
             "OPEN ROUTE", "NAME", "NEXT_ICAO", "NEXT_REGION", "PREV_ICAO", "PREV_REGION", "CLOSE ROUTE",
             "CLOSE WAYPOINT"]);
@@ -713,16 +712,16 @@ public sealed class MsfsSim : ISimSource, IDisposable
 
     public async Task<byte[]?> QueryAsync(int kind, string[] args)
     {
-        // Kinds 4, 8 and 9 are answered without a question of their own being registered.
-        if (kind == 4) return await SimPlanAsync();   // the flight plan
-        if (kind == 8) return await AirwayAsync(args);   // an airway between two fixes
-        if (kind == 9) return NavQuery.FixesNear(FixesAround(), args);
+        // These three are answered without a question of their own being registered.
+        if (kind == NavQuery.SimPlan) return await SimPlanAsync();   // the flight plan
+        if (kind == NavQuery.Airway) return await AirwayAsync(args);   // an airway between two fixes
+        if (kind == NavQuery.Fixes) return NavQuery.FixesNear(FixesAround(), args);
         string ident = args.Length > 0 ? args[0].Trim().ToUpperInvariant() : "";
         if (ident.Length == 0) return null;
         var q = new Asked { Kind = kind, Ident = ident };
-        if (kind is 3 or 10)   // legs, transitions
+        if (kind is NavQuery.Legs or NavQuery.Transitions)
         {
-            // Kinds 3 and 10 need a procedure kind and index. A runway transition and an enroute
+            // Legs and transitions need a procedure kind and index. A runway transition and an enroute
             // transition may follow.
             if (args.Length < 3 || !int.TryParse(args[2], out q.ProcIndex)) return null;
             q.ProcKind = args[1];
@@ -732,7 +731,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
         lock (_gate) _navJobs.Enqueue(() => Ask(q));
         // Taxiways get 10 s, ILS 6 s and everything else 4 s.
         await Task.WhenAny(q.Done.Task, Task.Delay(TimeSpan.FromSeconds(
-            kind == 6 ? 10 : kind == 7 ? 6 : 4)));
+            kind == NavQuery.Taxiways ? 10 : kind == NavQuery.Ils ? 6 : 4)));
         // Once these ids are removed, late replies find no question and fall through to the
         // airport-record handlers.
         lock (_gate) { foreach (var id in q.Open) _asked.Remove(id); q.Open.Clear(); }
@@ -743,33 +742,33 @@ public sealed class MsfsSim : ISimSource, IDisposable
 
     void Ask(Asked q)
     {
-        uint Km(uint def, string region = "") =>
+        uint Request(uint def, string region = "") =>
             RequestFor(q, def, q.Ident, region.Length > 0 ? region : q.Region);
         if (h == 0) { q.Done.TrySetResult(null); return; }
         switch (q.Kind)
         {
-            case 1:   // find
+            case NavQuery.Find:
                 // A find asks all four kinds at once. Each request remembers its kind (0 airport,
                 // 1 VOR, 2 NDB, 3 waypoint), and 4 is used when none is recorded.
-                foreach (var (def, type) in new[] { (DEF_FIND_APT, (byte)0), (DEF_FIND_VOR, (byte)1),
-                    (DEF_FIND_NDB, (byte)2), (DEF_FIND_WPT, (byte)3) })
-                    q.RequestKind[Km(def)] = type;
+                foreach (var (def, type) in new[] { (DEF_FIND_APT, PlanPoint.Airport), (DEF_FIND_VOR, PlanPoint.Vor),
+                    (DEF_FIND_NDB, PlanPoint.Ndb), (DEF_FIND_WPT, PlanPoint.Waypoint) })
+                    q.RequestKind[Request(def)] = type;
                 break;
-            case 2: Km(DEF_PROCS); break;   // procedures
-            case 3:   // legs
+            case NavQuery.Procedures: Request(DEF_PROCS); break;
+            case NavQuery.Legs:
             {
                 // If a transition is chosen, the definition that also carries transition legs is
                 // used.
                 uint legsDef = q.RwyTrans.Length > 0 || q.EnrTrans.Length > 0
                     ? q.ProcKind switch { "D" => DEF_LEGS_D_T, "A" => DEF_LEGS_A_T, _ => DEF_LEGS_P_T }
                     : q.ProcKind switch { "D" => DEF_LEGS_D, "A" => DEF_LEGS_A, _ => DEF_LEGS_P };
-                Km(legsDef);
+                Request(legsDef);
                 break;
             }
-            case 10: Km(DEF_TRANS); break;   // transitions
-            case 6: Km(DEF_TAXI); break;   // taxiways
-            case 7: Km(DEF_ILS_RWY); break;   // ILS per runway end
-            case AirwayStep: Km(DEF_AIRWAY); break;
+            case NavQuery.Transitions: Request(DEF_TRANS); break;
+            case NavQuery.Taxiways: Request(DEF_TAXI); break;
+            case NavQuery.Ils: Request(DEF_ILS_RWY); break;   // ILS per runway end
+            case AirwayStep: Request(DEF_AIRWAY); break;
             default: q.Done.TrySetResult(null); break;
         }
     }
@@ -808,19 +807,19 @@ public sealed class MsfsSim : ISimSource, IDisposable
         lock (q)
         switch (q.Kind)
         {
-            case 1:   // find
+            case NavQuery.Find:
                 if (bytes >= 16)
                 {
-                    byte found = q.RequestKind.GetValueOrDefault(reqId, (byte)4);
+                    byte found = q.RequestKind.GetValueOrDefault(reqId, PlanPoint.User);
                     // Only airport finds carry an altitude, converted from metres to feet.
-                    float altFt = found == 0 && bytes >= 24 ? (float)(F64(16) * 3.28084) : float.NaN;
+                    float altFt = found == PlanPoint.Airport && bytes >= 24 ? (float)(F64(16) * 3.28084) : float.NaN;
                     double lat = F64(0), lon = F64(8);
                     // A position of exactly 0, 0 is taken as not found.
                     if (lat != 0 || lon != 0)
                         q.Found.Add(new(q.Ident, found, lat, lon, altFt));
                 }
                 break;
-            case 2:   // procedures
+            case NavQuery.Procedures:
                 if (type == FAC_APPROACH && bytes >= 16)
                     q.Procs.Add(("P", n, ApproachName(I32(0), I32(4), I32(8), I32(12))));
                 else if (type is FAC_DEPARTURE or FAC_ARRIVAL && bytes >= 1)
@@ -835,7 +834,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                         ReadString(d + 40, 8).Trim(), ReadString(d + 48, 8).Trim(), ReadString(d + 56, 8).Trim()));
                 else if (type == FAC_WAYPOINT && bytes >= 16) { q.Lat = F64(0); q.Lon = F64(8); }
                 break;
-            case 7:   // ILS per runway end
+            case NavQuery.Ils:   // ILS per runway end
                 // Second-round replies are localiser records keyed by request id. First-round
                 // replies are runway records.
                 if (q.IlsRequest.TryGetValue(reqId, out string? end))
@@ -857,14 +856,14 @@ public sealed class MsfsSim : ISimSource, IDisposable
                         // Each runway end is 24 bytes: number 0, designator 4, ILS ident 8 (8
                         // bytes) and ILS region 16 (8 bytes). The second end starts at 24, so both
                         // ends together need 48 bytes.
-                        string lockedTo = ReadString(d + at + 8, 8).Trim();
-                        string local = RunwayEnd(I32(at), I32(at + 4));
-                        if (lockedTo.Length > 0 && local.Length > 0)
-                            q.IlsEnds.Add((local, lockedTo, ReadString(d + at + 16, 8).Trim()));
+                        string ilsIcao = ReadString(d + at + 8, 8).Trim();
+                        string runwayEnd = RunwayEnd(I32(at), I32(at + 4));
+                        if (ilsIcao.Length > 0 && runwayEnd.Length > 0)
+                            q.IlsEnds.Add((runwayEnd, ilsIcao, ReadString(d + at + 16, 8).Trim()));
                     }
                 }
                 break;
-            case 6:   // taxiways
+            case NavQuery.Taxiways:
                 switch (type)
                 {
                     case FAC_AIRPORT when bytes >= 16: q.Taxi.Lat = F64(0); q.Taxi.Lon = F64(8); break;
@@ -878,7 +877,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                     case FAC_TAXI_NAME when bytes >= 1: q.Taxi.Names[n] = ReadString(d, Math.Min(bytes, 32)).Trim(); break;
                 }
                 break;
-            case 10:   // transitions
+            case NavQuery.Transitions:
             {
                 // Procedure records map their subfacility id to an index, so ParentOf can find the
                 // one with ProcIndex.
@@ -889,7 +888,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                     q.Trans[unique] = (parent, named.Code, named.Name);
                 break;
             }
-            case 3:   // legs
+            case NavQuery.Legs:
             {
                 if (type is FAC_APPROACH or FAC_DEPARTURE or FAC_ARRIVAL)
                     q.ParentIndex[unique] = n;   // each procedure's own subfacility
@@ -902,7 +901,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                     {
                         // Fix types use find's numbering: 0 airport, 1 VOR, 2 NDB, 3 waypoint, 4
                         // anything else.
-                        byte fixType = (byte)((char)I32(20) switch { 'A' => 0, 'V' => 1, 'N' => 2, 'W' => 3, _ => 4 });
+                        byte fixType = (char)I32(20) switch { 'A' => PlanPoint.Airport, 'V' => PlanPoint.Vor, 'N' => PlanPoint.Ndb, 'W' => PlanPoint.Waypoint, _ => PlanPoint.User };
                         float alt = F32(16);
                         // An altitude of zero or below becomes NaN. Any other value is converted
                         // from metres to feet.
@@ -930,11 +929,11 @@ public sealed class MsfsSim : ISimSource, IDisposable
         }
         // ILS answers take two rounds: first the runway ends with their ILS idents, then one
         // localiser request per end. If no end has an ILS, the answer is empty.
-        if (q.Kind == 7 && !q.IlsSecondRound && q.IlsEnds.Count > 0)
+        if (q.Kind == NavQuery.Ils && !q.IlsSecondRound && q.IlsEnds.Count > 0)
         {
             q.IlsSecondRound = true;
-            foreach (var (end, icao, libraryRegion) in q.IlsEnds)
-                q.IlsRequest[RequestFor(q, DEF_ILS_LOC, icao, libraryRegion)] = end;
+            foreach (var (end, icao, region) in q.IlsEnds)
+                q.IlsRequest[RequestFor(q, DEF_ILS_LOC, icao, region)] = end;
             return true;
         }
         q.Done.TrySetResult(Result(q));
@@ -963,17 +962,17 @@ public sealed class MsfsSim : ISimSource, IDisposable
 
         switch (q.Kind)
         {
-            case 1: return NavQuery.Waypoints(q.Found);
-            case 2:
+            case NavQuery.Find: return NavQuery.Waypoints(q.Found);
+            case NavQuery.Procedures:
                 // Departures come first, then arrivals, then approaches, each group ordered by
                 // index.
                 return Encoding.ASCII.GetBytes(string.Join("\n", q.Procs
                     .OrderBy(x => x.Kind is "D" ? 0 : x.Kind == "A" ? 1 : 2).ThenBy(x => x.Id)
                     .Select(x => $"{x.Kind}|{x.Id}|{x.Name}")));
-            case 6: return q.Taxi.Encode(60000);
-            case 7:
+            case NavQuery.Taxiways: return q.Taxi.Encode(60000);
+            case NavQuery.Ils:
                 return Encoding.ASCII.GetBytes(string.Join("\n", q.IlsFound.OrderBy(x => x)));
-            case 3:
+            case NavQuery.Legs:
             {
                 uint parent = ParentOf();
                 var legs = LegsOf(parent);
@@ -989,7 +988,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                 };
                 return NavQuery.Waypoints(route.ToList());
             }
-            case 10:
+            case NavQuery.Transitions:
             {
                 uint parent = ParentOf();
                 if (parent == 0) return [];
@@ -1041,7 +1040,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
                 if (next.Length == 0 || !seen.Add(next)) break;
                 var step = await AirwayStepAsync(next, region);
                 if (step == null) break;
-                fixes.Add(new(next, 3, step.Lat, step.Lon, float.NaN));
+                fixes.Add(new(next, PlanPoint.Waypoint, step.Lat, step.Lon, float.NaN));
                 // The list holds the fixes after the entry, up to and including the exit. The
                 // entry itself is not in it.
                 if (next == exit) return NavQuery.Waypoints(fixes);
@@ -1433,7 +1432,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
         // In the text reply these fields sit at fixed offsets. TITLE is at 0 (256 bytes), the two
         // 8-byte idents are at 256 and 264, ATC ID is at 272 (32 bytes), and the thirteen station
         // names start at 304, 32 bytes each. OnData reads them from exactly these offsets.
-        for (uint i = 0; i < 13; i++)
+        for (uint i = 0; i < Ids.StationNames; i++)
             SimConnect_AddToDataDefinition(h, DEF_TEXT, $"PAYLOAD STATION NAME:{i + 1}", null, DATATYPE_STRING32, 0, 4 + i);
         // Other aircraft: position, speed, heading, climb, call sign, and whether it's the user's own.
         uint t = 0;
@@ -1602,12 +1601,12 @@ public sealed class MsfsSim : ISimSource, IDisposable
         if (index < outOf - 1) return;
         lock (_gate)
         {
-            float originLat = _latest.Get(110), originLon = _latest.Get(111);
-            float bearing = _latest.Get(162);
+            float originLat = _latest.Get(Ids.Lat), originLon = _latest.Get(Ids.Lon);
+            float originAlt = _latest.Get(Ids.TrueAlt);
             // With no own position yet, the pass ends here, and the next pass's index 0 clears
             // trafficIn.
             if (float.IsNaN(originLat)) return;
-            string own = _latest.Texts.TryGetValue(201, out string? oTxt) ? oTxt.Trim() : "";
+            string own = _latest.Texts.TryGetValue(Ids.AtcId, out string? oTxt) ? oTxt.Trim() : "";
             // Degrees × 60 gives nautical miles, with longitude shrunk by cos(latitude). A squared
             // sum under 25 means within 5 NM, so 0.05° of latitude (3 NM) is inside.
             double cos = Math.Cos(originLat * Math.PI / 180);
@@ -1625,7 +1624,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             _trafficMotion.Seen(trafficIn, DateTime.UtcNow);
             var traffic = _trafficMotion.Sendable(listed);
             var unique = Traffic.OnePerIdent(traffic, originLat, originLon, _trafficKept);
-            _latest.Traffic = Traffic.Nearest(unique, originLat, originLon, bearing, TrafficMax,
+            _latest.Traffic = Traffic.Nearest(unique, originLat, originLon, originAlt, TrafficMax,
                 _trafficMotion.Stationary);
             // Ids of 0 are left out of the set that goes to the next pass.
             _trafficKept = _latest.Traffic.Select(t => t.Id).Where(i => i != 0).ToHashSet();
@@ -1646,10 +1645,10 @@ public sealed class MsfsSim : ISimSource, IDisposable
     {
         lock (_gate) foreach (var (lat0, lon0, alt0) in ownTrail)
         {
-            double m = (lat - lat0) * 60, mo = (lon - lon0) * 60 * Math.Cos(lat0 * Math.PI / 180);
+            double north = (lat - lat0) * 60, east = (lon - lon0) * 60 * Math.Cos(lat0 * Math.PI / 180);
             // A point counts as "here" if it is within 0.15 NM (about 280 m) and 300 ft of any
             // trail point. Ninety points one second apart cover the last 90 s of flight.
-            if (Math.Sqrt(mo * mo + m * m) < 0.15 && Math.Abs(altFt - alt0) < 300) return true;
+            if (Math.Sqrt(east * east + north * north) < 0.15 && Math.Abs(altFt - alt0) < 300) return true;
         }
         return false;
     }
@@ -1660,7 +1659,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
         trailAt = DateTime.UtcNow;
         lock (_gate)
         {
-            float lat = _latest.Get(110), lon = _latest.Get(111), alt = _latest.Get(162);
+            float lat = _latest.Get(Ids.Lat), lon = _latest.Get(Ids.Lon), alt = _latest.Get(Ids.TrueAlt);
             if (float.IsNaN(lat) || float.IsNaN(alt)) return;
             ownTrail.Enqueue((lat, lon, alt));
             while (ownTrail.Count > 90) ownTrail.Dequeue();
@@ -1697,7 +1696,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
         if (index < outOf - 1) return;   // not the last one yet
         lock (_gate)
         {
-            float lat = _latest.Get(110), lon = _latest.Get(111);
+            float lat = _latest.Get(Ids.Lat), lon = _latest.Get(Ids.Lon);
             if (!float.IsNaN(lat)) _latest.Airports = Airport.Nearest(airportsIn, lat, lon, NearestAirports);
         }
         // A new airport list may bring in sites whose records haven't been asked for yet.
@@ -1732,12 +1731,12 @@ public sealed class MsfsSim : ISimSource, IDisposable
                 // the lock.
                 var next = _latest.Clone();
                 MsfsMapping.ToInstrument(doubles, next);
-                next.Values[64] = MsfsMapping.BusVolts(next.Get(64), next.Get(198), _busVolts,
-                    next.Get(196) == 1);
+                next.Values[Ids.Volts] = MsfsMapping.BusVolts(next.Get(Ids.Volts), next.Get(Ids.AvionicsBus), _busVolts,
+                    next.Get(Ids.Battery) == 1);
                 _latest = next;
             }
             // The transponder's raw register, logged whenever it changes
-            double raw = doubles[90];
+            double raw = doubles[(int)MsfsMapping.V.XpdrCode];
             // lastXpdrRaw starts as NaN, so the first reading is always logged. double.Equals
             // counts NaN as equal to NaN, so a run of NaN readings logs only once.
             if (!raw.Equals(lastXpdrRaw)) Log?.Invoke($"MSFS transponder: {raw} (0x{(long)raw:X}) = code " +
@@ -1758,7 +1757,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             lock (_gate)
             {
                 if (isType) stationTypes[station] = text; else stationIds[station] = text;
-                _latest.Texts[MsfsMapping.Stations[station].Item1] =
+                _latest.Texts[MsfsMapping.Stations[station].Slot] =
                     (stationIds[station] + " " + stationTypes[station]).Trim();
             }
         }
@@ -1772,15 +1771,15 @@ public sealed class MsfsSim : ISimSource, IDisposable
                     string text = ReadString(d, 32).Trim();
                     // CATEGORY becomes 1 if it contains "Helicopter" and 0 otherwise. The ATC
                     // model goes through IcaoModel.
-                    if (key == 204)
-                        _latest.Values[204] = text.Contains("Helicopter", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+                    if (key == Ids.Helicopter)
+                        _latest.Values[Ids.Helicopter] = text.Contains("Helicopter", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
                     else
-                        _latest.Texts[209] = IcaoModel(text);
+                        _latest.Texts[Ids.AircraftModel] = IcaoModel(text);
                 }
                 else if (units != null && size >= 40 + 8)
                 {
                     double value = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(d));
-                    _latest.Values[key] = key == 203   // engine type: 0 to 5, less 2 and 4
+                    _latest.Values[key] = key == Ids.EngineType   // engine type: 0 to 5, less 2 and 4
                         ? (value is >= 0 and <= 5 && value != 2 && value != 4 ? (float)value : float.NaN)
                         : (value is > 1 and < 1000 ? (float)value : float.NaN);   // design speeds, knots
                 }
@@ -1792,9 +1791,9 @@ public sealed class MsfsSim : ISimSource, IDisposable
             double value = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(d));
             lock (_gate)
             {
-                // The second engine's readings stand only where value 189 reads two or more.
-                bool secondEngine = key is 98 or 99 or 125 or 126 or 127;
-                bool twin = _latest.Values.TryGetValue(189, out float engines) && engines >= 2;
+                // The second engine's readings stand only where the engine count reads two or more.
+                bool secondEngine = key is Ids.N1_2 or Ids.N2_2 or Ids.Itt2 or Ids.Torque2 or Ids.PropRpm2;
+                bool twin = _latest.Values.TryGetValue(Ids.Engines, out float engines) && engines >= 2;
                 _latest.Values[key] = secondEngine && !twin ? float.NaN : (float)value;
             }
         }
@@ -1803,7 +1802,7 @@ public sealed class MsfsSim : ISimSource, IDisposable
             uint i = reqId - REQ_AV_CIRCUITS;
             _avionicsCircuits[i] = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(d));
             // Worked example: (NaN, 1) gives 1, and (0, NaN) gives 0.
-            lock (_gate) _latest.Values[179] =
+            lock (_gate) _latest.Values[Ids.AvionicsCircuits] =
                 AvionicsCircuitsOn(_avionicsCircuits[0], _avionicsCircuits[1]);
         }
         else if (reqId >= REQ_BUS_VOLTS && reqId < REQ_BUS_VOLTS + MsfsMapping.BusVoltVars.Length && size >= 40 + 8)
@@ -1831,15 +1830,15 @@ public sealed class MsfsSim : ISimSource, IDisposable
             lock (_gate)
             {
                 // Worked example: 1 and 2 swap places, so 2.0 gives 1 and 4 gives NaN.
-                if (reqId == REQ_FUEL_SYS) _latest.Values[128] = FuelSelectorFromMsfs(r);
-                else _latest.Values[129] = r == 0 ? 1 : 0;   // 1: the valve is shut
+                if (reqId == REQ_FUEL_SYS) _latest.Values[Ids.FuelSelector] = FuelSelectorFromMsfs(r);
+                else _latest.Values[Ids.FuelShutoff] = r == 0 ? 1 : 0;   // 1: the valve is shut
             }
         }
         else if (reqId >= REQ_ENG_CTL && reqId < REQ_ENG_CTL + EngCtlVars.Length && size >= 40 + 8)
         {
             double r = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(d));
             // Percent is scaled to 0 to 1: 75 gives 0.75, and 130 is clamped to 1.
-            lock (_gate) _latest.Values[reqId == REQ_ENG_CTL ? 256 : 257]
+            lock (_gate) _latest.Values[reqId == REQ_ENG_CTL ? Ids.PropLever : Ids.CowlFlaps]
                 = (float)Math.Clamp(r / 100, 0, 1);
         }
         else if (reqId == REQ_TEXT && size >= 40 + 264)
@@ -1848,18 +1847,18 @@ public sealed class MsfsSim : ISimSource, IDisposable
             // ident, 344 the call sign, and station i needs 344 + 32 × (i + 1), so the first
             // station needs 376.
             string title = ReadString(d, 256);
-            string ap = ReadString(d + 256, 8);
-            string nextLeg = size >= 312 ? ReadString(d + 264, 8) : "";
+            string nextWpt = ReadString(d + 256, 8);
+            string prevWpt = size >= 312 ? ReadString(d + 264, 8) : "";
             string atc = size >= 344 ? ReadString(d + 272, 32) : "";
             lock (_gate)
             {
                 _latest.AircraftTitle = title;
-                _latest.Texts[24] = ap;
-                _latest.Texts[120] = nextLeg;
-                _latest.Texts[201] = atc;
-                // Key 202 holds the title cut to 60 characters.
-                _latest.Texts[202] = title.Length > 60 ? title[..60] : title;
-                for (int i = 0; i < 13 && size >= 344 + 32 * (i + 1); i++)
+                _latest.Texts[Ids.Wpt] = nextWpt;
+                _latest.Texts[Ids.WpPrev] = prevWpt;
+                _latest.Texts[Ids.AtcId] = atc;
+                // The aircraft name is the title cut to 60 characters.
+                _latest.Texts[Ids.AircraftName] = title.Length > 60 ? title[..60] : title;
+                for (int i = 0; i < Ids.StationNames && size >= 344 + 32 * (i + 1); i++)
                     _latest.Texts[Ids.WbStationName(i)] = ReadString(d + 304 + 32 * i, 32);
             }
         }
