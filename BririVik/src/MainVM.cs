@@ -170,10 +170,10 @@ public sealed class MainVM : Observable
     {
         // Wi-Fi devices always show, USB boards only with TORLANIA_BOARDS=1. OrderBy is a stable
         // sort, so each group keeps the hub's order.
-        var now = hub.Boards.Where(v => v.IsRemote || ShowBoards).OrderBy(v => v.IsRemote ? 0 : 1).ToList();
+        var current = hub.Boards.Where(v => v.IsRemote || ShowBoards).OrderBy(v => v.IsRemote ? 0 : 1).ToList();
         // Copied with ToList because Instruments is changed inside the loop. A removed board that
         // was open sends the user back to home.
-        foreach (var g in Instruments.Where(b => now.All(v => v.Serial != b.Serial)).ToList())
+        foreach (var g in Instruments.Where(b => current.All(v => v.Serial != b.Serial)).ToList())
         {
             Instruments.Remove(g);
             Sections.Remove(g);
@@ -184,7 +184,7 @@ public sealed class MainVM : Observable
         // holds index 0: the third board (i = 2) goes to Sections index 3, ahead of the fixed
         // sections.
         int i = 0;
-        foreach (var v in now)
+        foreach (var v in current)
         {
             var b = Instruments.FirstOrDefault(x => x.Serial == v.Serial);
             if (b is null)
@@ -227,19 +227,19 @@ public sealed class MainVM : Observable
     {
         get
         {
-            // self counts the USB boards, meaning everything that is not remote.
-            int remote = Instruments.Count(b => b.IsRemote), self = Instruments.Count - remote;
-            if (remote + self == 0) return "No instrument connected yet";
+            // usb counts the USB boards, meaning everything that is not remote.
+            int remote = Instruments.Count(b => b.IsRemote), usb = Instruments.Count - remote;
+            if (remote + usb == 0) return "No instrument connected yet";
             var parts = new List<string>();
             if (remote > 0) parts.Add(remote == 1 ? "1 device on Wi-Fi" : $"{remote} devices on Wi-Fi");
-            if (self > 0) parts.Add(self == 1 ? "1 board on USB" : $"{self} boards on USB");
+            if (usb > 0) parts.Add(usb == 1 ? "1 board on USB" : $"{usb} boards on USB");
             return string.Join("  ·  ", parts);
         }
     }
 
     public string HubName => "BririVik on " + Environment.MachineName;
     public string HubAddresses => string.Join("   ", HubService.LocalAddresses());
-    public string HubPort => "port 49275";
+    public string HubPort => $"port {Torlania.Boards.BoardManager.NetworkPort}";
 
     public string SimState => hub.Sim.State;
     public bool SimConnected => hub.Sim.Connected;
@@ -365,13 +365,11 @@ public sealed class MainVM : Observable
     {
         get
         {
-            // Each entry pairs the product name (Item1) with its Community folder (Item2), as
-            // InstallPanel deconstructs them.
             var found = Torlania.Sim.CommunityPackage.FindCommunityFolders();
             if (found.Count == 0) return "No MSFS found on this computer.";
             return string.Join("\n", found.Select(s =>
-                $"{s.Item1}: {(!Torlania.Sim.CommunityPackage.IsInstalled(s.Item2) ? "not installed" :
-                   restartFor.Contains(s.Item1) ? "installed, restart the simulator" : "installed")}"));
+                $"{s.Label}: {(!Torlania.Sim.CommunityPackage.IsInstalled(s.Path) ? "not installed" :
+                   restartFor.Contains(s.Label) ? "installed, restart the simulator" : "installed")}"));
         }
     }
 
@@ -381,8 +379,8 @@ public sealed class MainVM : Observable
     private List<string> MissingExtension =>
         hub.Settings.Simulator != "msfs" || hub.Settings.UseDemo ? new List<string>() :
         Torlania.Sim.CommunityPackage.FindCommunityFolders()
-                   .Where(s => !Torlania.Sim.CommunityPackage.IsInstalled(s.Item2))
-                   .Select(s => s.Item1).ToList();
+                   .Where(s => !Torlania.Sim.CommunityPackage.IsInstalled(s.Path))
+                   .Select(s => s.Label).ToList();
     private bool extensionDismissed;
 
     /// <summary>the simulators the extension was installed into while running: they need a restart to load it</summary>
@@ -433,8 +431,8 @@ public sealed class MainVM : Observable
         {
         try
         {
-            var csl = Torlania.Sim.CommunityPackage.Install(community);
-            Say("Simulator panel installed for " + product + ": " + csl);
+            var folder = Torlania.Sim.CommunityPackage.Install(community);
+            Say("Simulator panel installed for " + product + ": " + folder);
             // A simulator that isn't running picks the package up on its next start, so no restart
             // is owed for it.
             if (hub.Sim.Connected) restartFor.Add(product);                 // already in the simulator: needs a restart
@@ -533,11 +531,11 @@ public sealed class MainVM : Observable
             var dir = AppContext.BaseDirectory;
             // Runs on a worker thread so the window keeps drawing. The list it returns is passed
             // to NextHub with this process's path.
-            List<string> old = await Task.Run(() => HubUpdates.Install(zip, dir));
+            List<string> written = await Task.Run(() => HubUpdates.Install(zip, dir));
             // A leftover zip is not worth failing the update for.
             try { File.Delete(zip); } catch { }
             // the new one starts, told which process to wait for, and this one leaves
-            Process.Start(new ProcessStartInfo(HubUpdates.NextHub(old, Environment.ProcessPath!), $"--after-update {Environment.ProcessId}")
+            Process.Start(new ProcessStartInfo(HubUpdates.NextHub(written, Environment.ProcessPath!), $"--after-update {Environment.ProcessId}")
                           { UseShellExecute = false });
             // The new process gets this process's id after --after-update and starts before this
             // one shuts down.

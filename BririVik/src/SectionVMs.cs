@@ -126,9 +126,9 @@ public sealed class CockpitSection : Section
 
     // Units shared between boards
 
-    private string Unit(string f, string or) => Shared.Text(SharedDocs.Units, f) ?? or;
-    private void SetUnit(string f, string v) => hub.Share(SharedDocs.Units,
-        new JsonObject { [f] = v });
+    private string Unit(string field, string fallback) => Shared.Text(SharedDocs.Units, field) ?? fallback;
+    private void SetUnit(string field, string value) => hub.Share(SharedDocs.Units,
+        new JsonObject { [field] = value });
 
     public string Dist { get => Unit("dist", "nm"); set => SetUnit("dist", value); }
     public string Alt { get => Unit("alt", "ft"); set => SetUnit("alt", value); }
