@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Hub.Tests;
 
-/// <summary>Issue 4: apps over Wi-Fi with the demo simulator, through HubService as App builds it.</summary>
+/// <summary>Apps over Wi-Fi with the demo simulator, through HubService as App builds it.</summary>
 public sealed class AppTests : IDisposable
 {
     readonly List<string> log = new();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Hub.Tests;
 
-/// <summary>Issue 8: the simulator panel's bridge on 127.0.0.1:49276, through HubService as App
+/// <summary>The simulator panel's bridge on 127.0.0.1:49276, through HubService as App
 /// builds it (MSFS, the default); the test's HTTP client plays the panel.</summary>
 public sealed class BridgeTests : IDisposable
 {
@@ -126,7 +126,7 @@ public sealed class BridgeTests : IDisposable
     }
 }
 
-/// <summary>Issue 8: the MSFS panel package, as MainVM's Install panel / Remove panel call it.</summary>
+/// <summary>The MSFS panel package, as MainVM's Install panel / Remove panel call it.</summary>
 public sealed class CommunityPackageTests
 {
     [Fact]

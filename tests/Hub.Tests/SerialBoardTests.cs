@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Hub.Tests;
 
-/// <summary>Issue 5: USB serial boards, found by BoardManager's scan and streamed to by HubService
+/// <summary>USB serial boards, found by BoardManager's scan and streamed to by HubService
 /// as App builds it, with the demo simulator.</summary>
 public sealed class SerialBoardTests : IDisposable
 {

@@ -10,7 +10,7 @@ namespace Hub.Tests;
 
 /// The "This Hub" section's jobs in the core: updates (from the update server's stand-in in stubs/updateserver),
 /// the log file and diagnostics, settings.json.
-public sealed class HubThisTests : IAsyncLifetime
+public sealed class ThisHubTests : IAsyncLifetime
 {
     sealed class Reports : List<DownloadProgress>, IProgress<DownloadProgress>
     {
