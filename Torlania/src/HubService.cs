@@ -440,9 +440,9 @@ public sealed class HubService : IDisposable
     {
         // A missing or unparsable argument gives the default. The invariant culture makes "51.5"
         // parse the same on every locale.
-        double Arg(int i, double or) => args.Length > i
+        double Arg(int i, double fallback) => args.Length > i
             && double.TryParse(args[i], System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : or;
+                System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
         var lat = Arg(0, double.NaN); var lon = Arg(1, double.NaN);
         // Without both coordinates the board gets an empty answer.
         if (double.IsNaN(lat) || double.IsNaN(lon)) return [];
